@@ -1,0 +1,50 @@
+namespace TorleVan.ViewModels;
+
+/// <summary>
+/// Helpers for treating paths as the text the rest of the app wraps them in.
+/// </summary>
+public static partial class PathText {
+  /// <summary>
+  /// Whether <paramref name="path"/> is <paramref name="folder"/> itself or anything inside it, comparing
+  /// case-insensitively and ignoring trailing separators and which separator was used.
+  /// </summary>
+  public static bool IsSameOrInside(string path, string folder) {
+    // Both sides are brought to the same separator and stripped of trailing ones, so "C:/a/" and
+    // "C:\a" match.
+    string a = path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)
+                   .TrimEnd(Path.DirectorySeparatorChar);
+    string b = folder.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)
+                     .TrimEnd(Path.DirectorySeparatorChar);
+
+    if (a.Equals(b, StringComparison.OrdinalIgnoreCase))
+      return true;
+
+    // The separator check stops "C:\ab" from counting as inside "C:\a".
+    return a.Length > b.Length
+        && a.StartsWith(b, StringComparison.OrdinalIgnoreCase)
+        && a[b.Length] == Path.DirectorySeparatorChar;
+  }
+
+  /// <summary>
+  /// The file <paramref name="url"/> names when it is written as a path inside <paramref name="baseFolder"/>
+  /// in either separator style and is not a symlink, <see langword="null"/> otherwise. A symlink is read
+  /// through to whatever it points at by <see cref="Path.Exists"/>, so clicking a link would open where it
+  /// leads rather than the link itself.
+  /// </summary>
+  public static string? LocalImage(string baseFolder, string url) {
+    // Paths that are symbolic links are rejected.
+    return LocalImage(baseFolder, url, part => new FileInfo(part).LinkTarget is not null);
+  }
+
+  /// <summary>
+  /// The paths as text for the clipboard, each one per line; with <paramref name="explorerStyle"/>
+  /// each one is additionally wrapped in double quotes so that pasting works correctly in Explorer.
+  /// </summary>
+  public static string ForClipboard(IReadOnlyList<string> paths, bool explorerStyle) {
+    // The Explorer style joins with CRLF and quotes each path; the other style joins with a bare
+    // LF and no quotes.
+    return explorerStyle
+        ? string.Join("\r\n", paths.Select(path => "\"" + path + "\""))
+        : string.Join("\n", paths);
+  }
+}

@@ -1,0 +1,9 @@
+using System;
+using System.Text;
+
+namespace TorleVan.Core.Models;
+
+/// <summary>
+/// a text file's content with the encoding and line ending it uses
+/// </summary>
+public sealed record TextDocument(string Path, string Text, Encoding Encoding, string NewLine, DateTime LastWriteTimeUtc);
