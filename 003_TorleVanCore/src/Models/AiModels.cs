@@ -53,6 +53,18 @@ public enum AiErrorKind
     Refused,
     /// <summary>The response was incomplete or unparseable.</summary>
     Incomplete,
+    /// <summary>The key was refused.</summary>
+    KeyRejected,
+    /// <summary>The account has no credit left.</summary>
+    NoCredit,
+    /// <summary>The provider is overloaded.</summary>
+    Busy,
+    /// <summary>The provider did not answer at all.</summary>
+    Unreachable,
+    /// <summary>The model named is not one this provider offers.</summary>
+    UnknownModel,
+    /// <summary>Any failure that does not fit one of the kinds above.</summary>
+    Other,
 }
 
 /// <summary>

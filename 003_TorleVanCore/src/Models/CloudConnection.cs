@@ -21,6 +21,9 @@ public enum CloudConnection
     /// <summary>The folder is there but its client is not.</summary>
     NotInstalled,
 
+    /// <summary>The folder's client now keeps it somewhere else.</summary>
+    MovedElsewhere,
+
     /// <summary>
     /// The state could not be found out.
     /// </summary>

@@ -7,10 +7,16 @@ namespace TorleVan.Core.Models;
 /// </summary>
 public sealed class FileOperationFailedException : System.IO.IOException
 {
+    public FileOperationFailedException(string message, IReadOnlyList<(string Source, string Target)>? completed = null, System.Exception? inner = null)
+        : base(message, inner)
+    {
+        Completed = completed ?? [];
+    }
+
     /// <summary>
-    /// Always empty here, since no constructor sets it.
+    /// The source and target of each item done before the failure.
     /// </summary>
-    public IReadOnlyList<(string Source, string Target)> Completed { get; } = [];
+    public IReadOnlyList<(string Source, string Target)> Completed { get; }
 
     /// <summary>
     /// Paths only partly moved when the failure struck, kept apart from completed pairs.

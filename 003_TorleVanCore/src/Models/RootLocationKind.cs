@@ -13,8 +13,21 @@ public enum RootLocationKind
     Music,
     Videos,
     Applications,
+    Library,
+    Recents,
+    /// <summary>A phone or camera reached over MTP.</summary>
+    Mtp,
+    /// <summary>A storage inside an MTP device.</summary>
+    MtpChild,
+    /// <summary>
+    /// A drive the operating system lists.
+    /// </summary>
+    Drive,
+    /// <summary>A mounted volume that is not listed as a drive.</summary>
+    Volume,
     ICloudDrive,
     OneDrive,
+    Dropbox,
     /// <summary>A SharePoint cloud folder.</summary>
     SharePoint,
 
@@ -26,12 +39,6 @@ public enum RootLocationKind
     /// The trash, which the sidebar shows as a place of its own.
     /// </summary>
     Trash,
-    /// <summary>
-    /// A drive the operating system lists.
-    /// </summary>
-    Drive,
-    /// <summary>A mounted volume that is not listed as a drive.</summary>
-    Volume,
     /// <summary>A folder bookmarked in the person's own list.</summary>
     Favorite,
 
