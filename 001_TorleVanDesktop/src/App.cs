@@ -67,17 +67,17 @@ public partial class App : Application
 
     [SupportedOSPlatform("macos")]
     private NativeMenu CreateMacAppMenu() => MacAppMenu.Create(this,
-        about: () => _services?.GetRequiredService<IDialogService>().ShowAbout(),
-        fullDiskAccess: () => _services?.GetRequiredService<IDialogService>().ShowFullDiskAccess(),
+        showAbout: () => _services?.GetRequiredService<IDialogService>().ShowAbout(),
+        showFullDiskAccess: () => _services?.GetRequiredService<IDialogService>().ShowFullDiskAccess(),
         checkForUpdates: () => _services?.GetRequiredService<IDialogService>().ShowUpdates(),
-        preferences: () => _services?.GetRequiredService<IDialogService>().ShowSettings(),
+        showSettings: () => _services?.GetRequiredService<IDialogService>().ShowSettings(),
         defaultFileViewer: () => _services?.GetRequiredService<DefaultFileViewerViewModel>(),
-        windowMenu: new AppWideMenu(
+        appWide: new AppWideMenu(
             newWindow: NewWindowFromMenu,
-            focusedWindow: () => MacAppMenu.EditTargetNow(null),
-            activeWindow: () => _desktop?.Windows.FirstOrDefault(w => w.IsActive),
+            editTarget: () => MacAppMenu.EditTargetNow(null),
+            keyWindow: () => _desktop?.Windows.FirstOrDefault(w => w.IsActive),
             session: () => _services?.GetRequiredService<WindowSession>(),
-            tabs: () => (ActiveWindow as MainWindow)?.Tabs,
+            frontTabs: () => (ActiveWindow as MainWindow)?.Tabs,
             help: () => _services is null ? null : HelpWithoutWindow()));
 
     internal DefaultFileViewerViewModel? DefaultFileViewer =>
@@ -178,9 +178,9 @@ public partial class App : Application
         var dialogs = _services!.GetRequiredService<IDialogService>();
         var platform = _services.GetRequiredService<IPlatformService>();
         return new AppHelp(
-            reportProblem: () => dialogs.ShowReportProblem(),
-            openNewIssue: () => Open(Feedback.NewIssue),
-            emailThisApp: () => Open(Feedback.EmailForThisApp()));
+            ReportProblem: () => dialogs.ShowReportProblem(),
+            SendFeedback: () => Open(Feedback.NewIssue),
+            EmailFeedback: () => Open(Feedback.EmailForThisApp()));
 
         // A browser or mail client that cannot be started leaves things as they were.
         void Open(Uri link)

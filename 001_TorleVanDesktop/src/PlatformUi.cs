@@ -968,7 +968,7 @@ public static class PlatformUi
     /// window always do; in a field, Refresh does too, and outside a Mac so do Alt with Back, Forward and Up.</summary>
     public static bool ActsWhileTyping(WindowKey key, Typing typing, KeyModifiers modifiers) => typing switch
     {
-        Typing.None => true,
+        Typing.No => true,
         _ when key is WindowKey.EditAddress or WindowKey.TogglePreview or WindowKey.ToggleAsk or WindowKey.NewWindow => true,
         Typing.InField => key == WindowKey.Refresh
             || (!IsMac && (key is WindowKey.Back or WindowKey.Forward or WindowKey.Up) && modifiers == KeyModifiers.Alt),
@@ -995,7 +995,7 @@ public static class PlatformUi
         (new KeyGesture(Key.D, KeyModifiers.Meta | KeyModifiers.Shift), RootLocationKind.Desktop),
         (new KeyGesture(Key.L, KeyModifiers.Meta | KeyModifiers.Alt), RootLocationKind.Downloads),
         (new KeyGesture(Key.H, KeyModifiers.Meta | KeyModifiers.Shift), RootLocationKind.Home),
-        (new KeyGesture(Key.I, KeyModifiers.Meta | KeyModifiers.Shift), RootLocationKind.ICloud),
+        (new KeyGesture(Key.I, KeyModifiers.Meta | KeyModifiers.Shift), RootLocationKind.ICloudDrive),
         (new KeyGesture(Key.A, KeyModifiers.Meta | KeyModifiers.Shift), RootLocationKind.Applications)
     ];
 
@@ -1009,7 +1009,7 @@ public static class PlatformUi
         RootLocationKind.Desktop => "Desktop",
         RootLocationKind.Downloads => "Downloads",
         RootLocationKind.Home => "Home",
-        RootLocationKind.ICloud => "iCloud Drive",
+        RootLocationKind.ICloudDrive => "iCloud Drive",
         RootLocationKind.Applications => "Applications",
         _ => throw new ArgumentOutOfRangeException(nameof(place), place, null)
     };

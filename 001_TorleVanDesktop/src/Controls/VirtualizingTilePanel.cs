@@ -401,12 +401,12 @@ public sealed class VirtualizingTilePanel : VirtualizingPanel
         var index = from is Control container ? IndexFromContainer(container) : -1;
         var move = direction switch
         {
-            NavigationDirection.Left or NavigationDirection.Previous => (GridMove?)GridMove.Left,
-            NavigationDirection.Right or NavigationDirection.Next => GridMove.Right,
+            NavigationDirection.Left or NavigationDirection.Previous => (GridMove?)GridMove.Previous,
+            NavigationDirection.Right or NavigationDirection.Next => GridMove.Next,
             NavigationDirection.Up => GridMove.Up,
             NavigationDirection.Down => GridMove.Down,
-            NavigationDirection.First => GridMove.Home,
-            NavigationDirection.Last => GridMove.End,
+            NavigationDirection.First => GridMove.First,
+            NavigationDirection.Last => GridMove.Last,
             NavigationDirection.PageUp => GridMove.PageUp,
             NavigationDirection.PageDown => GridMove.PageDown,
             _ => null,

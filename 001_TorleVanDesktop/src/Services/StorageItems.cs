@@ -19,7 +19,7 @@ internal static class StorageItems
             {
                 // A path that is neither a file nor a folder gives null and is skipped, so the
                 // list can be shorter than the paths.
-                if ((await storage.TryGetFileFromPathAsync(path).ConfigureAwait(false)
+                if (((IStorageItem?)await storage.TryGetFileFromPathAsync(path).ConfigureAwait(false)
                      ?? await storage.TryGetFolderFromPathAsync(path).ConfigureAwait(false)) is { } item)
                     items.Add(item);
             }

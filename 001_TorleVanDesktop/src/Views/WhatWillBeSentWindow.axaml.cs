@@ -90,11 +90,11 @@ public partial class WhatWillBeSentWindow : Window
     {
         base.OnClosing(e);
 
-        // While saving, and before a choice has been made, the window stays
+        // While saving, and before a choice has been made (Choice is still its unset Cancel), the window stays
         // open; the window's X and Esc do not get past it.
         if (DataContext is WhatWillBeSentViewModel screen
             && screen.IsSaving
-            && screen.Choice == WhatWillBeSentChoice.None)
+            && screen.Choice == WhatWillBeSentChoice.Cancel)
         {
             // Cancelling here also stops closes that come from the view model's CloseRequested.
             e.Cancel = true;

@@ -79,7 +79,7 @@ public sealed class AppWideMenu
         {
             new NativeMenuItem(PlatformUi.FileMenuHeader)
                 { Menu = new NativeMenu { NewWindow } },
-            new NativeMenuItem(PlatformUi.EditMenuHeader) { Menu = EditMenu.Create(editTarget) },
+            new NativeMenuItem(PlatformUi.EditMenuHeader) { Menu = EditMenu.Create(() => editTarget() ?? default) },
             new NativeMenuItem(PlatformUi.WindowMenuHeader) { Menu = windowMenu },
             new NativeMenuItem(PlatformUi.HelpMenuHeader)
             {

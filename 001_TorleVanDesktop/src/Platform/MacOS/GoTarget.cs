@@ -26,3 +26,6 @@ public readonly record struct GoTarget(GoCommands Commands, Typing Typing);
 
 /// <summary>One navigation action, with the place it goes to.</summary>
 public readonly record struct GoItem(GoAction Action, RootLocationKind Place = default);
+
+/// <summary>The Go menu's actions; a place names which one in <see cref="GoItem.Place"/>.</summary>
+public enum GoAction { Back, Forward, EnclosingFolder, GoToFolder, ConnectToServer, Place }

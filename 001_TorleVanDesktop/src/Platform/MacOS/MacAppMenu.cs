@@ -189,7 +189,7 @@ public static class MacAppMenu
             return new(GoCommands.For(tab), main?.TypingNow() ?? Typing.No);
         }
 
-        NativeMenu go = GoMenu.Create(FileListGo);
+        NativeMenu go = GoMenu.Create(() => FileListGo() ?? default);
         NativeMenu windowMenu =
         [
             new NativeMenuItem(PlatformUi.FileMenuHeader) { Menu = file.Menu },

@@ -206,7 +206,7 @@ public sealed class MarkdownView : UserControl
     private Control RenderBlock(Block block) => block switch
     {
         HeadingBlock heading => Heading(heading),
-        ParagraphBlock paragraph => Paragraph(paragraph.Inline),
+        Markdig.Syntax.ParagraphBlock paragraph => Paragraph(paragraph.Inline),
         ListBlock list => List(list),
         FencedCodeBlock or CodeBlock => Code((LeafBlock)block),
         QuoteBlock quote => Quote(quote),
