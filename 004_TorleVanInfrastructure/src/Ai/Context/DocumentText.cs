@@ -369,7 +369,7 @@ internal static class DocumentText
     /// forms people write them in, invariantly, and line breaks and tabs become spaces so a cell
     /// stays within its column.
     /// </summary>
-    private static string Cell(object? value) => (value switch
+    internal static string Cell(object? value) => (value switch
     {
         null => "",
         DateTime date when date.TimeOfDay == TimeSpan.Zero
