@@ -62,7 +62,7 @@ public sealed class MediaView : UserControl
         else Dispatcher.UIThread.Post(() => Start(0));
         void Start(nint handle)
         {
-            if (DataContext != media) return;
+            if (!ReferenceEquals(DataContext, media)) return;
             try { _player = MediaFoundationPlayer.Open(media.FilePath, handle); }
             catch (Exception error) when (error is System.Runtime.InteropServices.COMException or IOException)
             {
@@ -108,7 +108,7 @@ public sealed class MediaView : UserControl
     {
         _timer?.Stop();
         _timer = null;
-        _player?.Dispose();
+        if (OperatingSystem.IsWindows()) _player?.Dispose();
         _player = null;
     }
 
