@@ -36,14 +36,14 @@ internal abstract partial class DownloadMark
         public AttributeMark(string name) => _attribute = name;
 
         /// <summary>
-        /// Read and Write pass different charm values; keep that asymmetry when changing either
+        /// Read follows links and Write does not; keep that asymmetry when changing either
         /// call.
         /// </summary>
         public override byte[] Read(string path) =>
-            ExtendedAttributes.Read(path, _attribute, charm: true);
+            ExtendedAttributes.Read(path, _attribute, followLinks: true);
 
         public override void Write(string path, byte[] mark, bool isFolder) =>
-            ExtendedAttributes.Write(path, _attribute, mark, charm: false);
+            ExtendedAttributes.Write(path, _attribute, mark, followLinks: false);
     }
 
     private sealed partial class ZoneIdentifier : DownloadMark
@@ -60,6 +60,22 @@ internal abstract partial class DownloadMark
         /// </summary>
         private const int InvalidParameter = unchecked((int)0x80070057);
         private const int NotSupported = unchecked((int)0x80070032);
+
+        public override byte[] Read(string path)
+        {
+            try
+            {
+                return File.ReadAllBytes(path + Stream);
+            }
+            catch (FileNotFoundException)
+            {
+                return null;
+            }
+            catch (IOException exception) when (exception.HResult is InvalidName or InvalidParameter or NotSupported)
+            {
+                return null;
+            }
+        }
 
         public override void Write(string path, byte[] mark, bool isFolder)
         {

@@ -48,8 +48,8 @@ public static partial class MacCloudStatus
 
         var disconnected = Disconnected().Match(section);
         // The checks run in priority order, so a section needing authentication counts as
-        // ActionRequired even when it also reports as disconnected or alive.
-        var connection = Regex.IsMatch(section, @"needs-auth:\s*yes") ? CloudConnection.ActionRequired :
+        // SignInRequired even when it also reports as disconnected or alive.
+        var connection = Regex.IsMatch(section, @"needs-auth:\s*yes") ? CloudConnection.SignInRequired :
                          disconnected.Success ? CloudConnection.Disconnected :
                          Regex.IsMatch(section, @"\balive \(") ? CloudConnection.Connected :
                          CloudConnection.Unknown;
@@ -77,8 +77,8 @@ public static partial class MacCloudStatus
         // dash, lowercased. A name such as "Box-Work" gives "box".
         var token = cloud.Kind switch
         {
-            RootLocationKind.OneDriveSync or RootLocationKind.OneDriveBusinessSync => "onedrive",
-            RootLocationKind.GoogleDriveSync => "google",
+            RootLocationKind.OneDrive or RootLocationKind.SharePoint => "onedrive",
+            RootLocationKind.GoogleDrive => "google",
             _ => folder.Split('-')[0].ToLowerInvariant(),
         };
         // Matching is by substring, and the first id containing the token wins, so the order of
@@ -89,8 +89,8 @@ public static partial class MacCloudStatus
     /// <summary>The name of the service behind the drive.</summary>
     public static string ProviderName(RootLocation cloud) => cloud.Kind switch
     {
-        RootLocationKind.OneDriveSync or RootLocationKind.OneDriveBusinessSync => "OneDrive",
-        RootLocationKind.GoogleDriveSync => "Google Drive",
+        RootLocationKind.OneDrive or RootLocationKind.SharePoint => "OneDrive",
+        RootLocationKind.GoogleDrive => "Google Drive",
         _ => cloud.DisplayName.Split(" - ")[0],
     };
 

@@ -70,6 +70,51 @@ internal static class BinaryPropertyList
         }
     }
 
+    /// <summary>
+    /// A 'bplist00' holding one array of strings: object 0 is the array, objects 1..n its
+    /// strings, ASCII when every character is, UTF-16 big-endian otherwise.
+    /// </summary>
+    public static byte[] WriteStringArray(IReadOnlyList<string> strings)
+    {
+        var output = new MemoryStream();
+        output.Write(Magic);
+        var count = strings.Count + 1;
+        var refSize = count < 256 ? 1 : 2;
+        var offsets = new List<long> { output.Position };
+
+        WriteMarker(output, 0xA, strings.Count);
+        for (var index = 1; index < count; index++) WriteUnsigned(output, (ulong)index, refSize);
+
+        foreach (var text in strings)
+        {
+            offsets.Add(output.Position);
+            if (Ascii.IsValid(text))
+            {
+                WriteMarker(output, 5, text.Length);
+                output.Write(Encoding.ASCII.GetBytes(text));
+            }
+            else
+            {
+                WriteMarker(output, 6, text.Length);
+                output.Write(Encoding.BigEndianUnicode.GetBytes(text));
+            }
+        }
+
+        var tableOffset = output.Position;
+        var offsetSize = tableOffset < 256 ? 1 : tableOffset < 65536 ? 2 : 4;
+        foreach (var offset in offsets) WriteUnsigned(output, (ulong)offset, offsetSize);
+
+        // The trailer: six unused bytes, the two widths, then object count, top object (the
+        // array, 0) and the offset table's position, eight bytes each.
+        output.Write(new byte[6]);
+        output.WriteByte((byte)offsetSize);
+        output.WriteByte((byte)refSize);
+        WriteUnsigned(output, (ulong)count, 8);
+        WriteUnsigned(output, 0, 8);
+        WriteUnsigned(output, (ulong)tableOffset, 8);
+        return output.ToArray();
+    }
+
     private static (int Length, int Start) Length(byte[] data, int at)
     {
         // A low nibble of 0-14 is the length itself. 0xF means an integer object follows, with

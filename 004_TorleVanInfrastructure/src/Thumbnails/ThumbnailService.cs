@@ -20,7 +20,13 @@ public sealed class ThumbnailService : IThumbnailService, IDisposable
     // hundreds of large photos cannot exhaust the machine.
     private readonly SemaphoreSlim _throttle = new(4, 4);
 
-    internal ThumbnailService(IThumbnailGenerator system) => _system = system;
+    internal ThumbnailService(IThumbnailGenerator? system) => _system = system;
+
+    /// <summary>
+    /// The shell's generator on Windows; elsewhere only images and PDFs get thumbnails.
+    /// </summary>
+    public static ThumbnailService ForThisSystem() =>
+        new(OperatingSystem.IsWindows() ? new ShellThumbnailGenerator() : null);
 
     public void Dispose() => (_system as IDisposable)?.Dispose();
 

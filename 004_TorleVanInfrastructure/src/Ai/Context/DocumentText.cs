@@ -93,7 +93,7 @@ internal static class DocumentText
             // Every kind but legacy .xls and PDF is a zip container.
             if ((Word.Contains(extension) || (Spreadsheets.Contains(extension) && extension != ".xls"))
                 && UnpacksTooLarge(bytes))
-                return new Extracted(null, More: false, FolderContextLeftOut.DocumentTooLarge);
+                return new Extracted(null, More: false, FolderContextLeftOut.TooLarge);
 
             if (Word.Contains(extension)) ReadWord(bytes, text, cancellationToken);
             else if (Spreadsheets.Contains(extension)) ReadSpreadsheet(bytes, text, cancellationToken);
@@ -114,7 +114,7 @@ internal static class DocumentText
         catch (Exception e) when (e is not OperationCanceledException and not OutOfMemoryException)
         {
             // A file being unreadable is the user's situation, said plainly — not a system failure.
-            return new Extracted(null, More: false, FolderContextLeftOut.DocumentUnreadable);
+            return new Extracted(null, More: false, FolderContextLeftOut.Unreadable);
         }
     }
 

@@ -283,7 +283,7 @@ public sealed partial class FolderContextService : IFolderContextService
             if (!info.Exists
                     || info.LinkTarget is not null
                     || (info.Attributes & System.IO.FileAttributes.Directory) != 0)
-                return new Read(null, FolderContextLeftOut.InsideSymlink);
+                return new Read(null, FolderContextLeftOut.Link);
             if (info.Length == 0)
                 return new Read(null, null);
                 
@@ -296,7 +296,7 @@ public sealed partial class FolderContextService : IFolderContextService
             var handle = RealPaths.OpenInside(full, realRoot, out bool escaped);
             if (handle is null)
                 return new Read(null, escaped
-                        ? FolderContextLeftOut.InsideSymlink
+                        ? FolderContextLeftOut.Link
                         : FolderContextLeftOut.Unreadable);
             using (handle)
             {
@@ -320,7 +320,7 @@ public sealed partial class FolderContextService : IFolderContextService
                 if (span.Contains((byte)0) && !TextFiles.HasUtf16Mark(span))
                     return new Read(null, null);
                 if (SecretRules.HasSecretContent(TextFiles.Decode(span)))
-                    return new Read(null, FolderContextLeftOut.Secret);
+                    return new Read(null, FolderContextLeftOut.SecretContent);
 
                 if (filled > maxBytes || length > filled)
                 {
@@ -363,7 +363,7 @@ public sealed partial class FolderContextService : IFolderContextService
         if (extracted.Text is not { } text)
             return new Read(null, null);
         if (SecretRules.HasSecretContent(text))
-            return new Read(null, FolderContextLeftOut.Secret);
+            return new Read(null, FolderContextLeftOut.SecretContent);
         var encoded = Encoding.UTF8.GetBytes(text);
         if (encoded.Length <= maxBytes && !extracted.More)
             return new Read(text, null);
@@ -388,7 +388,7 @@ public sealed partial class FolderContextService : IFolderContextService
             .Append(items.Count.ToString("N0", culture))
             .Append(items.Count == 1 ? " item" : " items")
             .Append(", paths relative to it, each with its number [fN]")
-            .Append(level == FolderContextLevel.Names ? "; names only, no file contents" : "")
+            .Append(level == FolderContextLevel.NamesOnly ? "; names only, no file contents" : "")
             .Append(".\n");
         foreach (var item in items)
         {
