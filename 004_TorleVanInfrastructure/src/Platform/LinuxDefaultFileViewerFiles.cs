@@ -268,7 +268,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
     /// <summary>
     /// <paramref name="path"/>, quoted if a plain word split on spaces wouldn't still be it.
     /// </summary>
-    private static string ExecProgram(string path) =>
+    internal static string ExecProgram(string path) =>
         path.Any(Reserved.Contains) ? QuoteArgument(path) : path;
 
     private const string Reserved = " \t\"'\\><~|&;$*?#()`";
@@ -295,7 +295,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
     /// Doubles the backslashes so the desktop-entry string rule (spec § Value encoding) reads
     /// the character the spec's key types say after undoing them.
     /// </summary>
-    private static string EscapeString(string value) => value.Replace("\\", "\\\\");
+    internal static string EscapeString(string value) => value.Replace("\\", "\\\\");
 
     private static string? TryExecIn(string desktopFile) =>
         ReadLines(desktopFile).Select(line => line.Trim()).FirstOrDefault(line => line.StartsWith(TryExecKey, StringComparison.Ordinal))
@@ -307,10 +307,10 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
         ReadLines(path).Any(line => line.Trim() == $"{MarkerKey}=true");
 
     /// <summary>
-    /// The ids <paramref name="lines"/> say files of <see cref="FolderType"/> open with in
+    /// The ids <paramref name="lines"/> say files of <paramref name="type"/> (the folder type unless given) open with in
     /// <paramref name="section"/>, in order, each only once.
     /// </summary>
-    internal static List<string> FolderDefaults(IReadOnlyList<string> lines, string section)
+    internal static List<string> FolderDefaults(IReadOnlyList<string> lines, string section, string type = FolderType)
     {
         var ids = new List<string>();
         var inSection = false;
@@ -322,7 +322,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
                 inSection = line == section;
                 continue;
             }
-            if (!inSection || KeyOf(line) != FolderType) continue;
+            if (!inSection || KeyOf(line) != type) continue;
             // The key can't contain '=', so everything after the first '=' is the value, even if
             // it holds more '=' signs.
             var value = line[(line.IndexOf('=') + 1)..];
@@ -337,14 +337,14 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
     }
 
     /// <summary>
-    /// Rewrites <paramref name="lines"/> so the folder type opens with <paramref name="ids"/>
+    /// Rewrites <paramref name="lines"/> so <paramref name="type"/> (the folder type unless given) opens with <paramref name="ids"/>
     /// — where it was, one entry only, the section made if the list had none, and the entry left
     /// out when there are no ids — every other line, comment and set value untouched, and
     /// trailing blank lines dropped.
     /// </summary>
-    internal static List<string> SetFolderDefaults(IReadOnlyList<string> lines, IReadOnlyList<string> ids)
+    internal static List<string> SetFolderDefaults(IReadOnlyList<string> lines, IReadOnlyList<string> ids, string type = FolderType)
     {
-        var entry = ids.Count > 0 ? $"{FolderType}={string.Join(';', ids)};" : null;
+        var entry = ids.Count > 0 ? $"{type}={string.Join(';', ids)};" : null;
         var kept = new List<string>();
         var inSection = false;
         var at = -1;
@@ -361,7 +361,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
                 if (inSection && at < 0) at = kept.Count;
                 continue;
             }
-            if (inSection && KeyOf(line) == FolderType)
+            if (inSection && KeyOf(line) == type)
             {
                 // Only the first folder line is replaced; any later duplicate is dropped, so the
                 // section ends with one entry.
@@ -477,7 +477,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
     /// The lines in <paramref name="path"/>, or none if there's no such file; a file over 1 MiB
     /// is refused.
     /// </summary>
-    private static List<string> ReadLines(string path)
+    internal static List<string> ReadLines(string path)
     {
         if (!File.Exists(path)) return [];
         // 1 << 20 is 1,048,576 bytes.
@@ -488,7 +488,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
         return File.ReadAllText(path).Replace("\r\n", "\n").Split('\n').ToList();
     }
 
-    private static void WriteAtomically(string path, string text)
+    internal static void WriteAtomically(string path, string text)
     {
         // A link is written through to the file it points at, and what it points at that isn't
         // there is left as it is rather than replaced with an empty copy.
