@@ -170,6 +170,11 @@ public abstract class AiProviderBase(HttpClient http) : IAiProvider
             // Claude names the kind in "type", OpenAI in "code" and "type", Gemini in "status".
             foreach (var name in new[] { "type", "code", "status" })
                 if (e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String) code += v.GetString() + " ";
+            // Gemini says a key is wrong only in its details' reason.
+            if (e.TryGetProperty("details", out var details) && details.ValueKind == JsonValueKind.Array)
+                foreach (var detail in details.EnumerateArray())
+                    if (detail.ValueKind == JsonValueKind.Object && detail.TryGetProperty("reason", out var r) && r.ValueKind == JsonValueKind.String)
+                        code += r.GetString() + " ";
         }
 
         var kind = KindOf(code.ToLowerInvariant(), status);
@@ -191,7 +196,7 @@ public abstract class AiProviderBase(HttpClient http) : IAiProvider
     {
         if (code.Contains("insufficient_quota") || code.Contains("billing")) return AiErrorKind.NoCredit;
         if (code.Contains("context_length") || code.Contains("too_large")) return AiErrorKind.TooLargeInput;
-        if (code.Contains("authentication") || code.Contains("invalid_api_key") || code.Contains("unauthenticated")) return AiErrorKind.KeyRejected;
+        if (code.Contains("authentication") || code.Contains("invalid_api_key") || code.Contains("api_key_invalid") || code.Contains("unauthenticated")) return AiErrorKind.KeyRejected;
         if (code.Contains("permission")) return AiErrorKind.Auth;
         if (code.Contains("model_not_found")) return AiErrorKind.UnknownModel;
         if (code.Contains("rate_limit") || code.Contains("resource_exhausted")) return AiErrorKind.RateLimited;
