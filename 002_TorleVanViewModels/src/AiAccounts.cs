@@ -85,7 +85,7 @@ public sealed partial class AiAccountViewModel : ObservableObject, IDisposable
         kind switch
         {
             AiProviderKind.Claude => "https://console.anthropic.com/settings/keys",
-            AiProviderKind.OpenAI => "https://platform.openai.com/api-keys",
+            AiProviderKind.OpenAi => "https://platform.openai.com/api-keys",
             AiProviderKind.Gemini => "https://aistudio.google.com/apikey",
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),
         };
@@ -161,7 +161,7 @@ public sealed partial class AiAccountViewModel : ObservableObject, IDisposable
             if (!await _confirm(new Confirmation(
                     "Disconnect " + Name + "?",
                     "The key is deleted from this computer. To use " + Name + " again, paste the key again or create a new one.",
-                    "Disconnect", destructive: false)))
+                    "Disconnect", IsDestructive: false)))
                 return;
 
             Activity = "Disconnecting…";
@@ -310,7 +310,7 @@ public sealed partial class AllowedFolderViewModel
 
     public string Path => Folder.Path;
 
-    public string Details => (Folder.Level == FolderContextLevel.NamesAndDocumentText ? "Names and text of documents" : "Names only")
+    public string Details => (Folder.Level == FolderContextLevel.NamesAndText ? "Names and text of documents" : "Names only")
         + " · allowed " + Folder.Allowed.LocalDateTime.ToShortDateString();
 
     /// <summary>

@@ -150,7 +150,7 @@ public sealed class AiConnections
 
         // Callers get an AiException, never a null key.
         return key
-            ?? throw new AiException(AiErrorKind.InvalidKey, MissingKeyMessage);
+            ?? throw new AiException(AiErrorKind.KeyRejected, MissingKeyMessage);
     }
 
     // Runs after a cancelled connect, so it gets its own five-second limit

@@ -1,4 +1,5 @@
 using TorleVan.Core.Models;
+using TorleVan.Core.Abstractions;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -70,7 +71,7 @@ public sealed class AiFolderPermissions
         if (permitted is null || permitted.Level < level)
             return false;
 
-        if (level > FolderContextLevel.Folder && _home is not null
+        if (level > FolderContextLevel.NamesOnly && _home is not null
             && await Task.Run(() => WhatWillBeSentViewModel.BroadFolderThroughLinks(folder, _home)) is not null)
             return false;
 

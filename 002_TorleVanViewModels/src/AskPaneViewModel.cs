@@ -90,6 +90,12 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
 
     public bool IsAvailable => Unavailable is null;
 
+    public bool IsConnected => ProviderKind is not null;
+
+    /// <summary>What is sent can be reviewed once it has been prepared, while nothing else runs.</summary>
+    public bool CanReview => !IsBusy && !_disposed && Folder is not null && ProviderKind is not null
+        && _conversation.Context is not null;
+
     [RelayCommand] private void ChooseProvider(AiProviderKind kind) => UseProvider(kind);
 
     [RelayCommand]
@@ -111,7 +117,7 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
 
     /// <summary>How much is sent with the questions.</summary>
     public string SentSummary => _conversation.Context is { } context
-        ? (context.Level != FolderContextLevel.MetadataAndTexts
+        ? (context.Level != FolderContextLevel.NamesAndText
             ? "Names of " + Count(context.Items.Count, "item", "items")
             : "Names and text of " + Count(context.TextFileCount, "file", "files")) + " · " + ByteSizeFormatter.Format(context.Bytes)
         : "Nothing is sent until you ask.";
@@ -274,7 +280,7 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            if (result is { Choice: WhatWillBeSentChoice.Metadata or WhatWillBeSentChoice.MetadataAndTexts, Context: { } folderContext })
+            if (result is { Choice: WhatWillBeSentChoice.AllowOnce or WhatWillBeSentChoice.AllowForFolder, Context: { } folderContext })
             {
                 // What is sent has changed, so it is what is used from here on - including the numbers every
                 // cited name is looked up by.
@@ -300,6 +306,76 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
             // pane is alive.
             if (conversation == _conversation && !_disposed)
                 QuestionFocusRequested?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>What is sent about the folder: read at the level it was allowed at, or, with no
+    /// permission that covers it, what the user allows on the review screen. Null when nothing may be sent.</summary>
+    private async Task<FolderContext?> PrepareAsync(string folder, string name, AiProviderKind kind, CancellationToken cancellationToken)
+    {
+        if (_ai.Permissions.Find(folder) is { } allowed && await _ai.Permissions.CoversAsync(folder, allowed.Level))
+            return await _ai.Contexts.BuildAsync(folder, new FolderContextOptions(allowed.Level), cancellationToken);
+
+        var result = await _review(folder, name, kind);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (result is null)
+        {
+            Problem = _ai.Connections.Provider(kind).Name + " is no longer connected. Connect it again in the settings.";
+            return null;
+        }
+        return result is { Choice: WhatWillBeSentChoice.AllowOnce or WhatWillBeSentChoice.AllowForFolder, Context: { } context }
+            ? context : null;
+    }
+
+    /// <summary>Asks the provider and shows the answer in <paramref name="turn"/> as it arrives. A throttled
+    /// call is tried once more after the wait the provider asks for, when that is no longer than
+    /// <see cref="MaxAutomaticRetryWait"/>.</summary>
+    private async Task AnswerAsync(Conversation conversation, AskTurn turn, string question, CancellationToken cancellationToken)
+    {
+        var provider = _ai.Connections.Provider(conversation.Provider);
+        if (_ai.Connections.ModelFor(conversation.Provider) is not { } model)
+        {
+            Problem = provider.Name + " is no longer connected. Connect it again in the settings.";
+            return;
+        }
+
+        var request = new AiRequest(model, Instructions, Messages(conversation, question));
+        for (bool retried = false; ; retried = true)
+        {
+            // The text arrives in pieces on the provider's thread; each piece redraws the whole
+            // answer so far on the window's, unless the answer has ended meanwhile.
+            var text = new System.Text.StringBuilder();
+            bool ended = false;
+            try
+            {
+                var answer = await _ai.Connections.AskAsync(conversation.Provider, request, piece =>
+                {
+                    string soFar;
+                    lock (text) soFar = text.Append(piece).ToString();
+                    Post(() => { if (!ended && conversation == _conversation) Draw(conversation, turn, soFar); });
+                }, cancellationToken);
+                ended = true;
+                if (conversation != _conversation) return;
+
+                Draw(conversation, turn, answer.Text);
+                turn.Footer = Footer(provider.Name, answer.Usage);
+                conversation.Answered.Add((question, answer.Text));
+                Problem = answer.Refused ? provider.Name + " declined to answer this question."
+                    : answer.Truncated ? "The answer was cut short: it reached the length limit." : null;
+                return;
+            }
+            catch (AiException e) when (e.Kind == AiErrorKind.RateLimited && !retried
+                && (e.RetryAfter ?? TimeSpan.FromSeconds(1)) <= MaxAutomaticRetryWait)
+            {
+                ended = true;
+                await Delay(e.RetryAfter ?? TimeSpan.FromSeconds(1), cancellationToken);
+            }
+            catch (AiException e)
+            {
+                ended = true;
+                if (conversation == _conversation) Problem = e.Message;
+                return;
+            }
         }
     }
 

@@ -60,7 +60,7 @@ public sealed partial class CloudInfoViewModel : ViewModelBase
     {
         CloudConnection.Connected => "Connected",
         CloudConnection.Disconnected => "Not connected",
-        CloudConnection.AuthenticationRequired => "Sign-in required",
+        CloudConnection.SignInRequired => "Sign-in required",
         CloudConnection.NotInstalled => Provider + " isn't installed",
         _ => IsBusy ? "Checking…" : "Unknown",
     };
@@ -93,12 +93,12 @@ public sealed partial class CloudInfoViewModel : ViewModelBase
         : string.Empty;
 
     /// <summary>"Sign in" when the cloud needs an account, which the button handles too.</summary>
-    public string ConnectText => Status?.Connection is CloudConnection.AuthenticationRequired
+    public string ConnectText => Status?.Connection is CloudConnection.SignInRequired
         ? "Sign in"
         : "Connect";
 
     public bool CanConnect => !IsBusy && Status?.Connection is
-        CloudConnection.Disconnected or CloudConnection.AuthenticationRequired;
+        CloudConnection.Disconnected or CloudConnection.SignInRequired;
 
     public bool CanDisconnect => !IsBusy && Status is { IsConnected: true, CanDisconnect: true };
 

@@ -12,13 +12,13 @@ public sealed class FileClipboard(IClipboardService clipboard)
     /// <summary>
     /// Copying clears any remembered cut before writing, so pasted files are not treated as moved.
     /// </summary>
-    public async Task CopyAsync(IReadOnlyList<string> paths) { _writes++; _cutPaths = []; await clipboard.SetFilesAsync(paths, cut: false); }
+    public async Task CopyAsync(IReadOnlyList<string> paths) { _writes++; _cutPaths = []; await clipboard.SetFilesAsync(paths, isCut: false); }
     public async Task CutAsync(IReadOnlyList<string> paths)
     {
         // The write number lets a later write that lands during the await cancel this cut's
         // memory.
         var write = ++_writes; _cutPaths = [];
-        await clipboard.SetFilesAsync(paths, cut: true);
+        await clipboard.SetFilesAsync(paths, isCut: true);
         // Only if nothing else was written to the clipboard in the meantime.
         if (write == _writes) _cutPaths = paths;
     }

@@ -608,11 +608,11 @@ public partial class FileListViewModel : ViewModelBase
 		var read = await Task.Run(() =>
 		{
 			var result = new List<IReadOnlyList<FileTag>>(paths.Count);
-			lock (tagService.Sync)
+			lock (tagService)
 			{
 				foreach (var path in paths)
 				{
-					result.Add(tagService.TagsOf(path));
+					result.Add(tagService.GetTags(path));
 				}
 			}
 			return result;
@@ -738,7 +738,7 @@ public partial class FileListViewModel : ViewModelBase
 	{
 		// Only names are filtered here; content matches come only from the subfolder search
 		// results.
-		var search = new NameSearch(SearchText, searchInContents: false);
+		var search = new NameSearch(SearchText, inContents: false);
 		List<FileItemViewModel> results;
 		if (search.IsEmpty)
 		{

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorleVan.Core.Models;
-using TorleVan.Core.Services;
 
 namespace TorleVan.ViewModels;
 
@@ -96,7 +95,7 @@ public partial class MainViewModel : ViewModelBase
         return done;
     }
 
-    private async Task<NameConflictChoices> AskAboutNameConflictsAsync(
+    private async Task<NameConflictChoices?> AskAboutNameConflictsAsync(
         IReadOnlyList<string> sources,
         string destination,
         bool move)
@@ -489,7 +488,7 @@ public partial class MainViewModel : ViewModelBase
         // Applies a refresh that arrived while the folder was loading, once
         // it has finished and is still the folder it was reloading (see
         // _mergeAfterLoad).
-        if (e.PropertyName == nameof(FolderListingViewModel.IsLoading)
+        if (e.PropertyName == nameof(FileListViewModel.IsLoading)
             && !FileList.IsLoading
             && _mergeAfterLoad is { } mergingKey
             && mergingKey == CurrentPath)
@@ -500,38 +499,38 @@ public partial class MainViewModel : ViewModelBase
             _ = ApplyFolderChangesAsync(mergingKey);
         }
 
-        if (e.PropertyName == nameof(FolderListingViewModel.IsPermissionDenied))
+        if (e.PropertyName == nameof(FileListViewModel.IsPermissionDenied))
         {
             OnPropertyChanged(nameof(CanShowFullDiskAccess));
         }
 
-        if (e.PropertyName is nameof(FolderListingViewModel.LoadError)
-                            or nameof(FolderListingViewModel.IsPermissionDenied))
+        if (e.PropertyName is nameof(FileListViewModel.LoadError)
+                            or nameof(FileListViewModel.IsPermissionDenied))
         {
             OnPropertyChanged(nameof(CanCreateInFolder));
             NewFolderCommand.NotifyCanExecuteChanged();
             NewFileCommand.NotifyCanExecuteChanged();
             PasteCommand.NotifyCanExecuteChanged();
         }
-        if (e.PropertyName is nameof(FolderListingViewModel.EmptyMessage)
-                            or nameof(FolderListingViewModel.ItemCountText))
+        if (e.PropertyName is nameof(FileListViewModel.EmptyMessage)
+                            or nameof(FileListViewModel.ItemCountText))
         {
             CheckOpenTrashEmptyAsync();
         }
 
-        if (e.PropertyName is nameof(FolderListingViewModel.IsSearchActive)
-            or nameof(FolderListingViewModel.CurrentPath))
+        if (e.PropertyName is nameof(FileListViewModel.IsSearchActive)
+            or nameof(FileListViewModel.CurrentPath))
         {
             OnLocationStateChanged();
         }
 
-        if (e.PropertyName == nameof(FolderListingViewModel.SearchInContents))
+        if (e.PropertyName == nameof(FileListViewModel.SearchInContents))
         {
             OnPropertyChanged(nameof(SearchPlaceholder));
         }
 
         // Everything below depends only on the selection.
-        if (e.PropertyName != nameof(FolderListingViewModel.SelectedItems))
+        if (e.PropertyName != nameof(FileListViewModel.SelectedItems))
         {
             return;
         }

@@ -166,7 +166,7 @@ public partial class MainViewModel : ViewModelBase
             _fileSystem,
             _specialFolders,
             Options,
-            canRefreshChildren: roots[index].Kind is not (RootLocationKind.Mtp or RootLocationKind.MtpChild))
+            canExpand: roots[index].Kind is not (RootLocationKind.Mtp or RootLocationKind.MtpChild))
         {
             IsSectionStart = index > 0 && Section(roots[index]) != Section(roots[index - 1]),
             IsEjectable = roots[index].IsEjectable,
@@ -202,6 +202,20 @@ public partial class MainViewModel : ViewModelBase
         }
 
         Task.Run(Check);
+
+        void Check()
+        {
+            // The flag is cleared however the check ends, so the next roots change checks again.
+            try
+            {
+                if (!_fileSystem.DirectoryExists(open))
+                    OnUiThread(() => OnOpenFolderGone(open));
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _checkingOpenFolder, 0);
+            }
+        }
     }
 
     private void OnOpenFolderGone(string gone)
@@ -320,7 +334,7 @@ public partial class MainViewModel : ViewModelBase
             // A watcher that started for a folder already left behind is handed to
             // StartFolderWatch with its version, which can then drop it.
             if (task.IsCompletedSuccessfully)
-                RunOnUiThreadOrDefault(() => StartFolderWatch(path, version, task.Result), task.Result);
+                RunOnUiThreadOrDefault(watch => StartFolderWatch(path, version, (IDisposable)watch!), task.Result);
             else
                 System.Diagnostics.Trace.WriteLine($"Folder watching for {path} could not start: {task.Exception}");
 

@@ -162,7 +162,7 @@ public partial class MainViewModel : ViewModelBase
 	private static IReadOnlyCollection<string> RestoredPaths(UndoStep step) => step switch
 	{
 		RenamedManyStep many => many.Hops.Select(h => h.From).Where(path => !RenameMany.IsTemporary(path)).ToList(),
-		MovedStep moved => moved.Moves.Select(m => m.From).ToList(),
+		MovedStep moved => moved.Moves.Select(m => m.Source).ToList(),
 		RenamedStep renamed => [renamed.From],
 		TrashedStep trashed => trashed.Items.Select(i => i.OriginalPath).ToList(),
 		ReplacedStep replaced => [.. RestoredPaths(replaced.Transfer), .. replaced.Replaced.Select(i => i.OriginalPath)],
@@ -218,7 +218,7 @@ public partial class MainViewModel : ViewModelBase
 					step = new TrashedStep(trashedAgain);
 					break;
 				default:
-					await RedoFromTrashAsync(undone);
+					await RestoreUndoneAsync(undone);
 					break;
 			}
 
@@ -262,7 +262,7 @@ public partial class MainViewModel : ViewModelBase
 	{
 		CopiedStep copied => copied.Created,
 		ReplacedStep replaced => RedonePaths(replaced.Transfer),
-		MovedStep moved => moved.Moves.Select(m => m.To).ToList(),
+		MovedStep moved => moved.Moves.Select(m => m.Dest).ToList(),
 		RenamedStep renamed => [renamed.To],
 		RenamedManyStep many => many.Hops.Select(h => h.To).Where(path => !RenameMany.IsTemporary(path)).ToList(),
 		CreatedItemStep created => [created.Path],

@@ -137,7 +137,7 @@ public partial class MainViewModel : ViewModelBase
     if (!CanDuplicate || DuplicateFolder() is not { } folder)
       return;
 
-    await TransferAsync(SelectedPaths, folder, cut: false, inPlace: true);
+    await TransferAsync(SelectedPaths, folder, move: false, inPlace: true);
   }
 
   private void OnLocationStateChanged()
@@ -591,7 +591,7 @@ public partial class MainViewModel : ViewModelBase
       if (tagged.TryGetValue(item.FullPath, out var tags))
         item.Tags = tags;
 
-    FileList.OnTagsChanged(sorted: true);
+    FileList.OnTagsChanged(resort: true);
     OnTagSelectionChanged();
   }
 
@@ -613,7 +613,7 @@ public partial class MainViewModel : ViewModelBase
       if (written.ContainsKey(item.FullPath))
         item.Tags = written[item.FullPath];
 
-    FileList.OnTagsChanged(sorted: true);
+    FileList.OnTagsChanged(resort: true);
     OnTagSelectionChanged();
   }
 

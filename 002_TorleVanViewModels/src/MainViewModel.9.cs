@@ -1,12 +1,6 @@
 using System.Runtime.Versioning;
 using TorleVan.Core;
-using TorleVan.Core.Compression;
-using TorleVan.Core.Conflicts;
-using TorleVan.Core.Extensions;
-using TorleVan.Core.FileSystem;
 using TorleVan.Core.Models;
-using TorleVan.Core.Search;
-using TorleVan.Core.Tags;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,16 +30,16 @@ public partial class MainViewModel
       private sealed record SetAsideItem(string OriginalPath, string AsidePath);
 
     /// <summary>The operation stopped partway: <see cref="Done"/> completed, <see cref="Left"/> did not.</summary>
-    /// <param name="message">The error's message</param>
     /// <param name="done">What completed</param>
     /// <param name="doneTrashed">The items the completed part put in the trash</param>
     /// <param name="left">What did not complete</param>
     /// <param name="leftTrashed">The trashed items of the part that did not complete</param>
-    private sealed class PartlyDoneException(string message, UndoStep done, IReadOnlyList<TrashedItem> doneTrashed, UndoStep left, IReadOnlyList<TrashedItem> leftTrashed) : System.IO.IOException(
-      message)
+    /// <param name="inner">The failure that stopped it, whose message this carries</param>
+    private sealed class PartlyDoneException(UndoStep? done, IReadOnlyList<TrashedItem> doneTrashed, UndoStep? left, IReadOnlyList<TrashedItem> leftTrashed, Exception inner) : System.IO.IOException(
+      inner.Message, inner)
     {
         /// <summary>Everything before <see cref="Left"/> completed.</summary>
-        public UndoStep Done { get; } = done;
+        public UndoStep? Done { get; } = done;
 
         /// <summary>
         /// Kept apart from LeftTrashed so each part can be undone or recovered with only its own
@@ -53,7 +47,7 @@ public partial class MainViewModel
         /// </summary>
         public IReadOnlyList<TrashedItem> DoneTrashed { get; } = doneTrashed;
 
-        public UndoStep Left { get; } = left;
+        public UndoStep? Left { get; } = left;
 
         /// <summary>
         /// Belongs with Left the way DoneTrashed belongs with Done.
@@ -64,6 +58,6 @@ public partial class MainViewModel
         /// The constructor never sets this, so it keeps its default unless an object initializer
         /// gives it a value.
         /// </summary>
-        public UndoStep Above { get; init; }
+        public UndoStep? Above { get; init; }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
-using TorleVan.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -16,8 +15,6 @@ public partial class MainViewModel : ViewModelBase
     private bool _openTrashIsEmpty = true;
 
     private int _trashCheck;
-
-    private AskPaneViewModel? _ask;
 
     private bool _previewBehindAsk;
 

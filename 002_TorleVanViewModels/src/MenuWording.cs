@@ -145,7 +145,7 @@ public static class MenuWording
             : $"{item} can't go to the {trashName} here. If you replace {(single ? "it, it" : "them, they")} will be permanently deleted. You can't undo this action.";
 
         // Finder's title is the button's own word; Explorer's says how many, as File or Files.
-        return new(IsFinder ? "Replace" : (single ? "Replace File" : "Replace Files"), message, "Replace", Danger: true);
+        return new(IsFinder ? "Replace" : (single ? "Replace File" : "Replace Files"), message, "Replace", IsDestructive: true);
     }
 
     public static Confirmation DeleteForGood(IReadOnlyList<string> names, string trashName)
@@ -158,7 +158,7 @@ public static class MenuWording
 
         // Explorer's title for several is "Delete Multiple Items", not the plural of the single
         // title.
-        return new(IsFinder ? "Delete" : (single ? "Delete File" : "Delete Multiple Items"), message, "Delete", Danger: true);
+        return new(IsFinder ? "Delete" : (single ? "Delete File" : "Delete Multiple Items"), message, "Delete", IsDestructive: true);
     }
 
     /// <summary>The one sentence a rename or a replacement's move-of-the-old-out could fail by
@@ -202,7 +202,7 @@ public static class MenuWording
                 $"Folders you open from the Dock, the desktop and other apps will open in TorleVan{instead}. " +
                 $"You can restore {previous} at any time from the TorleVan menu.",
                 "Make Default",
-                Danger: false)
+                IsDestructive: false)
             : new(
                 "Make TorleVan the default file manager?",
                 (OperatingSystem.IsWindows()
@@ -210,7 +210,7 @@ public static class MenuWording
                     : $"Folders you open from the desktop and other apps will open in TorleVan{instead}. ") +
                 $"You can restore {previous} at any time from See more (…) in the command bar.",
                 "Make default",
-                Danger: false);
+                IsDestructive: false);
     }
 
     public static string DefaultViewerNotMade { get; } = IsFinder

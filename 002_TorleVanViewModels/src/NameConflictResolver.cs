@@ -50,7 +50,7 @@ public static class NameConflictResolver {
         choices[conflict.Target] = choice;
       } else {
         NameConflictViewModel question = new NameConflictViewModel(conflict, move,
-            batch: true, pendingOnDisk: 1, hasMore: i < pending.Count - 1 || conflict.CanMerge, applyAll: true);
+            finder: true, count: 1, mayFollow: i < pending.Count - 1 || conflict.CanMerge);
         await ask(question);
         // A missing answer means the user asked to stop, so no partial decisions are returned.
         if (question.Answer is not { } answer)
@@ -104,7 +104,7 @@ public static class NameConflictResolver {
 
     // A single remaining conflict goes straight to the one-by-one question.
     if (asked.Count > 1) {
-      NameConflictViewModel question = new NameConflictViewModel(asked[0], move, batch: false, pendingOnDisk: asked.Count, hasMore: false,
+      NameConflictViewModel question = new NameConflictViewModel(asked[0], move, finder: false, count: asked.Count, mayFollow: false,
           allFiles: asked.All(c => !c.SourceIsFolder && !c.TargetIsFolder));
       await ask(question);
       if (question.Answer is not { } answer)
@@ -113,14 +113,14 @@ public static class NameConflictResolver {
       if (answer != NameConflictAnswer.DecideEach) {
         foreach (NameConflict conflict in asked)
           choices[conflict.Target] = answer == NameConflictAnswer.Replace && conflict.TargetHoldsSource
-              ? NameConflictChoice.Rename
+              ? NameConflictChoice.KeepBoth
               : ToChoice(answer);
         return choices;
       }
     }
 
     foreach (NameConflict conflict in asked) {
-      NameConflictViewModel question = new NameConflictViewModel(conflict, move, batch: false, pendingOnDisk: 1, hasMore: false, applyAll: true);
+      NameConflictViewModel question = new NameConflictViewModel(conflict, move, finder: false, count: 1, mayFollow: false);
       await ask(question);
       if (question.Answer is not { } answer)
         return null;
@@ -134,7 +134,7 @@ public static class NameConflictResolver {
       NameConflictAnswer.Replace => NameConflictChoice.Replace,
       NameConflictAnswer.Skip => NameConflictChoice.Skip,
       NameConflictAnswer.Merge => NameConflictChoice.Merge,
-      _ => NameConflictChoice.Rename
+      _ => NameConflictChoice.KeepBoth
     };
   }
 }

@@ -37,6 +37,32 @@ public static partial class PathText {
   }
 
   /// <summary>
+  /// The same, with <paramref name="isLink"/> telling whether a path is a symlink: each folder from
+  /// <paramref name="baseFolder"/> down to the file is asked, so no part of the way leads elsewhere.
+  /// </summary>
+  public static string? LocalImage(string baseFolder, string url, Func<string, bool> isLink) {
+    string full;
+    try {
+      full = Path.GetFullPath(Path.Combine(baseFolder, url.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar)));
+    } catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) {
+      return null;
+    }
+
+    string root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(baseFolder));
+    if (!IsSameOrInside(full, root) || full.Length <= root.Length)
+      return null;
+
+    // Every step below the base folder, the file itself included.
+    string part = root;
+    foreach (string name in full[root.Length..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries)) {
+      part = Path.Combine(part, name);
+      if (isLink(part))
+        return null;
+    }
+    return File.Exists(full) ? full : null;
+  }
+
+  /// <summary>
   /// The paths as text for the clipboard, each one per line; with <paramref name="explorerStyle"/>
   /// each one is additionally wrapped in double quotes so that pasting works correctly in Explorer.
   /// </summary>

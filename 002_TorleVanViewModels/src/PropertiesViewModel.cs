@@ -80,8 +80,8 @@ public partial class PropertiesViewModel : ViewModelBase
 
         // Shallow totals shown before any measurement: Size sums the items' own sizes and only
         // non-folders count as files. Two files of 10 and 20 bytes plus a folder show "30 bytes"
-        // and "2 files".
-        ShowContents(new FolderContents(_items.Sum(i => i.Size), _items.Count(i => !i.IsDirectory)));
+        // and "2 files, 1 folder".
+        ShowContents(new FolderContents(_items.Sum(i => i.Size), _items.Count(i => !i.IsDirectory), _items.Count(i => i.IsDirectory)));
 
         // Only a single file is final at construction; folders and multi-selections read as
         // calculating until CalculateAsync replaces the shallow sum with measured totals.

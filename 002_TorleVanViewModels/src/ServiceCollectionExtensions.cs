@@ -39,7 +39,10 @@ public static class ServiceCollectionExtensions
             provider.GetRequiredService<IAiKeyStore>(),
             provider.GetRequiredService<IReadOnlyList<IAiProvider>>(),
             provider.GetRequiredService<ISettingsService>()));
-        services.AddSingleton<AiFolderPermissions>(_ => new AiFolderPermissions());
+        services.AddSingleton(provider => new AiFolderPermissions(
+            provider.GetRequiredService<ISettingsService>(),
+            provider.GetRequiredService<IFolderContextService>().GetFolderId,
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)));
         // Resolving this throws unless the key store and folder service are registered. The main
         // model asks for it only after checking both.
         services.AddSingleton(provider => new AskAiServices(

@@ -296,7 +296,7 @@ public sealed class SpecialFolders : IDisposable
 
     /// <summary>A cloud service's folder, which gets its own little info box by the path bar.</summary>
     public static bool IsCloud(RootLocationKind kind)
-        => kind is RootLocationKind.GoogleDrive or RootLocationKind.OneDrive or RootLocationKind.Dropbox or RootLocationKind.ICloud;
+        => kind is RootLocationKind.GoogleDrive or RootLocationKind.OneDrive or RootLocationKind.Dropbox or RootLocationKind.ICloudDrive;
 
     /// <summary>The service <paramref name="path"/> is inside, if it is one's folder.</summary>
     public RootLocation? CloudRootFor(string path) => Roots.FirstOrDefault(root => IsCloud(root.Kind) && PathText.IsSameOrInside(path, root.FullPath));

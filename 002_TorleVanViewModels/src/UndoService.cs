@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using TorleVan.Core.Models;
-using TorleVan.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

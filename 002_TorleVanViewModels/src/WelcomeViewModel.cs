@@ -137,7 +137,7 @@ public sealed partial class WelcomeViewModel : ViewModelBase
 
     /// <summary>Asks the platform again whether the grant is held.</summary>
     public async Task CheckFullDiskAccessAsync()
-        => HasFullDiskAccess = await _platform.HasFullDiskAccessAsync();
+        => HasFullDiskAccess = await Task.Run(_platform.HasFullDiskAccess);
 
     /// <summary>
     /// Opens the system panel where the grant is given, and remembers that it was visited.

@@ -91,10 +91,10 @@ public sealed partial class WhatWillBeSentViewModel : ObservableObject, IDisposa
         _now = now ?? (() => DateTimeOffset.Now);
         // Used when no options are given: names only, and the limits that the messages and rows
         // below quote.
-        _options = options ?? new FolderContextOptions(FolderContextLevel.Names, false, 3, 2000, 20480, 409600);
+        _options = options ?? new FolderContextOptions(FolderContextLevel.NamesOnly, false, 3, 2000, 20480, 409600);
         BroadFolder = broad.Kind;
         // A broad folder always starts at names only, whatever level the options ask for.
-        _level = BroadFolder is null ? _options.Level : FolderContextLevel.Names;
+        _level = BroadFolder is null ? _options.Level : FolderContextLevel.NamesOnly;
     }
 
     public string Folder { get; }
@@ -119,7 +119,7 @@ public sealed partial class WhatWillBeSentViewModel : ObservableObject, IDisposa
           + " inside it. Names can be personal too.";
 
     public string? ProviderWarning =>
-        ProviderKind == AiProviderKind.Google
+        ProviderKind == AiProviderKind.Gemini
         ? "If your Gemini key is on the free tier, Google may use what you send to improve its products." : null;
 
     /// <summary>
@@ -128,10 +128,10 @@ public sealed partial class WhatWillBeSentViewModel : ObservableObject, IDisposa
     /// </summary>
     public bool SendsNamesOnly
     {
-        get => Level == FolderContextLevel.Names;
+        get => Level == FolderContextLevel.NamesOnly;
         // Only setting true changes the level. The false that a radio button sends when its
         // partner is chosen is ignored.
-        set { if (value && !IsSaving) Level = FolderContextLevel.Names; }
+        set { if (value && !IsSaving) Level = FolderContextLevel.NamesOnly; }
     }
 
     public bool SendsText
@@ -359,15 +359,15 @@ public sealed partial class WhatWillBeSentViewModel : ObservableObject, IDisposa
         {
             FolderContextLeftOut.Hidden => "hidden",
             FolderContextLeftOut.PrivateFolder => "private folder: its name only",
-            FolderContextLeftOut.UnderCredentialFolder => "may hold a password or key: its name only",
-            FolderContextLeftOut.SecretLookingFolder => "holds something like a key: its name only",
-            FolderContextLeftOut.Reparse => "a link: its name only, never followed",
+            FolderContextLeftOut.SecretName => "may hold a password or key: its name only",
+            FolderContextLeftOut.SecretContent => "holds something like a key: its name only",
+            FolderContextLeftOut.Link => "a link: its name only, never followed",
             FolderContextLeftOut.CloudOnly => "not downloaded: its name only",
             FolderContextLeftOut.Unreadable => "can't be read",
             FolderContextLeftOut.TooDeep => "too deep: its contents aren't included",
-            FolderContextLeftOut.FolderTooLarge => "over the size limit: its name only",
-            FolderContextLeftOut.TooLargeToRead => "too large to read: its name only",
-            FolderContextLeftOut.OtherFileSystem => "on another disk or server: its contents aren't included",
+            FolderContextLeftOut.TooLarge => "over the size limit: its name only",
+            FolderContextLeftOut.OverTextLimit => "too large to read: its name only",
+            FolderContextLeftOut.OtherDisk => "on another disk or server: its contents aren't included",
             _ => "left out",
         };
     }
