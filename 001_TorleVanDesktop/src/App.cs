@@ -10,6 +10,14 @@ using TorleVan.Desktop.Services;
 using TorleVan.Desktop.Views;
 using TorleVan.Desktop.Platform.MacOS;
 using TorleVan.Infrastructure;
+using TorleVan.Infrastructure.Ai;
+using TorleVan.Infrastructure.Ai.Context;
+using TorleVan.Infrastructure.Ai.Keys;
+using TorleVan.Infrastructure.FileSystem;
+using TorleVan.Infrastructure.Platform;
+using TorleVan.Infrastructure.Previews;
+using TorleVan.Infrastructure.Tags;
+using TorleVan.Infrastructure.Thumbnails;
 using TorleVan.ViewModels;
 using System.Runtime.Versioning;
 using Avalonia;
@@ -63,6 +71,180 @@ public partial class App : Application
         AvaloniaXamlLoader.Load(this);
         // macOS attaches the menu to the application rather than to each window.
         if (OperatingSystem.IsMacOS()) { NativeMenu.SetMenu(this, CreateMacAppMenu()); }
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            _desktop = desktop;
+            _startedAt = System.Diagnostics.Stopwatch.StartNew();
+            _services = CreateServices();
+            var dialogs = _services.GetRequiredService<IDialogService>();
+            var errors = new ErrorReporter(Program.ErrorLog, () => ActiveWindow, CopyText, () => desktop.Shutdown(),
+                details => dialogs.ShowReportProblem(details));
+            errors.Install();
+
+            // A colour given through TORLEVAN_ACCENT wins; else the system's, where the selection follows it.
+            IAccentSource? accent = FixedAccent.FromEnvironment(Environment.GetEnvironmentVariable);
+            if (accent is null && PlatformUi.SelectionFollowsSystemAccent && PlatformSettings is { } platformSettings)
+                accent = new PlatformAccent(platformSettings);
+            _accent = new SystemAccent(Resources, accent, PlatformUi.FocusRingInAccent);
+            _accent.Start();
+
+            var settings = _services.GetRequiredService<ISettingsService>();
+            _services.GetRequiredService<IThemeService>().Apply(settings.Load().Theme);
+
+            var session = _services.GetRequiredService<WindowSession>();
+            session.IsFirstInstance = Program.InstanceLock is not null;
+            desktop.ShutdownMode = AppLifetimeRules.ShutdownModeFor(session);
+            // Only the copy holding the instance lock listens: a second launch hands its folder over to it.
+            if (Program.InstanceLock is not null)
+            {
+                var channel = InstanceChannel.Listen(InstanceChannel.DefaultName, paths =>
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        if (paths.Count == 0) OpenNewWindowFromOutside();
+                        else OpenFromOutside(paths, reveal: false);
+                    }));
+                desktop.Exit += (_, _) => channel.Dispose();
+            }
+
+            OpenFirstWindows(session);
+
+            StartWatchdog(desktop);
+            Avalonia.Threading.Dispatcher.UIThread.Post(CheckForUpdatesInBackground, Avalonia.Threading.DispatcherPriority.Background);
+            errors.ShowLastCrash();
+            if (WelcomeViewModel.ShouldShowAtStartup(settings.Load(), IsSelfTest) &&
+                (ActiveWindow as MainWindow)?.Tabs?.SelectedTab is { } tab)
+                dialogs.ShowWelcome(tab);
+        }
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>Is the program driven by a test script rather than a person?</summary>
+    private static bool IsSelfTest => !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORLEVAN_INPUT_SCRIPT"));
+
+    /// <summary>The windows saved from last time, when the settings reopen them; else one on the folder asked for, or home.</summary>
+    private void OpenFirstWindows(WindowSession session)
+    {
+        var folder = Program.Start.Folder;
+        var reopened = session.Reopen(CreateTab);
+        if (reopened.Count == 0)
+        {
+            var window = OpenWindow(folder);
+            _startWindow = window;
+            _desktop!.MainWindow = window;
+            window.Show();
+            return;
+        }
+        foreach (var tabs in reopened)
+        {
+            var window = CreateWindow(tabs);
+            _desktop!.MainWindow ??= window;
+            window.Show();
+        }
+        if (folder is not null) Open(FolderOpening.For([folder], false, Directory.Exists, Directory.Exists));
+    }
+
+    private MainViewModel CreateTab() => _services!.GetRequiredService<MainViewModel>();
+
+    /// <summary>A window, not yet shown, on <paramref name="folder"/> (home when null).</summary>
+    internal MainWindow OpenWindow(string? folder) => CreateWindow(new WindowViewModel(CreateTab, folder));
+
+    /// <summary>A window, not yet shown, around <paramref name="tab"/>, such as one torn off another window.</summary>
+    internal MainWindow OpenWindow(MainViewModel tab) => CreateWindow(new WindowViewModel(CreateTab, tab));
+
+    /// <summary>
+    /// Shows each folder: in the window already showing it, else in the untouched start window, else in a
+    /// new window; the items to select are selected there.
+    /// </summary>
+    private void Open(IReadOnlyList<FolderOpening> openings)
+    {
+        if (_services is null) return;
+        foreach (var opening in openings)
+        {
+            MainWindow window;
+            if (WindowShowing(opening.Folder) is { } showing)
+            {
+                window = showing.Window;
+                if (showing.Tabs is { } tabs) tabs.SelectedTab = showing.Tab;
+                showing.Tab.ShowFromOutside(opening.Folder, opening.Select);
+            }
+            else if (UntouchedStartWindow() is { Tabs.SelectedTab: { } tab } start)
+            {
+                window = start;
+                tab.ShowFromOutside(opening.Folder, opening.Select);
+            }
+            else
+            {
+                window = CreateWindow(new WindowViewModel(CreateTab, opening.Folder, opening.Select));
+                window.Show();
+            }
+            window.Activate();
+        }
+    }
+
+    private Task CopyText(string text) => _services?.GetService<IClipboardService>()?.SetTextAsync(text) ?? Task.CompletedTask;
+
+    /// <summary>The services the view models and the windows are given.</summary>
+    private IServiceProvider CreateServices()
+    {
+        var services = new ServiceCollection();
+        services.AddTorleVanViewModels();
+        var record = new TrashRecord(TrashRecord.DefaultFilePath);
+        services.AddSingleton<ISettingsService>(new JsonSettingsService(JsonSettingsService.DefaultFilePath));
+        services.AddSingleton<IPlatformService>(new PlatformService(record));
+        services.AddSingleton<IFileSystemService>(provider => new RecordedTrashFileSystemService(new FileSystemService(),
+            provider.GetRequiredService<IPlatformService>().GetRootLocations().FirstOrDefault(root => root.Kind == RootLocationKind.Trash)?.FullPath ?? "",
+            record));
+        services.AddSingleton<IFileOperationService>(provider => new FileOperationService(provider.GetService<ITagService>()));
+        services.AddSingleton<IPreviewService, PreviewService>();
+        services.AddSingleton<ITextFileService, TextFileService>();
+        services.AddSingleton<IThemeService, ThemeService>();
+        services.AddSingleton(new UpdateState(CurrentVersion, TimeProvider.System));
+        services.AddSingleton<IUpdateService, UpdateService>();
+        services.AddSingleton<IThumbnailService>(_ => ThumbnailService.ForThisSystem());
+        services.AddSingleton<IFileTypeService>(_ => OperatingSystem.IsMacOS() ? new MacFileTypeService() : new FileTypeService());
+        if (OperatingSystem.IsLinux()) services.AddSingleton<ITagService, LinuxTagService>();
+        else if (OperatingSystem.IsMacOS()) services.AddSingleton<ITagService>(_ => new MacTagService());
+        services.AddSingleton(_ => AiKeyStores.ForThisSystem());
+        services.AddSingleton<IFolderContextService>(provider => new FolderContextService(new System.IO.Abstractions.FileSystem(),
+            provider.GetService<IFileTypeService>(), provider.GetService<ITagService>()));
+        services.AddSingleton<IReadOnlyList<IAiProvider>>(_ =>
+        {
+            // One client for the three, through the network door; an answer streams for as long as it takes.
+            var http = NetworkDoorHandler.CreateClient(NetworkDoorHandler.CreateSystemHandler(), TimeSpan.FromMinutes(10), followRedirects: false);
+            return [new OpenAiProvider(http), new ClaudeProvider(http), new GeminiProvider(http)];
+        });
+        services.AddSingleton<IDefaultFileViewer>(_ =>
+            OperatingSystem.IsLinux() ? LinuxDefaultFileViewer.ForThisApp()
+            : OperatingSystem.IsMacOS() ? MacDefaultFileViewer.ForThisApp()
+            : OperatingSystem.IsWindows() ? WindowsDefaultFileViewer.ForThisApp()
+            : new NoDefaultFileViewer("the file manager"));
+        services.AddSingleton<DefaultFileViewerViewModel>();
+        services.AddSingleton<IDialogService>(provider =>
+        {
+            var platform = provider.GetRequiredService<IPlatformService>();
+            var settings = provider.GetRequiredService<ISettingsService>();
+            DialogService? dialogs = null;
+            dialogs = new DialogService(
+                owner: () => ActiveWindow,
+                openWindow: folder => OpenWindow(folder).Show(),
+                openWindowWithTab: tab => OpenWindow(tab).Show(),
+                createFullDiskAccess: provider.GetRequiredService<FullDiskAccessViewModel>,
+                createAbout: () => AboutViewModel.FromAssembly(typeof(App).Assembly, () => dialogs!.ShowUpdates(), platform.OpenWithDefaultApplication),
+                createUpdates: found => new UpdateViewModel(provider.GetRequiredService<IUpdateService>(), settings, platform,
+                    provider.GetRequiredService<UpdateState>(), found),
+                createReport: details => new ReportProblemViewModel(ReportSystem.ForThisApp(),
+                    Program.ErrorLog.ReadTail(ReportProblemViewModel.LogLines), details, platform.OpenWithDefaultApplication, CopyText),
+                createSettings: () => new SettingsViewModel(provider.GetRequiredService<AiConnections>(), platform.OpenWithDefaultApplication,
+                    provider.GetRequiredService<AiFolderPermissions>()) { Confirm = dialogs!.ConfirmAsync },
+                createWelcome: tab => new WelcomeViewModel(tab, platform, settings,
+                    PlatformUi.WelcomeKeys.Select(key => new WelcomeKeyViewModel(key.When, key.Does)).ToList(), OperatingSystem.IsMacOS()));
+            return dialogs;
+        });
+        return services.BuildServiceProvider();
     }
 
     [SupportedOSPlatform("macos")]
