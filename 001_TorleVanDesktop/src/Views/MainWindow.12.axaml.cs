@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         // The "hidden" style class follows IsHidden, so styles can fade hidden items without any
         // change to the tile's layout.
         tile.BindClass("hidden", new Binding("IsHidden"), null);
-        tile.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+        tile.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
 
         // Icon area: vector glyph, bordered thumbnail, plain image or shared icon.
         var iconArea = new Panel
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
             Width = 64,
             Height = 64
         };
-        glyph.Bind(Visual.IsVisibleProperty, new Binding("ShowGlyph"));
+        glyph.Bind(Visual.IsVisibleProperty, new Binding("ShowsTileGlyph"));
         glyph.Bind(PathIcon.DataProperty, new Binding("Icon") { Converter = IconConverters.ToGeometry });
         glyph.Bind(TemplatedControl.ForegroundProperty, new Binding("Icon") { Converter = IconConverters.ToBrush });
         iconArea.Children.Add(glyph);
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             Bindings =
             {
                 new Binding("HasThumbnail"),
-                new Binding("!IsIconImage")
+                new Binding("!HasOwnIcon")
             }
         });
         var thumbnail = new Image
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
             MaxWidth = 96,
             MaxHeight = 96
         };
-        thumbnail.Bind(Image.SourceProperty, new Binding("ThumbnailBytes") { Converter = ImageConverters.FromBytes });
+        thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail") { Converter = ImageConverters.FromBytes });
         thumbnailFrame.Child = thumbnail;
         iconArea.Children.Add(thumbnailFrame);
 
@@ -82,10 +82,10 @@ public partial class MainWindow : Window
             Width = 80,
             Height = 80
         };
-        iconImage.Bind(Visual.IsVisibleProperty, new Binding("IsIconImage"));
-        // This binds the same ThumbnailBytes as the framed thumbnail. Only the IsIconImage flag
+        iconImage.Bind(Visual.IsVisibleProperty, new Binding("HasOwnIcon"));
+        // This binds the same Thumbnail as the framed thumbnail. Only the HasOwnIcon flag
         // decides which of the two displays it.
-        iconImage.Bind(Image.SourceProperty, new Binding("ThumbnailBytes") { Converter = ImageConverters.FromBytes });
+        iconImage.Bind(Image.SourceProperty, new Binding("Thumbnail") { Converter = ImageConverters.FromBytes });
         iconArea.Children.Add(iconImage);
 
         var sharedIcon = new Image
@@ -93,11 +93,11 @@ public partial class MainWindow : Window
             Width = 80,
             Height = 80
         };
-        sharedIcon.Bind(Visual.IsVisibleProperty, new Binding("HasSharedIcon"));
+        sharedIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowsTileTypeIcon"));
         // High-quality interpolation smooths the shared icon when its bitmap is scaled to the
         // fixed 80x80 box.
         RenderOptions.SetBitmapInterpolationMode(sharedIcon, BitmapInterpolationMode.HighQuality);
-        sharedIcon.Bind(Image.SourceProperty, new Binding("SharedIconBytes") { Converter = ImageConverters.FromSharedBytes });
+        sharedIcon.Bind(Image.SourceProperty, new Binding("SystemIconLarge") { Converter = ImageConverters.FromSharedBytes });
         iconArea.Children.Add(sharedIcon);
 
         tile.Children.Add(iconArea);
@@ -131,8 +131,8 @@ public partial class MainWindow : Window
         var renameBox = new RenameBox();
         renameBox.Bind(TextBox.TextProperty, new Binding("EditName"));
         // The rename box receives the length of its initial selection from the item through
-        // RenameSelectionLength.
-        renameBox.Bind(RenameBox.InitialSelectionLengthProperty, new Binding("RenameSelectionLength"));
+        // NameStemLength.
+        renameBox.Bind(RenameBox.InitialSelectionLengthProperty, new Binding("NameStemLength"));
         renameBox.Bind(Visual.IsVisibleProperty, new Binding("IsRenaming"));
         renameBox.FontSize = 12;
         renameBox.MinHeight = 24;
@@ -155,8 +155,8 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, -2, 0, 0)
         };
         tagDots.Classes.Add("tagDots");
-        tagDots.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
-        tagDots.Bind(Visual.IsVisibleProperty, new Binding("HasTags"));
+        tagDots.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagColors"));
+        tagDots.Bind(Visual.IsVisibleProperty, new Binding("HasColorTags"));
         tagArea.Children.Add(tagDots);
 
         tile.Children.Add(tagArea);

@@ -412,7 +412,7 @@ public partial class MainWindow : Window
         }
         else if (PlatformUi.SortGestures.FirstOrDefault(entry => PlatformUi.IsPressed(entry.Gesture, e)) is { Gesture: not null } sort)
         {
-            _viewModel.FileList.SortByColumnCommand.Execute(sort.Column);
+            _viewModel.FileList.SortByColumnCommand.Execute(sort.Sort);
         }
         else if (PlatformUi.IsPressed(PlatformUi.EmptyTrashGesture, e))
         {
@@ -596,7 +596,7 @@ public partial class MainWindow : Window
 
     private void OnQuickLookPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(QuickLookViewModel.IsOpen) || _viewModel is not { } viewModel)
+        if (e.PropertyName != nameof(PreviewPaneViewModel.IsOpen) || _viewModel is not { } viewModel)
         {
             return;
         }

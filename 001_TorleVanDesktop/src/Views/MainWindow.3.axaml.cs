@@ -156,8 +156,8 @@ public partial class MainWindow : Window
         _marqueeAnchor = new Point(position.X, position.Y + ContentOffset(view));
         var mods = e.KeyModifiers;
         _marqueeMode = mods.HasFlag(PlatformUi.ToggleSelectionModifier) ? MarqueeMode.Toggle
-            : mods.HasFlag(KeyModifiers.Shift) ? MarqueeMode.Union : MarqueeMode.Replace;
-        // Toggle and Union start from the existing selection; Replace starts empty.
+            : mods.HasFlag(KeyModifiers.Shift) ? MarqueeMode.Add : MarqueeMode.Replace;
+        // Toggle and Add start from the existing selection; Replace starts empty.
         _marqueeInitial = _marqueeMode == MarqueeMode.Replace ? [] : [.. _viewModel!.FileList.SelectedItems];
         // The grid keeps rows virtualized, so walk the model rather than the visual tree.
         _marqueeItems = view == FilesGrid && FilesGrid.CollectionView is { } collection
@@ -476,7 +476,7 @@ public partial class MainWindow : Window
     {
         [nameof(FileItemViewModel.Name)] = SortColumn.Name,
         [nameof(FileItemViewModel.Modified)] = SortColumn.Modified,
-        [nameof(FileItemViewModel.TypeName)] = SortColumn.Kind,
+        [nameof(FileItemViewModel.TypeName)] = SortColumn.Type,
         [nameof(FileItemViewModel.Size)] = SortColumn.Size,
         [nameof(FileItemViewModel.Folder)] = SortColumn.Folder,
         [nameof(FileItemViewModel.TagsText)] = SortColumn.Tags,

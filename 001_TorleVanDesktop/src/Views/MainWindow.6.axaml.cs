@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using TorleVan.Core.Models;
-using TorleVan.Core.Interfaces;
-using TorleVan.Core.Preview;
-using TorleVan.Core.Services;
 using TorleVan.Desktop.Controls;
 using TorleVan.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using TorleVan.Core.Files;
-using TorleVan.Core.Helpers;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -20,20 +15,11 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.Controls.Shapes;
 using Markdig;
-using Microsoft.Win32;
 
 namespace TorleVan.Desktop.Views
 {
     public partial class MainWindow : Window
     {
-        private static WindowPlacementService BuildService()
-        {
-            return new WindowPlacementService(
-                new AvaloniaWindowApi(),
-                new Win32WorkAreaProvider(),
-                new FileWindowPlacementStore(Storage.GetWindowPlacementPath()));
-        }
-
         private MenuFlyout CreateViewOptionsFlyout()
         {
             var flyout = new MenuFlyout
@@ -43,10 +29,10 @@ namespace TorleVan.Desktop.Views
 
             flyout.Items.Add(CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.IconsHeader, PlatformUi.IconsKeys),
-                "ShowIconsViewCommand", "IsIconsView"));
+                "ShowIconsCommand", "IsIconsView"));
             flyout.Items.Add(CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.DetailsHeader, PlatformUi.DetailsKeys),
-                "ShowDetailsViewCommand", "IsDetailsView"));
+                "ShowDetailsCommand", "IsDetailsView"));
             flyout.Items.Add(new Separator());
             flyout.Items.Add(CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.HiddenItemsHeader, PlatformUi.HiddenItemsKeys),
@@ -57,9 +43,9 @@ namespace TorleVan.Desktop.Views
 
             var askItem = CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.AskHeader, PlatformUi.AskKeys),
-                "ToggleAskPaneCommand", "IsAskPaneOpen");
-            // The Ask entry stays in the menu but is only shown while IsAskAvailable is true.
-            askItem.Bind(Visual.IsVisibleProperty, new Binding("IsAskAvailable"));
+                "ToggleAskPaneCommand", "ShowAskPane");
+            // The Ask entry stays in the menu but is only shown while CanAskAi is true.
+            askItem.Bind(Visual.IsVisibleProperty, new Binding("CanAskAi"));
             flyout.Items.Add(askItem);
 
             // The tags column entry has no shortcut, so it takes a plain header string.
@@ -73,7 +59,7 @@ namespace TorleVan.Desktop.Views
 
             var reopenItem = CreateCheckMenuItem(
                 PlatformUi.ReopenWindowsHeader,
-                "Session.ToggleReopenWindowsCommand", "Session.ReopenWindowsOnStartup");
+                "Session.ToggleReopenWindowsCommand", "Session.ReopenWindows");
             // This is hidden while Session is null, so the item never shows with an unresolved
             // command and check binding.
             reopenItem.Bind(Visual.IsVisibleProperty, new Binding("Session") { Converter = ObjectConverters.IsNotNull });
@@ -89,37 +75,37 @@ namespace TorleVan.Desktop.Views
 
             sortByItem.Items.Add(CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.SortNameHeader, PlatformUi.SortNameKeys),
-                "Sorting.SortByCommand", "Sorting.IsSortedByName", SortColumn.Name));
+                "FileList.SortByCommand", "FileList.IsSortedByName", SortColumn.Name));
 
             // The Type entry is built twice, before and after Modified, and PlatformUi picks which
             // one shows. Both bind the same command and check state, so they stay in step.
             var typeBeforeDateItem = CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.SortTypeHeader, PlatformUi.SortTypeKeys),
-                "Sorting.SortByCommand", "Sorting.IsSortedByType", SortColumn.Type);
+                "FileList.SortByCommand", "FileList.IsSortedByType", SortColumn.Type);
             typeBeforeDateItem.IsVisible = PlatformUi.SortTypeBeforeDate;
             sortByItem.Items.Add(typeBeforeDateItem);
 
             sortByItem.Items.Add(CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.SortModifiedHeader, PlatformUi.SortModifiedKeys),
-                "Sorting.SortByCommand", "Sorting.IsSortedByModified", SortColumn.Modified));
+                "FileList.SortByCommand", "FileList.IsSortedByModified", SortColumn.Modified));
 
             var typeAfterDateItem = CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.SortTypeHeader, PlatformUi.SortTypeKeys),
-                "Sorting.SortByCommand", "Sorting.IsSortedByType", SortColumn.Type);
+                "FileList.SortByCommand", "FileList.IsSortedByType", SortColumn.Type);
             typeAfterDateItem.IsVisible = PlatformUi.SortTypeAfterDate;
             sortByItem.Items.Add(typeAfterDateItem);
 
             sortByItem.Items.Add(CreateCheckMenuItem(
                 CreateShortcutHeader(PlatformUi.SortSizeHeader, PlatformUi.SortSizeKeys),
-                "Sorting.SortByCommand", "Sorting.IsSortedBySize", SortColumn.Size));
+                "FileList.SortByCommand", "FileList.IsSortedBySize", SortColumn.Size));
             sortByItem.Items.Add(new Separator());
-            // The parameter is the value passed to SetSortDescendingCommand, so Ascending sends
+            // The parameter is the value passed to SortDirectionCommand, so Ascending sends
             // false and Descending sends true. Swapping them would invert the direction while the
-            // check marks still follow IsAscending and IsDescending.
+            // check marks still follow IsSortedAscending and SortDescending.
             sortByItem.Items.Add(CreateCheckMenuItem(
-                "Ascending", "Sorting.SetSortDescendingCommand", "Sorting.IsAscending", false));
+                "Ascending", "FileList.SortDirectionCommand", "FileList.IsSortedAscending", false));
             sortByItem.Items.Add(CreateCheckMenuItem(
-                "Descending", "Sorting.SetSortDescendingCommand", "Sorting.IsDescending", true));
+                "Descending", "FileList.SortDirectionCommand", "FileList.SortDescending", true));
             flyout.Items.Add(sortByItem);
 
             return flyout;

@@ -1,8 +1,5 @@
 using TorleVan.Core.Models;
-using TorleVan.Infrastructure.Configuration.Models;
-using TorleVan.Infrastructure.FileSystem.Platform;
 using TorleVan.ViewModels;
-using TorleVan.ViewModels.Explorer;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -14,8 +11,8 @@ namespace TorleVan.Desktop.Views;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Builds the pane's sort flyout. Every binding resolves against ActivePane on the window's
-    /// data context, so the commands and check marks follow whichever pane is active when the menu
+    /// Builds the pane's sort flyout. Every binding resolves against FileList on the window's
+    /// data context, so the commands and check marks follow whichever tab is on screen when the menu
     /// is used.
     /// </summary>
     private MenuFlyout CreateColumnMenu()
@@ -26,12 +23,12 @@ public partial class MainWindow : Window
         // takes the SortColumn value. Keep the two in step when adding a column.
         var sortNameMenu = new MenuItem
         {
-            [!MenuItem.CommandProperty] = new Binding("ActivePane.SortByCommand"),
+            [!MenuItem.CommandProperty] = new Binding("FileList.SortByCommand"),
             CommandParameter = SortColumn.Name,
             Icon = new PathIcon
             {
                 Data = (Geometry?)this.FindResource("Icon.Check"),
-                [!PathIcon.IsVisibleProperty] = new Binding("ActivePane.IsSortedByName")
+                [!PathIcon.IsVisibleProperty] = new Binding("FileList.IsSortedByName")
             },
             Header = new Grid
             {
@@ -45,12 +42,12 @@ public partial class MainWindow : Window
 
         var sortTypeMenu = new MenuItem
         {
-            [!MenuItem.CommandProperty] = new Binding("ActivePane.SortByCommand"),
+            [!MenuItem.CommandProperty] = new Binding("FileList.SortByCommand"),
             CommandParameter = SortColumn.Type,
             Icon = new PathIcon
             {
                 Data = (Geometry?)this.FindResource("Icon.Check"),
-                [!PathIcon.IsVisibleProperty] = new Binding("ActivePane.IsSortedByType")
+                [!PathIcon.IsVisibleProperty] = new Binding("FileList.IsSortedByType")
             },
             IsVisible = PlatformUi.SortTypeBeforeDate,
             Header = new Grid
@@ -65,12 +62,12 @@ public partial class MainWindow : Window
 
         var sortModifiedMenu = new MenuItem
         {
-            [!MenuItem.CommandProperty] = new Binding("ActivePane.SortByCommand"),
+            [!MenuItem.CommandProperty] = new Binding("FileList.SortByCommand"),
             CommandParameter = SortColumn.Modified,
             Icon = new PathIcon
             {
                 Data = (Geometry?)this.FindResource("Icon.Check"),
-                [!PathIcon.IsVisibleProperty] = new Binding("ActivePane.IsSortedByModified")
+                [!PathIcon.IsVisibleProperty] = new Binding("FileList.IsSortedByModified")
             },
             Header = new Grid
             {
@@ -87,12 +84,12 @@ public partial class MainWindow : Window
         // other or the two positions will behave differently.
         var sortTypeMenu2 = new MenuItem
         {
-            [!MenuItem.CommandProperty] = new Binding("ActivePane.SortByCommand"),
+            [!MenuItem.CommandProperty] = new Binding("FileList.SortByCommand"),
             CommandParameter = SortColumn.Type,
             Icon = new PathIcon
             {
                 Data = (Geometry?)this.FindResource("Icon.Check"),
-                [!PathIcon.IsVisibleProperty] = new Binding("ActivePane.IsSortedByType")
+                [!PathIcon.IsVisibleProperty] = new Binding("FileList.IsSortedByType")
             },
             IsVisible = PlatformUi.SortTypeAfterDate,
             Header = new Grid
@@ -107,12 +104,12 @@ public partial class MainWindow : Window
 
         var sortSizeMenu = new MenuItem
         {
-            [!MenuItem.CommandProperty] = new Binding("ActivePane.SortByCommand"),
+            [!MenuItem.CommandProperty] = new Binding("FileList.SortByCommand"),
             CommandParameter = SortColumn.Size,
             Icon = new PathIcon
             {
                 Data = (Geometry?)this.FindResource("Icon.Check"),
-                [!PathIcon.IsVisibleProperty] = new Binding("ActivePane.IsSortedBySize")
+                [!PathIcon.IsVisibleProperty] = new Binding("FileList.IsSortedBySize")
             },
             Header = new Grid
             {
@@ -128,26 +125,26 @@ public partial class MainWindow : Window
         // parameters would invert the direction without any error.
         var sortAscendingMenu = new MenuItem
         {
-            [!MenuItem.CommandProperty] = new Binding("ActivePane.SortDirectionCommand"),
+            [!MenuItem.CommandProperty] = new Binding("FileList.SortDirectionCommand"),
             CommandParameter = false,
             Header = "Ascending",
             Icon = new PathIcon
             {
                 Data = (Geometry?)this.FindResource("Icon.Check"),
-                [!PathIcon.IsVisibleProperty] = new Binding("ActivePane.IsSortAscending")
+                [!PathIcon.IsVisibleProperty] = new Binding("FileList.IsSortedAscending")
             }
         };
 
         // Passes true to SortDirectionCommand, the opposite flag of the ascending entry.
         var sortDescendingMenu = new MenuItem
         {
-            [!MenuItem.CommandProperty] = new Binding("ActivePane.SortDirectionCommand"),
+            [!MenuItem.CommandProperty] = new Binding("FileList.SortDirectionCommand"),
             CommandParameter = true,
             Header = "Descending",
             Icon = new PathIcon
             {
                 Data = (Geometry?)this.FindResource("Icon.Check"),
-                [!PathIcon.IsVisibleProperty] = new Binding("ActivePane.IsSortDescending")
+                [!PathIcon.IsVisibleProperty] = new Binding("FileList.SortDescending")
             }
         };
 

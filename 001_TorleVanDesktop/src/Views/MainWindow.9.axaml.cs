@@ -23,7 +23,7 @@ public partial class MainWindow : Window
       ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto")
     };
     grid.BindClass("missing", new Binding("IsMissing"), null);
-    grid.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+    grid.Bind(ToolTip.TipProperty, new Binding("FavoriteTip"));
 
     PathIcon icon = new PathIcon
     {
@@ -57,16 +57,16 @@ public partial class MainWindow : Window
     Grid.SetColumn(cloudOff, 2);
     cloudOff.Data = this.FindResource("Icon.CloudOff") as Geometry;
     cloudOff.Bind(TemplatedControl.ForegroundProperty, cloudOff.GetResourceObservable("ErrorTextBrush"));
-    // FallbackValue keeps the warning hidden when CloudStatus is null, instead of an unresolved
+    // FallbackValue keeps the warning hidden when Cloud is null, instead of an unresolved
     // binding leaving it visible.
-    cloudOff.Bind(Visual.IsVisibleProperty, new Binding("CloudStatus.IsOffline") { FallbackValue = false });
-    cloudOff.Bind(ToolTip.TipProperty, new Binding("CloudStatus.Message"));
+    cloudOff.Bind(Visual.IsVisibleProperty, new Binding("Cloud.IsNotConnected") { FallbackValue = false });
+    cloudOff.Bind(ToolTip.TipProperty, new Binding("Cloud.WarningText"));
 
     Button eject = new Button();
     grid.Children.Add(eject);
     Grid.SetColumn(eject, 2);
     eject.Classes.Add("eject");
-    eject.Bind(Visual.IsVisibleProperty, new Binding("CanEject"));
+    eject.Bind(Visual.IsVisibleProperty, new Binding("IsEjectable"));
     // The command lives on the tree's view model, not the entry, so the binding climbs to the
     // TreeView; the entry itself goes in as the parameter.
     eject.Bind(Button.CommandProperty, new Binding("DataContext.EjectCommand")

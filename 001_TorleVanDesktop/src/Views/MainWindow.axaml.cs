@@ -5,10 +5,13 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TorleVan.Desktop.Controls;
 using TorleVan.ViewModels;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -27,7 +30,7 @@ public partial class MainWindow : Window
     // The preview pane's width, carried between tabs.
     private double _previewWidth = 380d;
     // How far a tab press may wander off the strip before it tears the tab out.
-    private const double TabTearOffDistance = 40d;
+    internal const double TabTearOffDistance = 40d;
     private MainViewModel? _draggedTab;    // the tab being reordered
     private Point _tabPress;               // where that press landed
     private bool _isDraggingTab;           // true once the press has turned into a drag
@@ -62,6 +65,11 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         AskPane.LeaveRequested += OnListFocusRequested;
+        // The sidebar rows, the icon tiles and the command bar's sort and view menus are built in code.
+        FolderTree.ItemTemplate = new FuncTreeDataTemplate<FolderNodeViewModel>((_, _) => BuildLocationItem(), node => node.Children);
+        FilesIcons.ItemTemplate = IconTileTemplate;
+        SortButton.Flyout = CreateColumnMenu();
+        ViewButton.Flyout = CreateViewOptionsFlyout();
         // Leave room for the traffic-light buttons the transparent title bar draws on macOS.
         if (OperatingSystem.IsMacOS())
             TitleBarContent.Margin = new Thickness(80, 0, 0, 0);
@@ -445,5 +453,368 @@ public partial class MainWindow : Window
                     _tabs.SelectedTab = hovered;
             });
         _tabHoverTimer.Start();
+    }
+
+    // ---- The tab on screen
+
+    // The views and panes follow the tab the window shows: its events are taken while it is on
+    // screen and let go when another one takes over.
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (_viewModel is { } old)
+        {
+            old.PropertyChanged -= OnTabChanged;
+            old.FileList.PropertyChanged -= OnFileListChanged;
+            old.Preview.PropertyChanged -= OnPreviewChanged;
+            old.QuickLook.PropertyChanged -= OnQuickLookPropertyChanged;
+            old.ListFocusRequested -= OnListFocusRequested;
+            old.AskFocusRequested -= OnAskFocusRequested;
+        }
+        _viewModel = DataContext as MainViewModel;
+        if (_viewModel is { } tab)
+        {
+            tab.PropertyChanged += OnTabChanged;
+            tab.FileList.PropertyChanged += OnFileListChanged;
+            tab.Preview.PropertyChanged += OnPreviewChanged;
+            tab.QuickLook.PropertyChanged += OnQuickLookPropertyChanged;
+            tab.ListFocusRequested += OnListFocusRequested;
+            tab.AskFocusRequested += OnAskFocusRequested;
+        }
+        ShowPreviewColumn();
+    }
+
+    private void OnTabChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        switch (e.PropertyName)
+        {
+            case nameof(MainViewModel.Breadcrumbs):
+                Dispatcher.UIThread.Post(ScrollBreadcrumbsToEnd, DispatcherPriority.Loaded);
+                break;
+            case nameof(MainViewModel.IsEditingAddress) when _viewModel is { IsEditingAddress: true }:
+                Dispatcher.UIThread.Post(FocusAddressBox, DispatcherPriority.Loaded);
+                break;
+            case nameof(MainViewModel.IsDetailsView):
+                // The other view takes over the selection and the keys.
+                Dispatcher.UIThread.Post(RestoreListFocusWithSelection, DispatcherPriority.Loaded);
+                break;
+            case nameof(MainViewModel.ShowTagsColumn) when _viewModel is { } tab:
+                ShowFolderColumns(tab.FileList);
+                break;
+        }
+    }
+
+    private void OnFileListChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (sender is not FileListViewModel list)
+            return;
+        if (e.PropertyName == nameof(FileListViewModel.Items))
+        {
+            ShowFolderColumns(list);
+            // Posted, so the grid has taken up the new items before it is told their order.
+            Dispatcher.UIThread.Post(ShowSortInGrid, DispatcherPriority.Loaded);
+        }
+        else if (e.PropertyName == nameof(FileListViewModel.SelectedItems) && !_isSyncingSelection)
+            ShowSelectionInViews();
+    }
+
+    private void OnPreviewChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(PreviewPaneViewModel.IsOpen))
+            ShowPreviewColumn();
+    }
+
+    // The preview column follows the pane of the tab on screen. Its width is kept while the pane is
+    // shut, and carried between tabs.
+    private void ShowPreviewColumn()
+    {
+        var column = Body.ColumnDefinitions[4];
+        if (column.Width.Value > 0)
+            _previewWidth = column.Width.Value;
+        column.Width = new GridLength(_viewModel?.Preview.IsOpen == true ? _previewWidth : 0);
+    }
+
+    // A window with edits left unsaved in a preview asks about them before it closes.
+    protected override async void OnClosing(WindowClosingEventArgs e)
+    {
+        base.OnClosing(e);
+        if (e.Cancel || _savingBeforeClose || _tabs is not { HasUnsavedChanges: true } tabs)
+            return;
+        e.Cancel = true;
+        _savingBeforeClose = true;
+        try
+        {
+            if (await tabs.TryFinishEditingAsync())
+                Close();
+        }
+        finally
+        {
+            _savingBeforeClose = false;
+        }
+    }
+
+    // ---- The two views
+
+    private IEnumerable<Control> FileViews => [FilesGrid, FilesIcons];
+
+    private VirtualizingTilePanel? IconPanel => FilesIcons.ItemsPanelRoot as VirtualizingTilePanel;
+
+    // The file item a press or tap landed on, in either view.
+    private static FileItemViewModel? ItemAt(object? source) =>
+        (source as Visual)?.GetSelfAndVisualAncestors().FirstOrDefault(visual => visual is DataGridRow or ListBoxItem)
+            is StyledElement { DataContext: FileItemViewModel item } ? item : null;
+
+    private static bool IsOnHeaderOrScrollBar(object? source) =>
+        source is Visual visual && visual.GetSelfAndVisualAncestors().Any(v => v is DataGridColumnHeader or ScrollBar);
+
+    // A Mac's Control-click, which asks for the context menu as a right click does.
+    private static bool IsControlClick(PointerEventArgs e, PointerPoint point) =>
+        PlatformUi.ControlClickOpensContextMenu && point.Properties.IsLeftButtonPressed &&
+        e.KeyModifiers.HasFlag(KeyModifiers.Control);
+
+    // A Control-click raises no context menu by itself, so the menu of the control under it is
+    // opened by hand.
+    private static void OpenContextMenu(PointerPressedEventArgs e)
+    {
+        if ((e.Source as Visual)?.GetSelfAndVisualAncestors().OfType<Control>()
+                .FirstOrDefault(control => control.ContextMenu is not null) is { } owner)
+            owner.ContextMenu!.Open(owner);
+    }
+
+    private void OfferToUnpinMissing(FolderNodeViewModel node) => OnPinnedFolderMissing(this, node);
+
+    private void OnFilesPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (_viewModel is null || sender is not Control view)
+            return;
+        var point = e.GetCurrentPoint(view);
+        // The menu is about the item under the pointer: one outside the selection becomes the selection.
+        if (point.Properties.IsRightButtonPressed || IsControlClick(e, point))
+        {
+            if (ItemAt(e.Source) is { } item && !_viewModel.FileList.SelectedItems.Contains(item))
+                _viewModel.FileList.SelectedItems = [item];
+            if (IsControlClick(e, point))
+            {
+                e.Handled = true;
+                OpenContextMenu(e);
+            }
+            return;
+        }
+        if (!point.Properties.IsLeftButtonPressed)
+            return;
+        RememberDragStart(e, point.Position, view);
+        // Beside a name or past the last item a press picks no item: it starts the selection over,
+        // or a marquee.
+        if (!IsBesideTheName(e, view) && (ItemAt(e.Source) is not null || IsOnHeaderOrScrollBar(e.Source)))
+            return;
+        e.Handled = true;
+        view.Focus();
+        if (e.KeyModifiers == KeyModifiers.None)
+            _viewModel.FileList.SelectedItems = [];
+    }
+
+    // The band covers the rows or tiles between where the press was, held in the content as it
+    // scrolls, and where the pointer is now.
+    private void UpdateMarquee()
+    {
+        if (_marqueeView is not { } view || !_marqueeActive || _viewModel is null)
+            return;
+        var offset = ContentOffset(view);
+        var top = Math.Min(_marqueeAnchor.Y, _marqueeEnd.Y + offset);
+        var bottom = Math.Max(_marqueeAnchor.Y, _marqueeEnd.Y + offset);
+        var left = Math.Min(_marqueeAnchor.X, _marqueeEnd.X);
+        var right = Math.Max(_marqueeAnchor.X, _marqueeEnd.X);
+        Canvas.SetLeft(Marquee, left);
+        Canvas.SetTop(Marquee, top - offset);
+        Marquee.Width = right - left;
+        Marquee.Height = bottom - top;
+
+        IReadOnlyList<FileItemViewModel> touched = [];
+        if (view == FilesGrid)
+        {
+            if (MarqueeSelection.Rows(top, bottom, FilesGrid.RowHeight, _marqueeItems.Count) is (var first, var last))
+                touched = _marqueeItems.Skip(first).Take(last - first + 1).ToList();
+        }
+        else if (IconPanel is { } panel && view.TranslatePoint(new Point(left, top - offset), panel) is { } corner)
+            touched = panel.ItemsIn(new Rect(corner, new Size(right - left, bottom - top)))
+                .Where(HasMarqueeItem).Select(GetMarqueeItem).ToList();
+        _viewModel.FileList.SelectedItems = MarqueeSelection.Combine(_marqueeInitial, touched, _marqueeMode);
+    }
+
+    // A row or tile coming on screen asks for its item's thumbnail.
+    private void OnGridLoadingRow(object? sender, DataGridRowEventArgs e) => RequestThumbnail(e.Row.DataContext);
+
+    private void OnIconContainerPrepared(object? sender, ContainerPreparedEventArgs e) => RequestThumbnail(e.Container.DataContext);
+
+    private void RequestThumbnail(object? item)
+    {
+        if (_viewModel is not null && item is FileItemViewModel file)
+            _ = _viewModel.FileList.RequestThumbnailAsync(file);
+    }
+
+    // The selection a view makes by click or key becomes the tab's. Only the view on screen speaks.
+    private void OnViewSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        if (_viewModel is null || _isSyncingSelection || _isSwitchingTab || sender is not Control { IsVisible: true })
+            return;
+        var selected = (sender == FilesGrid ? FilesGrid.SelectedItems : FilesIcons.SelectedItems)?
+            .OfType<FileItemViewModel>().ToList() ?? [];
+        _isSyncingSelection = true;
+        try
+        {
+            _viewModel.FileList.SelectedItems = selected;
+        }
+        finally
+        {
+            _isSyncingSelection = false;
+        }
+    }
+
+    // Shows the tab's selection in both views, without the views reporting it back. The first
+    // selected item becomes the current one, where the keys go on from.
+    private void ShowSelectionInViews()
+    {
+        if (_viewModel is null)
+            return;
+        var listed = _viewModel.FileList.Items.ToHashSet();
+        var selected = _viewModel.FileList.SelectedItems.Where(listed.Contains).ToList();
+        _isSyncingSelection = true;
+        try
+        {
+            FilesGrid.SelectedItem = selected.FirstOrDefault();
+            FilesIcons.SelectedItem = selected.FirstOrDefault();
+            foreach (var item in selected.Skip(1))
+            {
+                FilesGrid.SelectedItems.Add(item);
+                FilesIcons.SelectedItems?.Add(item);
+            }
+        }
+        finally
+        {
+            _isSyncingSelection = false;
+        }
+    }
+
+    private void ScrollSelectionIntoView()
+    {
+        if (_viewModel?.FileList.SelectedItem is not { } item)
+            return;
+        if (FilesGrid.IsVisible)
+            FilesGrid.ScrollIntoView(item, null);
+        else
+            FilesIcons.ScrollIntoView(item);
+    }
+
+    // The columns a listing needs: the folder of each item when they come from more than one
+    // (search results, a tag's list, the trash), and the tags while the tab shows them.
+    private void ShowFolderColumns(FileListViewModel list)
+    {
+        Column(nameof(FileItemViewModel.Folder)).IsVisible = list.ShowsDeletedItems
+            ? PlatformUi.TrashShowsOriginalLocation
+            : list.Items.Any(item => item.Folder is not null);
+        Column(nameof(FileItemViewModel.TagsText)).IsVisible = _viewModel?.ShowTagsColumn != false;
+    }
+
+    private DataGridColumn Column(string member) => FilesGrid.Columns.First(column => column.SortMemberPath == member);
+
+    // The grid's headers show the column and direction the tab's list is sorted by. The grid sorts
+    // its rows by the list's own order, so the two never disagree.
+    private void ShowSortInGrid()
+    {
+        if (_viewModel?.FileList is not { } list || FilesGrid.CollectionView is null ||
+            FilesGrid.Columns.FirstOrDefault(column => column.SortMemberPath is { } member &&
+                SortColumnsByMember.TryGetValue(member, out var sort) && sort == list.SortColumn) is not { } column)
+            return;
+        column.CustomSortComparer = FileItemComparers.For(list.SortColumn);
+        FilesGrid.Sorting -= OnGridSorting;
+        column.Sort(list.SortDescending ? ListSortDirection.Descending : ListSortDirection.Ascending);
+        FilesGrid.Sorting += OnGridSorting;
+    }
+
+    // A click on a header sorts the tab's list; the grid then shows that order.
+    private void OnGridSorting(object? sender, DataGridColumnEventArgs e)
+    {
+        e.Handled = true;
+        if (_viewModel is { } tab && e.Column.SortMemberPath is { } member &&
+            SortColumnsByMember.TryGetValue(member, out var sort))
+            tab.FileList.SortByCommand.Execute(sort);
+    }
+
+    // The Open with list is read for the selection the menu is about.
+    private void OnFilesMenuOpening(object? sender, CancelEventArgs e) => _ = _viewModel?.PrepareOpenWithAsync();
+
+    // Option held while the menu is open shows its alternate items, as in Finder.
+    private void OnFilesMenuOptionKey(KeyEventArgs e, bool down)
+    {
+        if (PlatformUi.OptionShowsAlternateMenuItems && _viewModel is not null && e.Key is Key.LeftAlt or Key.RightAlt)
+            _viewModel.IsOptionKeyDown = down;
+    }
+
+    private void OnWindowTabKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (_tabs is null)
+            return;
+        System.Windows.Input.ICommand? command =
+            PlatformUi.IsPressed(PlatformUi.NewTabGesture, e) ? _tabs.NewTabCommand
+            : PlatformUi.NextTabGestures.Any(gesture => gesture.IsPressed(e)) ? _tabs.SelectNextTabCommand
+            : PlatformUi.PreviousTabGestures.Any(gesture => gesture.IsPressed(e)) ? _tabs.SelectPreviousTabCommand
+            : null;
+        if (command is null)
+            return;
+        command.Execute(null);
+        e.Handled = true;
+    }
+
+    private void ScrollBreadcrumbsToEnd() =>
+        BreadcrumbScroll.Offset = new Vector(BreadcrumbScroll.Extent.Width, 0);
+
+    // ---- The keyboard
+
+    private void FocusActiveFileView()
+    {
+        if (_viewModel is null)
+            return;
+        if (FilesGrid.IsVisible)
+        {
+            FilesGrid.Focus();
+            return;
+        }
+        FilesIcons.Focus();
+        FocusSelectedIconItem();
+    }
+
+    // Gives the keys back to the file list on screen. Without the selection it only takes them from
+    // nowhere in particular; with it, it also shows the tab's selection and scrolls to it. The Ask
+    // pane keeps the keys it was just given for a moment.
+    private void RestoreListFocus(bool withSelection)
+    {
+        if (_viewModel is null || _isSwitchingTab ||
+            (DateTime.UtcNow < _askKeepsKeyboardUntil && AskPane.IsKeyboardFocusWithin))
+            return;
+        if (withSelection)
+        {
+            ShowSelectionInViews();
+            ScrollSelectionIntoView();
+        }
+        else if (!FileListHasKeyboard(FocusManager?.GetFocusedElement()))
+            return;
+        FocusActiveFileView();
+    }
+
+    /// <summary>Gives the keys back to the file list once a dialog of this window has closed.</summary>
+    public void RestoreKeyboardAfterDialog() =>
+        Dispatcher.UIThread.Post(() => RestoreListFocus(false), DispatcherPriority.Background);
+
+    private void OnListFocusRequested(object? sender, EventArgs e)
+    {
+        _askKeepsKeyboardUntil = default;
+        RestoreListFocus(true);
+    }
+
+    private void OnAskFocusRequested(object? sender, EventArgs e)
+    {
+        _askKeepsKeyboardUntil = DateTime.UtcNow + AskKeyboardGrace;
+        Dispatcher.UIThread.Post(() => AskPane.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()?.Focus(),
+            DispatcherPriority.Loaded);
     }
 }
