@@ -814,7 +814,6 @@ public partial class MainWindow : Window
     private void OnAskFocusRequested(object? sender, EventArgs e)
     {
         _askKeepsKeyboardUntil = DateTime.UtcNow + AskKeyboardGrace;
-        Dispatcher.UIThread.Post(() => AskPane.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()?.Focus(),
-            DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(() => AskPane.QuestionBox.Focus(), DispatcherPriority.Loaded);
     }
 }
