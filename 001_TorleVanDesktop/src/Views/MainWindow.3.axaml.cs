@@ -12,7 +12,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.VisualTree;
 using TorleVan.Core.Models;
-using TorleVan.Core.Services;
 using TorleVan.Desktop.Services;
 using TorleVan.ViewModels;
 

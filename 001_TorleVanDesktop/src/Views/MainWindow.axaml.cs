@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     // The preview pane's width, carried between tabs.
     private double _previewWidth = 380d;
     // How far a tab press may wander off the strip before it tears the tab out.
-    internal const double TabTearOffDistance = 40d;
+    public const double TabTearOffDistance = 40d;
     private MainViewModel? _draggedTab;    // the tab being reordered
     private Point _tabPress;               // where that press landed
     private bool _isDraggingTab;           // true once the press has turned into a drag
@@ -126,6 +126,7 @@ public partial class MainWindow : Window
             (_, e) => OnFilesMenuOptionKey(e, true), RoutingStrategies.Tunnel, true);
         FilesGrid.ContextMenu?.AddHandler(KeyUpEvent,
             (_, e) => OnFilesMenuOptionKey(e, false), RoutingStrategies.Tunnel, true);
+        FilesGrid.ContextMenu!.Closed += OnFilesMenuClosed;
 
         // Clicking anywhere into a view lands the keyboard on that view.
         AddHandler(PointerPressedEvent, OnWindowPointerPressed, RoutingStrategies.Tunnel);
