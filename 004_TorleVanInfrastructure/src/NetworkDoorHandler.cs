@@ -75,7 +75,7 @@ public sealed class NetworkDoorHandler : DelegatingHandler
             // And it may not change hosts: a following client is for getting around variants of the
             // address it was asked, not for leaving the host.
             if (!string.Equals(next.IdnHost, request.RequestUri!.IdnHost, StringComparison.OrdinalIgnoreCase))
-                throw new NetworkDoorRefusedException(next);
+                throw Refused(next);
 
             // Only headers are copied, never a body or content headers, which GET does not carry
             // here.
@@ -97,7 +97,16 @@ public sealed class NetworkDoorHandler : DelegatingHandler
     // of their log — can see what was not allowed.
     private static void Check(Uri? address)
     {
-        if (address is null || !NetworkDoor.MayConnect(address)) throw new NetworkDoorRefusedException(address);
+        if (address is null || !NetworkDoor.MayConnect(address)) throw Refused(address);
+    }
+
+    // Each refusal is noted in network-door.log, beside the error log, where the refusal's message
+    // points. Scheme, host and port only: a refused address may carry a credential.
+    private static NetworkDoorRefusedException Refused(Uri? address)
+    {
+        new ErrorLog(Path.Combine(Path.GetDirectoryName(ErrorLog.DefaultFilePath)!, "network-door.log")).Write(
+            $"{DateTimeOffset.Now:u} refused {(address is { IsAbsoluteUri: true } ? $"{address.Scheme}://{address.IdnHost}:{address.Port}" : "an address that isn't absolute")}");
+        return new NetworkDoorRefusedException(address);
     }
 
     private static bool IsRedirect(HttpStatusCode status)

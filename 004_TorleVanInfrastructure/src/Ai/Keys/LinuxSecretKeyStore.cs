@@ -80,9 +80,16 @@ public sealed class LinuxSecretKeyStore : IAiKeyStore
             await using var registration = cancellationToken.Register(helper.Stop);
             var output = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
             var error = process.StandardError.ReadToEndAsync(CancellationToken.None);
-            // The tool reads the secret until the end of its input, so no newline is added.
-            if (input is not null) await process.StandardInput.WriteAsync(input);
-            process.StandardInput.Close();
+            try
+            {
+                // The tool reads the secret until the end of its input, so no newline is added.
+                if (input is not null) await process.StandardInput.WriteAsync(input);
+                process.StandardInput.Close();
+            }
+            catch (IOException)
+            {
+                // It ended without reading; its exit code and message say why.
+            }
             var text = await output;
             var message = (await error).Trim();
             await process.WaitForExitAsync(CancellationToken.None);
