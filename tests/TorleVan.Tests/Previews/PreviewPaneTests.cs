@@ -1,0 +1,182 @@
+using System.IO.Compression;
+using System.Text;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using SkiaSharp;
+using TorleVan.Core.Models;
+using TorleVan.Infrastructure;
+using TorleVan.Infrastructure.Previews;
+using TorleVan.Infrastructure.Thumbnails;
+using TorleVan.ViewModels;
+
+namespace TorleVan.Tests.Previews;
+
+public sealed class PreviewPaneTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory("torlevan-preview-").FullName;
+    private readonly PreviewPaneViewModel _pane = new(new PreviewService(), TimeSpan.Zero, new TextFileService()) { IsOpen = true };
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    [Theory]
+    [InlineData("notes.txt")]
+    [InlineData("Program.cs")]
+    [InlineData("readme.md")]
+    [InlineData("photo.png")]
+    [InlineData("letter.docx")]
+    [InlineData("people.csv")]
+    [InlineData("bundle.zip")]
+    [InlineData("paper.pdf")]
+    [InlineData("song.mp3")]
+    public async Task EachKindOfFileShowsAsItsPreview(string name)
+    {
+        var path = Path.Combine(_folder, name);
+        Write(path);
+
+        await _pane.ShowAsync([Item(path)]);
+
+        switch (Path.GetExtension(name))
+        {
+            case ".txt": Assert.Equal(new TextPreview("one\ntwo", false, false), _pane.Content); break;
+            case ".cs": Assert.True(Assert.IsType<TextPreview>(_pane.Content).IsCode); break;
+            case ".md": Assert.Equal(_folder, Assert.IsType<MarkdownPreview>(_pane.Content).BaseFolder); break;
+            case ".png": Assert.Equal(path, Assert.IsType<ImagePreview>(_pane.Content).FilePath); break;
+            case ".docx":
+                var blocks = Assert.IsType<DocumentPreview>(_pane.Content).Blocks;
+                var heading = Assert.IsType<ParagraphBlock>(blocks[0]);
+                Assert.Equal((1, "Dear Ann"), (heading.HeadingLevel, heading.Spans[0].Text));
+                Assert.True(Assert.IsType<ParagraphBlock>(blocks[1]).Spans[0].Bold);
+                Assert.Equal(["a", "b"], Assert.IsType<TableBlock>(blocks[2]).Rows[0]);
+                break;
+            case ".csv":
+                var sheet = Assert.Single(Assert.IsType<TablePreview>(_pane.Content).Sheets);
+                Assert.Equal(["A", "B"], sheet.Columns);
+                Assert.Equal(["Bob", "4"], sheet.Rows[2]);
+                break;
+            case ".zip":
+                var archive = Assert.IsType<ArchivePreview>(_pane.Content);
+                Assert.Equal(["docs/", "docs/a.txt"], archive.Entries.Select(entry => entry.Name));
+                Assert.True(archive.Entries[0].IsDirectory);
+                break;
+            case ".pdf":
+                var pager = Assert.IsType<PagedPreviewViewModel>(_pane.Content);
+                await pager.ShowPageAsync(1);
+                Assert.Equal("Page 2 of 2", pager.PageText);
+                using (var page = SKBitmap.Decode(pager.PageImage))
+                    Assert.Equal((PagedPreviewViewModel.RenderWidth, 2 * PagedPreviewViewModel.RenderWidth), (page.Width, page.Height));
+                break;
+            case ".mp3": Assert.False(Assert.IsType<MediaPreview>(_pane.Content).IsVideo); break;
+        }
+    }
+
+    [Fact]
+    public async Task BinaryAndBrokenFilesSayWhyThereIsNoPreview()
+    {
+        var binary = Path.Combine(_folder, "data.bin");
+        File.WriteAllBytes(binary, [1, 0, 2]);
+        await _pane.ShowAsync([Item(binary)]);
+        Assert.Equal("There is no preview for this kind of file.", Assert.IsType<NoPreview>(_pane.Content).Message);
+        Assert.True(_pane.ShowsLargeIcon);
+
+        var broken = Path.Combine(_folder, "broken.pdf");
+        File.WriteAllText(broken, "not a PDF");
+        await _pane.ShowAsync([Item(broken)]);
+        Assert.Equal("This PDF can't be opened.", Assert.IsType<NoPreview>(_pane.Content).Message);
+    }
+
+    [Fact]
+    public async Task EditingUtf16TextSavesItInUtf16WithItsLineEndings()
+    {
+        var path = Path.Combine(_folder, "list.txt");
+        File.WriteAllText(path, "one\r\ntwo", Encoding.Unicode);
+        await _pane.ShowAsync([Item(path)]);
+        Assert.Equal("one\r\ntwo", Assert.IsType<TextPreview>(_pane.Content).Text);
+
+        await _pane.EditCommand.ExecuteAsync(null);
+        _pane.EditText = "one\ntwo\nthree";
+        await _pane.SaveCommand.ExecuteAsync(null);
+
+        Assert.False(_pane.IsEditing);
+        Assert.Equal([0xFF, 0xFE, .. Encoding.Unicode.GetBytes("one\r\ntwo\r\nthree")], File.ReadAllBytes(path));
+        Assert.Equal("one\r\ntwo\r\nthree", Assert.IsType<TextPreview>(_pane.Content).Text);
+    }
+
+    [Fact]
+    public async Task SavingOverAFileChangedOnDiskIsRefusedAndEditingGoesOn()
+    {
+        var path = Path.Combine(_folder, "notes.txt");
+        File.WriteAllText(path, "mine");
+        await _pane.ShowAsync([Item(path)]);
+        await _pane.EditCommand.ExecuteAsync(null);
+
+        File.WriteAllText(path, "theirs");
+        File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
+        _pane.EditText = "mine, edited";
+        await _pane.SaveCommand.ExecuteAsync(null);
+
+        Assert.True(_pane.IsEditing);
+        Assert.Contains("changed on disk", _pane.EditError);
+        Assert.Equal("theirs", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public async Task ImageThumbnailFitsTheSquareKeepingItsShape()
+    {
+        var path = Path.Combine(_folder, "wide.png");
+        Write(path);
+        using var thumbnails = ThumbnailService.ForThisSystem();
+
+        using var thumbnail = SKBitmap.Decode(await thumbnails.GetThumbnailAsync(path, 64));
+
+        Assert.Equal((64, 32), (thumbnail.Width, thumbnail.Height));
+        Assert.Equal(SKColors.Red, thumbnail.GetPixel(32, 16));
+    }
+
+    private static FileItemViewModel Item(string path) =>
+        new(new FileSystemEntry(Path.GetFileName(path), path, false, new FileInfo(path).Length, DateTime.Now));
+
+    private static void Write(string path)
+    {
+        switch (Path.GetExtension(path))
+        {
+            case ".png":
+                using (var bitmap = new SKBitmap(200, 100))
+                {
+                    bitmap.Erase(SKColors.Red);
+                    File.WriteAllBytes(path, bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+                }
+                break;
+            case ".docx":
+                using (var word = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
+                    word.AddMainDocumentPart().Document = new Document(new Body(
+                        new Paragraph(new ParagraphProperties(new ParagraphStyleId { Val = "Heading1" }), new Run(new Text("Dear Ann"))),
+                        new Paragraph(new Run(new RunProperties(new Bold()), new Text("Thanks"))),
+                        new Table(new TableRow(new TableCell(new Paragraph(new Run(new Text("a")))),
+                            new TableCell(new Paragraph(new Run(new Text("b"))))))));
+                break;
+            case ".zip":
+                using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                {
+                    zip.CreateEntry("docs/");
+                    using var entry = new StreamWriter(zip.CreateEntry("docs/a.txt").Open());
+                    entry.Write("a");
+                }
+                break;
+            case ".pdf":
+                using (var file = File.Create(path))
+                using (var pdf = SKDocument.CreatePdf(file))
+                {
+                    for (var page = 0; page < 2; page++)
+                    {
+                        pdf.BeginPage(100, 200).Clear(SKColors.Blue);
+                        pdf.EndPage();
+                    }
+                }
+                break;
+            case ".csv": File.WriteAllText(path, "Name,Age\nAnn,3\nBob,4"); break;
+            case ".mp3": File.WriteAllBytes(path, new byte[16]); break;
+            default: File.WriteAllText(path, "one\ntwo"); break;
+        }
+    }
+}
