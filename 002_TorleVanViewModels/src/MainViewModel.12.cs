@@ -38,7 +38,10 @@ public partial class MainViewModel
                 : await AskAboutNameConflictsAsync(sources, destination, move);
             // No answer means the user stopped before anything happened.
             if (choices is null)
+            {
+                IsBusy = false;
                 return (false, []);
+            }
 
             // What a Replace overwrites goes to the trash, so undo can bring it back; what cannot
             // go there is set aside and removed only once the transfer has arrived.
@@ -53,10 +56,10 @@ public partial class MainViewModel
             done = [.. (await work).Select(pair => (pair.SourcePath, pair.ResultPath))];
             ClearStatus();
         }
-        catch (FileOperationCanceledException e)
+        catch (OperationCanceledException e)
         {
             // A stop keeps what was done; the rest is left as it was.
-            done = e.Completed;
+            done = (e as FileOperationCanceledException)?.Completed ?? [];
             ClearStatus();
         }
         catch (FileOperationFailedException e)
