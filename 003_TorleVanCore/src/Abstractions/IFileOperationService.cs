@@ -28,7 +28,8 @@ public interface IFileOperationService
 
     /// <summary>
     /// Copies or moves the paths into the destination folder and returns a pair for each item
-    /// whose name an answer changed: the path it was named at, then the path it was written to.
+    /// done, under the name an answer may have changed: the path it was named at, then the path it
+    /// was written to.
     /// </summary>
     Task<IReadOnlyList<(string SourcePath, string ResultPath)>> TransferAsync(
         IReadOnlyList<string> sources, string destinationFolder, bool move, NameConflictChoices choices,

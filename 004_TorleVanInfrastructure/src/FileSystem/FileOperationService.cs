@@ -30,11 +30,11 @@ public sealed class FileOperationService(ITagService? tags = null) : IFileOperat
         => ResultPaths(sources, destinationFolder,
             await TransferAsync(sources, destinationFolder, true, NameConflictChoices.None, progress, cancellationToken));
 
-    /// <summary>Each source's new path: the one it was renamed to, or its own name in the folder.</summary>
+    /// <summary>Each source's new path: where it was written, or, for a merged folder, its own name in the folder.</summary>
     private static IReadOnlyList<string> ResultPaths(IReadOnlyList<string> sources, string destinationFolder,
-        IReadOnlyList<(string SourcePath, string ResultPath)> renamed)
+        IReadOnlyList<(string SourcePath, string ResultPath)> done)
         => [.. sources.Select(Trim).Select(source =>
-            renamed.FirstOrDefault(pair => pair.SourcePath == source).ResultPath
+            done.FirstOrDefault(pair => pair.SourcePath == source).ResultPath
             ?? Path.Combine(destinationFolder, Path.GetFileName(source)))];
 
     public IReadOnlyList<NameConflict> FindNameConflicts(IReadOnlyList<string> sources, string destinationFolder, bool move)
@@ -302,12 +302,14 @@ public sealed class FileOperationService(ITagService? tags = null) : IFileOperat
         }
     }
 
-    /// <summary>One copy or move: what is done so far, for progress and for the caller to undo.</summary>
+    /// <summary>
+    /// One copy or move: each item done, as the path it was at and the path it was written to (a merged
+    /// folder's items one by one), for the caller to undo.
+    /// </summary>
     private sealed class Transfer(FileOperationService service, bool move, NameConflictChoices choices,
         IProgress<FileOperationProgress>? progress, CancellationToken cancellationToken)
     {
         private readonly List<(string Source, string Target)> _completed = [];
-        private readonly List<(string SourcePath, string ResultPath)> _renamed = [];
         private readonly List<string> _partlyMoved = [];
         private string? _leftBehind;
         private byte[]? _buffer;
@@ -336,7 +338,7 @@ public sealed class FileOperationService(ITagService? tags = null) : IFileOperat
                     _done++;
                 }
                 Report(force: true);
-                return _renamed;
+                return _completed;
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
@@ -384,8 +386,6 @@ public sealed class FileOperationService(ITagService? tags = null) : IFileOperat
             }
             Put(source, target);
             _completed.Add((source, target));
-            if (!string.Equals(Path.GetFileName(target), name, StringComparison.Ordinal))
-                _renamed.Add((source, target));
         }
 
         /// <summary>Takes the folder's items into the folder of the same name, each by its own answer.</summary>
