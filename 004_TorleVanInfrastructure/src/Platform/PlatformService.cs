@@ -34,8 +34,11 @@ public sealed class PlatformService : IPlatformService
         _home = home;
     }
 
-    /// <summary>The folder the sidebar's trash shows: the home trash's files, or ~/.Trash on macOS.</summary>
-    private string TrashFiles => OperatingSystem.IsMacOS()
+    /// <summary>
+    /// The folder the sidebar's trash shows: the home trash's files, or ~/.Trash on macOS. The
+    /// composition root hands it to <see cref="RecordedTrashFileSystemService"/>.
+    /// </summary>
+    public string TrashPath => OperatingSystem.IsMacOS()
         ? Path.Combine(_home, ".Trash")
         : Path.Combine(_dirs.DataHome, "Trash", "files");
 
@@ -62,9 +65,9 @@ public sealed class PlatformService : IPlatformService
             foreach (var share in ListDirectories(GvfsFolder))
                 roots.Add(new(ShareName(Path.GetFileName(share)), share, RootLocationKind.Volume, IsEjectable: true));
         }
-        try { Directory.CreateDirectory(TrashFiles); }
+        try { Directory.CreateDirectory(TrashPath); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        roots.Add(new("Trash", TrashFiles, RootLocationKind.Trash));
+        roots.Add(new("Trash", TrashPath, RootLocationKind.Trash));
         return roots;
     }
 
@@ -251,11 +254,11 @@ public sealed class PlatformService : IPlatformService
             throw new InvalidOperationException("The trash can't be emptied from here.");
         return Task.Run(() =>
         {
-            var folders = new List<string> { TrashFiles };
+            var folders = new List<string> { TrashPath };
             if (OperatingSystem.IsLinux())
             {
                 foreach (var trash in Mounts().SelectMany(mount => new[] { Path.Combine(mount.Point, ".Trash", getuid().ToString()), Path.Combine(mount.Point, $".Trash-{getuid()}") })
-                    .Prepend(Path.GetDirectoryName(TrashFiles)!))
+                    .Prepend(Path.GetDirectoryName(TrashPath)!))
                     folders.AddRange([Path.Combine(trash, "files"), Path.Combine(trash, "info")]);
             }
             foreach (var entry in folders.Distinct().SelectMany(ListEntries))
@@ -359,7 +362,7 @@ public sealed class PlatformService : IPlatformService
     [SupportedOSPlatform("linux")]
     private (string Trash, string? Top)? TrashFor(string path)
     {
-        var home = Path.GetDirectoryName(TrashFiles)!;
+        var home = Path.GetDirectoryName(TrashPath)!;
         Directory.CreateDirectory(home);
         var mounts = Mounts();
         var top = MountOf(mounts, RealPath(Path.GetDirectoryName(path) ?? path));
