@@ -53,7 +53,13 @@ public partial class MainViewModel
             var work = _fileOperations.TransferAsync(sources, destination, move, choices,
                 new Progress<FileOperationProgress>(operation.Update), cancellation.Token);
             _ = ShowProgressWindowLaterAsync(work, operation);
-            done = [.. (await work).Select(pair => (pair.SourcePath, pair.ResultPath))];
+            var renamed = await work;
+            // The service names only the items an answer renamed; the others arrived under their
+            // own names, except those skipped.
+            done = [.. sources.Select(Path.TrimEndingDirectorySeparator)
+                .Select(source => (source, target: Path.Combine(destination, Path.GetFileName(source))))
+                .Where(pair => choices[pair.target] != NameConflictChoice.Skip)
+                .Select(pair => (pair.source, renamed.FirstOrDefault(r => r.SourcePath == pair.source).ResultPath ?? pair.target))];
             ClearStatus();
         }
         catch (OperationCanceledException e)

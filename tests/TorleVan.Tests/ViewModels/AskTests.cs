@@ -1,5 +1,8 @@
 using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
+using TorleVan.Infrastructure;
+using TorleVan.Infrastructure.Ai.Context;
+using TorleVan.Infrastructure.Ai.Keys;
 using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.ViewModels;
@@ -29,46 +32,57 @@ public class AskTests
     [Fact]
     public async Task AskingAboutAnAllowedFolderSendsItOnceAndShowsTheAnswerWithItsFiles()
     {
-        List<AiRequest> sent = [];
-        var settings = new AppSettings
+        string root = Directory.CreateTempSubdirectory("torlevan-ask-").FullName, folder = Path.Combine(root, "f");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "report.txt"), "quarterly figures");
+        try
         {
-            AiAccounts = [new AiAccount(AiProviderKind.Claude, "model")],
-            AiAllowedFolders = [new AiAllowedFolder("/f", FolderContextLevel.NamesOnly, DateTimeOffset.Now, "id")],
-        };
-        var store = Fake<ISettingsService>.Of(("Load", _ => settings));
-        var provider = Fake<IAiProvider>.Of(("get_Kind", _ => AiProviderKind.Claude), ("get_Name", _ => "Claude"), ("AskAsync", a =>
-        {
-            sent.Add((AiRequest)a[1]!);
-            ((Action<string>)a[2]!)("See ");
-            ((Action<string>)a[2]!)("[f3].");
-            return Task.FromResult(new AiAnswer("See [f3].", new AiUsage(100, 5)));
-        }));
-        var contexts = Fake<IFolderContextService>.Of(("BuildAsync", a => Task.FromResult(new FolderContext
-        {
-            Folder = (string)a[0]!, Level = ((FolderContextOptions)a[1]!).Level, Items = [Report], LeftOut = [], Text = "[f3] docs/report.pdf",
-        })));
-        var keys = Fake<IAiKeyStore>.Of(("GetAsync", _ => Task.FromResult<string?>("key")));
-        var ai = new AskAiServices(new AiConnections(keys, [provider], store), contexts, new AiFolderPermissions(store, _ => "id"), "/home");
-        using var pane = new AskPaneViewModel(ai, (_, _, _) => throw new InvalidOperationException("no review for an allowed folder"));
-        FolderContextItem? chosen = null;
-        pane.FileChosen += (_, file) => chosen = file;
+            List<AiRequest> sent = [];
+            // The provider cites the first item of the list it was sent.
+            var provider = Fake<IAiProvider>.Of(("get_Kind", _ => AiProviderKind.Claude), ("get_Name", _ => "Claude"), ("AskAsync", a =>
+            {
+                var request = (AiRequest)a[1]!;
+                sent.Add(request);
+                string cite = System.Text.RegularExpressions.Regex.Match(request.Messages[0].Text, @"\[f\d+\]").Value;
+                ((Action<string>)a[2]!)("See ");
+                ((Action<string>)a[2]!)(cite + ".");
+                return Task.FromResult(new AiAnswer("See " + cite + ".", new AiUsage(100, 5)));
+            }));
+            var settings = new JsonSettingsService(Path.Combine(root, "settings.json"));
+            var contexts = new FolderContextService(new System.IO.Abstractions.FileSystem());
+            var keys = new SessionKeyStore();
+            var connections = new AiConnections(keys, [provider], settings);
+            await keys.SaveAsync(AiProviderKind.Claude, "key");
+            settings.Save(settings.Load() with { AiAccounts = [new AiAccount(AiProviderKind.Claude, "model")] });
+            var permissions = new AiFolderPermissions(settings, contexts.GetFolderId, root);
+            await permissions.AllowAsync(folder, FolderContextLevel.NamesOnly, DateTimeOffset.Now);
+            using var pane = new AskPaneViewModel(new AskAiServices(connections, contexts, permissions, root),
+                (_, _, _) => throw new InvalidOperationException("an allowed folder needs no review"));
+            FolderContextItem? chosen = null;
+            pane.FileChosen += (_, file) => chosen = file;
 
-        pane.ShowFolder("/f", "f");
-        pane.Question = " What is here? ";
-        await pane.AskCommand.ExecuteAsync(null);
-        pane.Question = "And else?";
-        await pane.AskCommand.ExecuteAsync(null);
+            pane.ShowFolder(folder, "f");
+            pane.Question = " What is here? ";
+            await pane.AskCommand.ExecuteAsync(null);
+            pane.Question = "And else?";
+            await pane.AskCommand.ExecuteAsync(null);
 
-        Assert.Null(pane.Problem);
-        Assert.Equal(["What is here?", "And else?"], pane.Turns.Select(turn => turn.Question));
-        Assert.Equal("Answered by Claude", pane.Turns[0].Footer);
-        var cited = pane.Turns[0].Blocks.Single().Inlines.Single(inline => inline.File is not null);
-        pane.ChooseFileCommand.Execute(cited.File);
-        Assert.Same(Report, chosen);
-        // The folder goes with the first question only; the second carries the conversation so far.
-        Assert.Equal([AiRole.User, AiRole.Assistant, AiRole.User], sent[1].Messages.Select(message => message.Role));
-        Assert.Contains("[f3] docs/report.pdf", sent[1].Messages[0].Text);
-        Assert.Equal("And else?", sent[1].Messages[2].Text);
-        Assert.True(pane.CanReview);
+            Assert.Null(pane.Problem);
+            Assert.Equal(["What is here?", "And else?"], pane.Turns.Select(turn => turn.Question));
+            Assert.Equal("Answered by Claude", pane.Turns[0].Footer);
+            var cited = pane.Turns[0].Blocks.Single().Inlines.Single(inline => inline.File is not null);
+            Assert.Equal("report.txt", cited.Text);
+            pane.ChooseFileCommand.Execute(cited.File);
+            Assert.Equal(Path.Combine(folder, "report.txt"), chosen?.FullPath);
+            // The folder goes with the first question only; the second carries the conversation so far.
+            Assert.Equal([AiRole.User, AiRole.Assistant, AiRole.User], sent[1].Messages.Select(message => message.Role));
+            Assert.Contains("report.txt", sent[1].Messages[0].Text);
+            Assert.Equal("And else?", sent[1].Messages[2].Text);
+            Assert.True(pane.CanReview);
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
     }
 }

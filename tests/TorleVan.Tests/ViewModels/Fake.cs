@@ -2,12 +2,16 @@ using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
+using TorleVan.Infrastructure;
+using TorleVan.Infrastructure.FileSystem;
+using TorleVan.Infrastructure.Platform;
+using TorleVan.Infrastructure.Previews;
 using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.ViewModels;
 
 /// <summary>
-/// A stand-in for a Core or view-model interface that nothing implements yet in this build: the calls
+/// A stand-in for an interface that nothing implements in this build: the calls
 /// named answer as given, every other call does nothing and returns an empty value.
 /// </summary>
 public class Fake<T> : DispatchProxy where T : class
@@ -36,30 +40,34 @@ public class Fake<T> : DispatchProxy where T : class
     }
 }
 
-/// <summary>A window's view models put together as the composition root does, over a real temporary folder.</summary>
+/// <summary>
+/// A window's view models put together as the composition root does, on the real services over a
+/// temporary home: its files in Folder, its trash and settings beside them. Only the window's own
+/// dialogs, theme and clipboard, which live in the desktop program, are stand-ins.
+/// </summary>
 public sealed class Window : IDisposable
 {
-    public string Folder { get; } = Directory.CreateTempSubdirectory("torlevan-vm-").FullName;
-    public MainViewModel Main { get; }
-    public List<NameConflict> Conflicts { get; } = [];
+    private readonly string _root = Directory.CreateTempSubdirectory("torlevan-vm-").FullName;
 
-    public Window(params RootLocation[] roots)
+    public string Home => Path.Combine(_root, "home");
+    public string Folder => Path.Combine(Home, "work");
+    public string Trash => Path.Combine(Home, ".local", "share", "Trash", "files");
+    public MainViewModel Main { get; }
+
+    public Window()
     {
-        AppSettings settings = new();
+        Directory.CreateDirectory(Folder);
         var services = new ServiceCollection().AddTorleVanViewModels(askAi: false);
-        services.AddSingleton(Fake<ISettingsService>.Of(("Load", _ => settings), ("Save", a => settings = (AppSettings)a[0]!)));
-        services.AddSingleton(Fake<IPlatformService>.Of(("GetRootLocations", _ => (IReadOnlyList<RootLocation>)roots)));
-        services.AddSingleton(Fake<IFileSystemService>.Of(
-            ("DirectoryExists", a => Directory.Exists((string)a[0]!)),
-            ("GetEntriesAsync", a => Task.FromResult(Entries((string)a[0]!, "*"))),
-            ("GetDirectoriesAsync", a => Task.FromResult(Entries((string)a[0]!, "dirs")))));
-        services.AddSingleton(Fake<IFileOperationService>.Of(
-            ("RenameAsync", a => Task.FromResult(Move((string)a[0]!, Path.Combine(Path.GetDirectoryName((string)a[0]!)!, (string)a[1]!)))),
-            ("MoveItemAsync", a => { Move((string)a[0]!, (string)a[1]!); return Task.CompletedTask; }),
-            ("FindNameConflicts", _ => (IReadOnlyList<NameConflict>)Conflicts),
-            ("TransferAsync", a => Task.FromResult(Transfer((IReadOnlyList<string>)a[0]!, (string)a[1]!, (bool)a[2]!)))));
-        foreach (Type type in new[] { typeof(IThemeService), typeof(IDialogService), typeof(IClipboardService), typeof(IPreviewService), typeof(ITextFileService) })
-            services.AddSingleton(type, typeof(Fake<>).MakeGenericType(type).GetMethod("Of")!.Invoke(null, [Array.Empty<(string, Func<object?[], object?>)>()])!);
+        services.AddSingleton<ISettingsService>(new JsonSettingsService(Path.Combine(_root, "settings.json")));
+        services.AddSingleton<IPlatformService>(new PlatformService(new TrashRecord(Path.Combine(_root, "trash.json")),
+            new XdgDirectories(Path.Combine(Home, ".config"), [], Path.Combine(Home, ".local", "share"), [], []), Home));
+        services.AddSingleton<IFileSystemService>(new FileSystemService());
+        services.AddSingleton<IFileOperationService>(new FileOperationService());
+        services.AddSingleton<IPreviewService>(new PreviewService());
+        services.AddSingleton<ITextFileService>(new TextFileService());
+        services.AddSingleton(Fake<IThemeService>.Of());
+        services.AddSingleton(Fake<IDialogService>.Of());
+        services.AddSingleton(Fake<IClipboardService>.Of());
         Main = services.BuildServiceProvider().GetRequiredService<MainViewModel>();
     }
 
@@ -71,30 +79,9 @@ public sealed class Window : IDisposable
         return path;
     }
 
-    private static IReadOnlyList<FileSystemEntry> Entries(string folder, string which) =>
-        [.. new DirectoryInfo(folder).EnumerateFileSystemInfos()
-            .Where(info => which == "*" || info is DirectoryInfo)
-            .Select(info => new FileSystemEntry(info.Name, info.FullName, info is DirectoryInfo, 0, info.LastWriteTime))];
-
-    private static string Move(string from, string to)
-    {
-        if (Directory.Exists(from)) Directory.Move(from, to);
-        else System.IO.File.Move(from, to);
-        return to;
-    }
-
-    private static IReadOnlyList<(string, string)> Transfer(IReadOnlyList<string> sources, string folder, bool move) =>
-        [.. sources.Select(source =>
-        {
-            string target = Path.Combine(folder, Path.GetFileName(source));
-            if (move) Move(source, target);
-            else System.IO.File.Copy(source, target);
-            return (source, target);
-        })];
-
     public void Dispose()
     {
         Main.OnWindowClosed();
-        Directory.Delete(Folder, true);
+        Directory.Delete(_root, true);
     }
 }

@@ -8,21 +8,19 @@ public class WindowJobsTests
     [Fact]
     public void NavigatingLaysTheCrumbsFromTheRootOrFromTheNamedPlaceAround()
     {
-        using var window = new Window(
-            new RootLocation("Computer", "/", RootLocationKind.Drive),
-            new RootLocation("Bin", "/srv/bin", RootLocationKind.Trash),
-            new RootLocation("Red", "tags:Red", RootLocationKind.Tag));
+        using var window = new Window();
 
-        window.Main.NavigateTo("/home/ann/docs");
-        Assert.Equal([("Computer", "/"), ("home", "/home"), ("ann", "/home/ann"), ("docs", "/home/ann/docs")],
-            window.Main.Breadcrumbs.Select(crumb => (crumb.Name, crumb.FullPath)));
-        Assert.Equal([false, false, false, true], window.Main.Breadcrumbs.Select(crumb => crumb.IsLast));
+        window.Main.NavigateTo(Path.GetDirectoryName(window.File("docs/a.txt"))!);
+        var crumbs = window.Main.Breadcrumbs;
+        Assert.Equal(("File System", "/"), (crumbs[0].Name, crumbs[0].FullPath));
+        Assert.Equal(["home", "work", "docs"], crumbs.TakeLast(3).Select(crumb => crumb.Name));
+        Assert.All(crumbs.Skip(1).Zip(crumbs), pair => Assert.Equal(Path.Combine(pair.Second.FullPath, pair.First.Name), pair.First.FullPath));
+        Assert.Equal([true], crumbs.Where(crumb => crumb.IsLast).Select(crumb => crumb == crumbs[^1]));
         Assert.Equal("docs", window.Main.CurrentFolderName);
 
-        window.Main.NavigateTo("/srv/bin/old");
-        Assert.Equal(["Bin", "old"], window.Main.Breadcrumbs.Select(crumb => crumb.Name));
-        window.Main.NavigateTo("tags:Red");
-        Assert.Equal([("Red", "tags:Red")], window.Main.Breadcrumbs.Select(crumb => (crumb.Name, crumb.FullPath)));
+        window.Main.NavigateTo(Directory.CreateDirectory(Path.Combine(window.Trash, "old")).FullName);
+        Assert.Equal([("Trash", window.Trash), ("old", Path.Combine(window.Trash, "old"))],
+            window.Main.Breadcrumbs.Select(crumb => (crumb.Name, crumb.FullPath)));
     }
 
     [Fact]
@@ -94,7 +92,6 @@ public class WindowJobsTests
     {
         using var window = new Window();
         string a = window.File("a.txt"), there = window.File("into/a.txt");
-        window.Conflicts.Add(new NameConflict(a, there, false, false));
 
         await window.Main.DropAsync([a], Path.GetDirectoryName(there)!, DropAction.Move);
 
