@@ -202,6 +202,7 @@ public partial class App : Application
         services.AddSingleton<IPreviewService, PreviewService>();
         services.AddSingleton<ITextFileService, TextFileService>();
         services.AddSingleton<IThemeService, ThemeService>();
+        services.AddSingleton<IClipboardService>(new ClipboardService(() => ActiveWindow));
         services.AddSingleton(new UpdateState(CurrentVersion, TimeProvider.System));
         services.AddSingleton<IUpdateService, UpdateService>();
         services.AddSingleton<IThumbnailService>(_ => ThumbnailService.ForThisSystem());
