@@ -75,51 +75,54 @@ public partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-        {
-            _desktop = desktop;
-            _startedAt = System.Diagnostics.Stopwatch.StartNew();
-            _services = CreateServices();
-            var dialogs = _services.GetRequiredService<IDialogService>();
-            var errors = new ErrorReporter(Program.ErrorLog, () => ActiveWindow, CopyText, () => desktop.Shutdown(),
-                details => dialogs.ShowReportProblem(details));
-            errors.Install();
-
-            // A colour given through TORLEVAN_ACCENT wins; else the system's, where the selection follows it.
-            IAccentSource? accent = FixedAccent.FromEnvironment(Environment.GetEnvironmentVariable);
-            if (accent is null && PlatformUi.SelectionFollowsSystemAccent && PlatformSettings is { } platformSettings)
-                accent = new PlatformAccent(platformSettings);
-            _accent = new SystemAccent(Resources, accent, PlatformUi.FocusRingInAccent);
-            _accent.Start();
-
-            var settings = _services.GetRequiredService<ISettingsService>();
-            _services.GetRequiredService<IThemeService>().Apply(settings.Load().Theme);
-
-            var session = _services.GetRequiredService<WindowSession>();
-            session.IsFirstInstance = Program.InstanceLock is not null;
-            desktop.ShutdownMode = AppLifetimeRules.ShutdownModeFor(session);
-            // Only the copy holding the instance lock listens: a second launch hands its folder over to it.
-            if (Program.InstanceLock is not null)
-            {
-                var channel = InstanceChannel.Listen(InstanceChannel.DefaultName, paths =>
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                    {
-                        if (paths.Count == 0) OpenNewWindowFromOutside();
-                        else OpenFromOutside(paths, reveal: false);
-                    }));
-                desktop.Exit += (_, _) => channel.Dispose();
-            }
-
-            OpenFirstWindows(session);
-
-            StartWatchdog(desktop);
-            Avalonia.Threading.Dispatcher.UIThread.Post(CheckForUpdatesInBackground, Avalonia.Threading.DispatcherPriority.Background);
-            errors.ShowLastCrash();
-            if (WelcomeViewModel.ShouldShowAtStartup(settings.Load(), IsSelfTest) &&
-                (ActiveWindow as MainWindow)?.Tabs?.SelectedTab is { } tab)
-                dialogs.ShowWelcome(tab);
-        }
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) Start(desktop);
         base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>The services, the accent and theme, the instance channel and the first windows, in <paramref name="desktop"/>.</summary>
+    internal void Start(IClassicDesktopStyleApplicationLifetime desktop)
+    {
+        _desktop = desktop;
+        _startedAt = System.Diagnostics.Stopwatch.StartNew();
+        _services = CreateServices();
+        var dialogs = _services.GetRequiredService<IDialogService>();
+        var errors = new ErrorReporter(Program.ErrorLog, () => ActiveWindow, CopyText, () => desktop.Shutdown(),
+            details => dialogs.ShowReportProblem(details));
+        errors.Install();
+
+        // A colour given through TORLEVAN_ACCENT wins; else the system's, where the selection follows it.
+        IAccentSource? accent = FixedAccent.FromEnvironment(Environment.GetEnvironmentVariable);
+        if (accent is null && PlatformUi.SelectionFollowsSystemAccent && PlatformSettings is { } platformSettings)
+            accent = new PlatformAccent(platformSettings);
+        _accent = new SystemAccent(Resources, accent, PlatformUi.FocusRingInAccent);
+        _accent.Start();
+
+        var settings = _services.GetRequiredService<ISettingsService>();
+        _services.GetRequiredService<IThemeService>().Apply(settings.Load().Theme);
+
+        var session = _services.GetRequiredService<WindowSession>();
+        session.IsFirstInstance = Program.InstanceLock is not null;
+        desktop.ShutdownMode = AppLifetimeRules.ShutdownModeFor(session);
+        // Only the copy holding the instance lock listens: a second launch hands its folder over to it.
+        if (Program.InstanceLock is not null)
+        {
+            var channel = InstanceChannel.Listen(InstanceChannel.DefaultName, paths =>
+                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                {
+                    if (paths.Count == 0) OpenNewWindowFromOutside();
+                    else OpenFromOutside(paths, reveal: false);
+                }));
+            desktop.Exit += (_, _) => channel.Dispose();
+        }
+
+        OpenFirstWindows(session);
+
+        StartWatchdog(desktop);
+        Avalonia.Threading.Dispatcher.UIThread.Post(CheckForUpdatesInBackground, Avalonia.Threading.DispatcherPriority.Background);
+        errors.ShowLastCrash();
+        if (WelcomeViewModel.ShouldShowAtStartup(settings.Load(), IsSelfTest) &&
+            (ActiveWindow as MainWindow)?.Tabs?.SelectedTab is { } tab)
+            dialogs.ShowWelcome(tab);
     }
 
     /// <summary>Is the program driven by a test script rather than a person?</summary>

@@ -1,0 +1,56 @@
+using System.Reflection;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using TorleVan.Core.Models;
+using TorleVan.Desktop;
+using TorleVan.Desktop.Views;
+using TorleVan.Infrastructure;
+
+namespace TorleVan.Tests.Desktop;
+
+public class StartTests
+{
+    private static readonly PropertyInfo HeldLock =
+        typeof(Program).GetProperty(nameof(Program.InstanceLock), BindingFlags.NonPublic | BindingFlags.Static)!;
+
+    /// <summary>Lets the UI thread run until the condition holds, for at most ten seconds.</summary>
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition() && waited < 10_000; waited += 50) await Task.Delay(50);
+        Assert.True(condition());
+    }
+
+    [AvaloniaFact]
+    public async Task The_program_opens_on_home_and_a_second_start_opens_the_folder_it_hands_over()
+    {
+        var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        var documents = Directory.CreateDirectory(Path.Combine(home, "Documents")).FullName;
+        File.WriteAllText(Path.Combine(home, "notes.txt"), "");
+        // No update check reaches for the network.
+        new JsonSettingsService(JsonSettingsService.DefaultFilePath).Save(new AppSettings { CheckForUpdatesAutomatically = false });
+        // This copy holds the instance lock, as a first start does.
+        using var instanceLock = InstanceLock.TryAcquire(InstanceLock.DefaultFilePath);
+        HeldLock.SetValue(null, instanceLock);
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+        try
+        {
+            ((App)Application.Current!).Start(lifetime);
+
+            var tab = Assert.IsType<MainWindow>(lifetime.MainWindow).Tabs!.SelectedTab!;
+            await Until(() => tab.FileList.Items.Any(item => item.Name == "notes.txt"));
+            Assert.Equal(home, tab.CurrentPath);
+
+            // What a second start sends, from another thread as from another process.
+            Assert.True(await Task.Run(() => InstanceChannel.TrySend(InstanceChannel.DefaultName, [documents], TimeSpan.FromSeconds(5))));
+            // The start window, untouched and just opened, is the one that goes there.
+            await Until(() => tab.Shows(documents));
+        }
+        finally
+        {
+            lifetime.MainWindow?.Close();
+            HeldLock.SetValue(null, null);
+        }
+    }
+}
