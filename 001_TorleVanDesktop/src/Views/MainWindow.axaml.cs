@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Avalonia;
+using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls.Primitives;
@@ -727,9 +728,9 @@ public partial class MainWindow : Window
                 SortColumnsByMember.TryGetValue(member, out var sort) && sort == list.SortColumn) is not { } column)
             return;
         column.CustomSortComparer = FileItemComparers.For(list.SortColumn);
-        FilesGrid.Sorting -= OnGridSorting;
-        column.Sort(list.SortDescending ? ListSortDirection.Descending : ListSortDirection.Ascending);
-        FilesGrid.Sorting += OnGridSorting;
+        FilesGrid.CollectionView.SortDescriptions.Clear();
+        FilesGrid.CollectionView.SortDescriptions.Add(DataGridSortDescription.FromComparer(column.CustomSortComparer,
+            list.SortDescending ? ListSortDirection.Descending : ListSortDirection.Ascending));
     }
 
     // A click on a header sorts the tab's list; the grid then shows that order.
