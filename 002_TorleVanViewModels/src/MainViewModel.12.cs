@@ -38,7 +38,10 @@ public partial class MainViewModel
                 : await AskAboutNameConflictsAsync(sources, destination, move);
             // No answer means the user stopped before anything happened.
             if (choices is null)
+            {
+                IsBusy = false;
                 return (false, []);
+            }
 
             // What a Replace overwrites goes to the trash, so undo can bring it back; what cannot
             // go there is set aside and removed only once the transfer has arrived.
@@ -50,13 +53,19 @@ public partial class MainViewModel
             var work = _fileOperations.TransferAsync(sources, destination, move, choices,
                 new Progress<FileOperationProgress>(operation.Update), cancellation.Token);
             _ = ShowProgressWindowLaterAsync(work, operation);
-            done = [.. (await work).Select(pair => (pair.SourcePath, pair.ResultPath))];
+            var renamed = await work;
+            // The service names only the items an answer renamed; the others arrived under their
+            // own names, except those skipped.
+            done = [.. sources.Select(Path.TrimEndingDirectorySeparator)
+                .Select(source => (source, target: Path.Combine(destination, Path.GetFileName(source))))
+                .Where(pair => choices[pair.target] != NameConflictChoice.Skip)
+                .Select(pair => (pair.source, renamed.FirstOrDefault(r => r.SourcePath == pair.source).ResultPath ?? pair.target))];
             ClearStatus();
         }
-        catch (FileOperationCanceledException e)
+        catch (OperationCanceledException e)
         {
             // A stop keeps what was done; the rest is left as it was.
-            done = e.Completed;
+            done = (e as FileOperationCanceledException)?.Completed ?? [];
             ClearStatus();
         }
         catch (FileOperationFailedException e)
