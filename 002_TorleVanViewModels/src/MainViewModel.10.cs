@@ -158,8 +158,8 @@ public partial class MainViewModel : ViewModelBase
                 await _fileOperations.MoveItemAsync(
                     to,
                     from,
-                    moved.SourceFolders.FirstOrDefault(folder => string.Equals(
-                        Path.GetDirectoryName(from), folder, StringComparison.OrdinalIgnoreCase)));
+                    moved.SourceFolders.FirstOrDefault(folder => PathText.IsSameOrInside(
+                        Path.GetDirectoryName(from) ?? from, folder)));
             }
             catch (Exception e) when (IsFileFailure(e) && i < moves.Count - 1)
             {

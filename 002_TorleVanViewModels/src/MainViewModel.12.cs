@@ -53,13 +53,8 @@ public partial class MainViewModel
             var work = _fileOperations.TransferAsync(sources, destination, move, choices,
                 new Progress<FileOperationProgress>(operation.Update), cancellation.Token);
             _ = ShowProgressWindowLaterAsync(work, operation);
-            var renamed = await work;
-            // The service names only the items an answer renamed; the others arrived under their
-            // own names, except those skipped.
-            done = [.. sources.Select(Path.TrimEndingDirectorySeparator)
-                .Select(source => (source, target: Path.Combine(destination, Path.GetFileName(source))))
-                .Where(pair => choices[pair.target] != NameConflictChoice.Skip)
-                .Select(pair => (pair.source, renamed.FirstOrDefault(r => r.SourcePath == pair.source).ResultPath ?? pair.target))];
+            // A pair for each item done, a merged folder's items one by one.
+            done = [.. await work];
             ClearStatus();
         }
         catch (OperationCanceledException e)

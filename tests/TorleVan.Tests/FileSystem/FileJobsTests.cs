@@ -52,6 +52,24 @@ public sealed class FileJobsTests
     }
 
     [Fact]
+    public async Task UndoOfAMergedMoveLeavesTheDestinationsOwnItems()
+    {
+        using var window = new FileWindow { Cut = true, Answer = NameConflictAnswer.Merge };
+        window.File("a/x/moved.txt");
+        window.File("b/x/own.txt");
+        window.Clipboard.Add(window.Path("a/x"));
+        await window.OpenAsync("b");
+        await window.Main.PasteCommand.ExecuteAsync(null);
+        Assert.True(File.Exists(window.Path("b/x/moved.txt")));
+
+        await window.Main.UndoCommand.ExecuteAsync(null);
+
+        Assert.True(File.Exists(window.Path("a/x/moved.txt")));
+        Assert.True(File.Exists(window.Path("b/x/own.txt")));
+        Assert.False(File.Exists(window.Path("a/x/own.txt")));
+    }
+
+    [Fact]
     public async Task RenameRefusesANameAlreadyTaken()
     {
         using var window = new FileWindow();
