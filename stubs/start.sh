@@ -13,7 +13,8 @@ export TORLEVAN_STANDIN_AI_KEY="${TORLEVAN_STANDIN_AI_KEY:-stand-in-key}" TORLEV
 export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 
 missing=()
-for package in xvfb fonts-dejavu-core libice6 libsm6 libfontconfig1 openssl xdg-utils ca-certificates; do
+for package in xvfb fonts-dejavu-core libice6 libsm6 libfontconfig1 openssl xdg-utils ca-certificates \
+	xterm dbus gvfs gvfs-backends gvfs-fuse samba; do
 	dpkg-query -W -f='${Status}' "$package" 2>/dev/null | grep -q 'ok installed' || missing+=("$package")
 done
 if [ ${#missing[@]} -gt 0 ]; then
@@ -49,6 +50,36 @@ export SSL_CERT_FILE="$state/trust.pem"
 grep -q '# TorleVan stand-in' /etc/hosts || echo "127.0.0.1 $hosts # TorleVan stand-in" >> /etc/hosts
 
 export PATH="$repo/stubs/bin:$PATH"
+
+# A session bus, so gio can mount and eject (gvfsd starts from the bus).
+if [ -z "${DBUS_SESSION_BUS_ADDRESS:-}" ]; then
+	export XDG_RUNTIME_DIR="${XDG_RUNTIME_DIR:-$state/runtime}"
+	mkdir -p "$XDG_RUNTIME_DIR" && chmod 700 "$XDG_RUNTIME_DIR"
+	read -r DBUS_SESSION_BUS_ADDRESS bus_pid < <(dbus-daemon --session --fork --print-address=1 --print-pid=1 | paste -s -d ' ')
+	export DBUS_SESSION_BUS_ADDRESS; started+=("$bus_pid")
+fi
+
+# A guest share on loopback for "Connect to server": smb://localhost/share.
+if ! (exec 3<>/dev/tcp/127.0.0.1/445) 2>/dev/null; then
+	mkdir -p "$state/share" "$state/samba"
+	cat > "$state/smb.conf" <<CONF
+[global]
+interfaces = lo
+bind interfaces only = yes
+map to guest = Bad User
+guest account = root
+lock directory = $state/samba
+state directory = $state/samba
+cache directory = $state/samba
+private dir = $state/samba
+pid directory = $state/samba
+[share]
+path = $state/share
+guest ok = yes
+read only = no
+CONF
+	smbd --foreground --no-process-group -s "$state/smb.conf" >/dev/null 2>&1 & started+=($!)
+fi
 
 # The stand-in server, unless an earlier run's is still answering.
 if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
