@@ -1,0 +1,130 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TorleVan.Core.Models;
+using TorleVan.Desktop;
+using TorleVan.Desktop.Services;
+using TorleVan.Desktop.Views;
+using TorleVan.Infrastructure;
+using TorleVan.Infrastructure.FileSystem;
+using TorleVan.Infrastructure.Platform;
+using TorleVan.Infrastructure.Previews;
+using TorleVan.ViewModels;
+
+namespace TorleVan.Tests.Windows;
+
+/// <summary>The main window on the real view models, over a temporary folder of its own.</summary>
+public sealed class MainWindowTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("mainwindow").FullName;
+    private readonly string _folder;
+
+    public MainWindowTests()
+    {
+        _folder = Directory.CreateDirectory(Path.Combine(_root, "listed")).FullName;
+        Directory.CreateDirectory(Path.Combine(_folder, "sub"));
+        File.WriteAllText(Path.Combine(_folder, "alpha.txt"), "a");
+        File.WriteAllText(Path.Combine(_folder, "beta.txt"), "bb");
+    }
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private (MainWindow Window, WindowViewModel Tabs) Open()
+    {
+        var settings = new JsonSettingsService(Path.Combine(_root, "settings.json"));
+        var platform = new PlatformService(new TrashRecord(Path.Combine(_root, "trash.json")));
+        var fileSystem = new FileSystemService();
+        var places = new SpecialFolders(platform, settings: settings);
+        var dialogs = new DialogService(() => null, _ => { }, _ => { }, null!, null!, null!, null!, null!, null!);
+        MainViewModel CreateTab() => new(fileSystem, platform, new ThemeService(), settings, places,
+            new FileOperationService(), new FileClipboard(new ClipboardService(() => null)), dialogs, new FileListViewModel(fileSystem, places),
+            new PreviewPaneViewModel(new PreviewService(), new TextFileService()),
+            new PreviewPaneViewModel(new PreviewService(), new TextFileService()));
+        var tabs = new WindowViewModel(CreateTab, _folder);
+        var window = new MainWindow { Tabs = tabs };
+        window.Show();
+        Until(() => tabs.SelectedTab!.FileList.Items.Count == 3);
+        return (window, tabs);
+    }
+
+    private static void Until(Func<bool> done)
+    {
+        var until = DateTime.UtcNow.AddSeconds(10);
+        while (!done() && DateTime.UtcNow < until)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(5);
+        }
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(done());
+    }
+
+    private static string[] Names(Control view) =>
+        view.GetVisualDescendants().OfType<TextBlock>()
+            .Where(text => text.IsEffectivelyVisible && text.Text is "alpha.txt" or "beta.txt" or "sub")
+            .Select(text => text.Text!).Order().ToArray();
+
+    [AvaloniaFact]
+    public void ListsTheFolderInBothViews()
+    {
+        var (window, tabs) = Open();
+
+        Assert.Equal(["alpha.txt", "beta.txt", "sub"], Names(window.FilesGrid));
+        tabs.SelectedTab!.ShowIconsCommand.Execute(null);
+        Until(() => window.FilesIcons.IsVisible);
+        Assert.Equal(["alpha.txt", "beta.txt", "sub"], Names(window.FilesIcons));
+        Assert.False(window.FilesGrid.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void RenameKeyStartsRenamingTheSelectedItem()
+    {
+        var (window, tabs) = Open();
+        var list = tabs.SelectedTab!.FileList;
+        var alpha = list.Items.Single(item => item.Name == "alpha.txt");
+
+        list.SelectedItems = [alpha];
+        Until(() => window.FilesGrid.SelectedItem == alpha);
+        window.FilesGrid.Focus();
+        window.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
+
+        Until(() => alpha.IsRenaming);
+    }
+
+    [AvaloniaFact]
+    public void TabKeysOpenAndCloseATab()
+    {
+        var (window, tabs) = Open();
+        var first = tabs.SelectedTab;
+
+        window.KeyPress(Key.T, RawInputModifiers.Control, PhysicalKey.T, "t");
+        Until(() => tabs.Tabs.Count == 2 && window.DataContext == tabs.SelectedTab && tabs.SelectedTab != first);
+        Assert.Equal(2, window.TabStrip.GetVisualDescendants().OfType<Border>().Count(border => border.Classes.Contains("tab")));
+
+        window.KeyPress(Key.W, RawInputModifiers.Control, PhysicalKey.W, "w");
+        Until(() => tabs.Tabs.Count == 1 && window.DataContext == first);
+    }
+
+    [AvaloniaFact]
+    public void HeaderClickSortsTheListAndShowsItInTheGrid()
+    {
+        var (window, tabs) = Open();
+        var list = tabs.SelectedTab!.FileList;
+        var header = window.FilesGrid.GetVisualDescendants().OfType<DataGridColumnHeader>()
+            .Single(header => Equals(header.Content, PlatformUi.SortSizeHeader));
+        var middle = header.TranslatePoint(new Point(header.Bounds.Width / 2, header.Bounds.Height / 2), window)!.Value;
+
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseUp(middle, MouseButton.Left);
+
+        Until(() => list.SortColumn == SortColumn.Size);
+        Until(() => header.Classes.Contains(list.SortDescending ? ":sortdescending" : ":sortascending"));
+        Assert.Equal(list.Items.Select(item => item.Name),
+            window.FilesGrid.CollectionView!.Cast<FileItemViewModel>().Select(item => item.Name));
+    }
+}
