@@ -116,6 +116,9 @@ public partial class App : Application
         }
 
         OpenFirstWindows(session);
+        // macOS keeps running with no window; clicking the Dock icon then asks for one.
+        if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatable)
+            activatable.Activated += (_, e) => { if (AppLifetimeRules.OpensWindowOn(e.Kind, session)) OpenWindowIfNoneIsOpen(); };
 
         StartWatchdog(desktop);
         Avalonia.Threading.Dispatcher.UIThread.Post(CheckForUpdatesInBackground, Avalonia.Threading.DispatcherPriority.Background);
