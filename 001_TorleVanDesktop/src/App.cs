@@ -201,9 +201,14 @@ public partial class App : Application
         var record = new TrashRecord(TrashRecord.DefaultFilePath);
         services.AddSingleton<ISettingsService>(new JsonSettingsService(JsonSettingsService.DefaultFilePath));
         services.AddSingleton<IPlatformService>(new PlatformService(record));
-        services.AddSingleton<IFileSystemService>(provider => new RecordedTrashFileSystemService(new FileSystemService(),
-            provider.GetRequiredService<IPlatformService>().GetRootLocations().FirstOrDefault(root => root.Kind == RootLocationKind.Trash)?.FullPath ?? "",
-            record));
+        services.AddSingleton<IFileSystemService>(provider =>
+        {
+            IFileSystemService files = new RecordedTrashFileSystemService(new FileSystemService(),
+                provider.GetRequiredService<IPlatformService>().GetRootLocations().FirstOrDefault(root => root.Kind == RootLocationKind.Trash)?.FullPath ?? "",
+                record);
+            // The tags' folders (tags:Red) list what carries each colour.
+            return provider.GetService<ITagService>() is { } tags ? new TagFolderFileSystemService(files, tags) : files;
+        });
         services.AddSingleton<IFileOperationService>(provider => new FileOperationService(provider.GetService<ITagService>()));
         services.AddSingleton<IPreviewService, PreviewService>();
         services.AddSingleton<ITextFileService, TextFileService>();

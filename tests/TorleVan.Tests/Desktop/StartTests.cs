@@ -46,6 +46,14 @@ public class StartTests
             Assert.True(await Task.Run(() => InstanceChannel.TrySend(InstanceChannel.DefaultName, [documents], TimeSpan.FromSeconds(5))));
             // The start window, untouched and just opened, is the one that goes there.
             await Until(() => tab.Shows(documents));
+
+            // A colour tag's folder, as the composition joins it, lists what carries the tag.
+            var tags = new TorleVan.Infrastructure.Tags.LinuxTagService();
+            var notes = Path.Combine(home, "notes.txt");
+            tags.SetTags(notes, [tags.ColorTag(TagColor.Red)]);
+            tab.NavigateTo(TagFolders.PathFor(TagColor.Red));
+            await Until(() => tab.FileList.CurrentPath == TagFolders.PathFor(TagColor.Red) && !tab.FileList.IsLoading);
+            Assert.Equal([notes], tab.FileList.Items.Select(item => item.FullPath));
         }
         finally
         {
