@@ -450,6 +450,10 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void ShowUpdate() => _dialogs.ShowUpdates(Updates?.Latest);
 
+    /// <summary>Open the update dialog, which looks for the newest release.</summary>
+    [RelayCommand]
+    private void CheckForUpdates() => _dialogs.ShowUpdates();
+
     /// <summary>Open the current folder in a new window.</summary>
     [RelayCommand]
     private void NewWindow() { if (CurrentPath is { } path) _dialogs.OpenWindow(path); }
