@@ -142,6 +142,9 @@ internal sealed class Program
         => AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .With(new MacOSPlatformOptions { DisableDefaultApplicationMenuItems = true })
+            // Without an xdg-desktop-portal, Avalonia's portal storage provider never answers, and every
+            // path it is asked for (Copy, Cut, a drag) waits forever; GTK's, or the managed one, answers.
+            .With(new X11PlatformOptions { UseDBusFilePicker = false })
             .WithInterFont()
             .LogToTrace();
 }

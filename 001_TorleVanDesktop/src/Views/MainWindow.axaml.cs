@@ -102,10 +102,12 @@ public partial class MainWindow : Window
             view.AddHandler(PointerReleasedEvent, OnFilesPointerReleased, RoutingStrategies.Tunnel);
             // A marquee without capture would keep selecting after the button is gone.
             view.PointerCaptureLost += (_, _) => EndMarquee();
+            DragDrop.SetAllowDrop(view, true);
             DragDrop.AddDragOverHandler(view, OnFilesDragOver);
             DragDrop.AddDragLeaveHandler(view, (_, _) => SetDropTargetRow(null));
             DragDrop.AddDropHandler(view, OnFilesDrop);
         }
+        DragDrop.SetAllowDrop(FolderTree, true);
         DragDrop.AddDragOverHandler(FolderTree, OnTreeDragOver);
         DragDrop.AddDropHandler(FolderTree, OnTreeDrop);
 
@@ -115,6 +117,7 @@ public partial class MainWindow : Window
         TabStrip.AddHandler(PointerMovedEvent, OnTabStripPointerMoved);
         TabStrip.AddHandler(PointerReleasedEvent, OnTabStripPointerReleased);
         TabStrip.PointerCaptureLost += (_, _) => EndTabDrag();
+        DragDrop.SetAllowDrop(TabStrip, true);
         DragDrop.AddDragOverHandler(TabStrip, OnTabStripDragOver);
         DragDrop.AddDragLeaveHandler(TabStrip, (_, _) => HoverTab(null));
         DragDrop.AddDropHandler(TabStrip, OnTabStripDrop);

@@ -4,6 +4,9 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
+using Avalonia.Platform.Storage;
+using System.Reflection;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TorleVan.Core.Models;
@@ -126,5 +129,36 @@ public sealed class MainWindowTests : IDisposable
         Until(() => header.Classes.Contains(list.SortDescending ? ":sortdescending" : ":sortascending"));
         Assert.Equal(list.Items.Select(item => item.Name),
             window.FilesGrid.CollectionView!.Cast<FileItemViewModel>().Select(item => item.Name));
+    }
+
+    [AvaloniaFact]
+    public void AFileDroppedOnAFolderRowMovesIntoIt()
+    {
+        var (window, _) = Open();
+        var sub = window.FilesGrid.GetVisualDescendants().OfType<TextBlock>().First(text => text.Text == "sub");
+        var over = sub.TranslatePoint(new Point(sub.Bounds.Width / 2, sub.Bounds.Height / 2), window)!.Value;
+        var data = new DataTransfer();
+        data.Add(DataTransferItem.CreateFile(DroppedFile.At(Path.Combine(_folder, "alpha.txt"))));
+
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+            window.DragDrop(over, step, data, DragDropEffects.Copy | DragDropEffects.Move, RawInputModifiers.None);
+
+        Until(() => File.Exists(Path.Combine(_folder, "sub", "alpha.txt")));
+    }
+
+    /// <summary>A file dragged in from outside: only its path is read.</summary>
+    public class DroppedFile : DispatchProxy
+    {
+        private string _path = "";
+
+        public static IStorageFile At(string path)
+        {
+            var file = Create<IStorageFile, DroppedFile>();
+            ((DroppedFile)(object)file)._path = path;
+            return file;
+        }
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+            method!.Name == "get_Path" ? new Uri(_path) : method.Name == "get_Name" ? Path.GetFileName(_path) : null;
     }
 }
