@@ -26,6 +26,8 @@ public partial class AskPaneView : UserControl
     {
         InitializeComponent();
         QuestionBox.AddHandler(KeyDownEvent, OnQuestionKeyDown, RoutingStrategies.Tunnel);
+        // While a question is answered, its turn and the words arriving stay in view.
+        Answers.ScrollChanged += (_, e) => { if (e.ExtentDelta.Y > 0 && _viewModel?.IsBusy == true) Answers.ScrollToEnd(); };
     }
 
     /// <summary>Raised when the keyboard should go back to the file list.</summary>
