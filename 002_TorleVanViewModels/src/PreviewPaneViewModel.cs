@@ -150,6 +150,12 @@ public partial class PreviewPaneViewModel : ViewModelBase
 				return;
 			}
 
+			if (document == TextDocument.NonText)
+			{
+				EditError = "This file can't be edited as text.";
+				return;
+			}
+
 			// Set only after the read, so a failed load leaves the pane out of editing with the
 			// error shown.
 			_document = document;

@@ -103,6 +103,19 @@ public sealed class PreviewPaneTests : IDisposable
     }
 
     [Fact]
+    public async Task TextThatIsNotInItsEncodingIsNotOpenedForEditing()
+    {
+        var path = Path.Combine(_folder, "latin.txt");
+        File.WriteAllBytes(path, [(byte)'c', (byte)'a', (byte)'f', 0xE9]);
+        await _pane.ShowAsync([Item(path)]);
+
+        await _pane.EditCommand.ExecuteAsync(null);
+
+        Assert.False(_pane.IsEditing);
+        Assert.NotNull(_pane.EditError);
+    }
+
+    [Fact]
     public async Task SavingOverAFileChangedOnDiskIsRefusedAndEditingGoesOn()
     {
         var path = Path.Combine(_folder, "notes.txt");
