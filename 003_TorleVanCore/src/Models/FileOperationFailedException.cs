@@ -7,10 +7,10 @@ namespace TorleVan.Core.Models;
 /// </summary>
 public sealed class FileOperationFailedException : System.IO.IOException
 {
-    public FileOperationFailedException(string message, IReadOnlyList<(string Source, string Target)>? completed = null, System.Exception? inner = null)
+    public FileOperationFailedException(string message, IReadOnlyList<(string Source, string Target)> completed, System.Exception inner)
         : base(message, inner)
     {
-        Completed = completed ?? [];
+        Completed = completed;
     }
 
     /// <summary>
