@@ -10,13 +10,13 @@ public static class ByteSizeFormatter
     /// <summary>For example 1 gives "1 byte", 1536 gives "1.5 KB" and 20480 gives "20 KB".</summary>
     public static string Format(long bytes)
     {
-        if (Math.Abs(bytes) < 1024)
+        if (bytes < 1024)
             return bytes.ToString("N0", CultureInfo.CurrentCulture) + (bytes == 1 ? " byte" : " bytes");
 
         double value = bytes;
         int unit = -1;
-        do { value /= 1024; unit++; } while (Math.Abs(value) >= 1024 && unit < Units.Length - 1);
+        do { value /= 1024; unit++; } while (value >= 1024 && unit < Units.Length - 1);
         // One decimal under ten, where it still says something; whole numbers above.
-        return value.ToString(Math.Abs(value) < 10 ? "0.#" : "N0", CultureInfo.CurrentCulture) + " " + Units[unit];
+        return value.ToString(value < 10 ? "0.#" : "N0", CultureInfo.CurrentCulture) + " " + Units[unit];
     }
 }
