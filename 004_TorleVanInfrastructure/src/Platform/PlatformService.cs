@@ -5,6 +5,7 @@ using System.Runtime.Versioning;
 using System.Text;
 using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
+using TorleVan.Infrastructure.Ai.Context;
 using TorleVan.Infrastructure.FileSystem;
 
 namespace TorleVan.Infrastructure.Platform;
@@ -366,8 +367,9 @@ public sealed class PlatformService : IPlatformService
         var home = Path.GetDirectoryName(TrashPath)!;
         Directory.CreateDirectory(home);
         var mounts = Mounts();
-        var top = MountOf(mounts, RealPath(Path.GetDirectoryName(path) ?? path));
-        if (top == MountOf(mounts, RealPath(home))) return (home, null);
+        var folder = Path.GetDirectoryName(path) ?? path;
+        var top = MountOf(mounts, RealPaths.OfFolder(folder) ?? folder);
+        if (top == MountOf(mounts, RealPaths.OfFolder(home) ?? home)) return (home, null);
         var shared = Path.Combine(top, ".Trash");
         if (Directory.Exists(shared) && new DirectoryInfo(shared).LinkTarget == null
             && File.GetUnixFileMode(shared).HasFlag(UnixFileMode.StickyBit))
@@ -482,20 +484,6 @@ public sealed class PlatformService : IPlatformService
         }
     }
 
-    private static string RealPath(string path)
-    {
-        var resolved = realpath(path, 0);
-        if (resolved == 0) return path;
-        try { return Marshal.PtrToStringUTF8(resolved) ?? path; }
-        finally { free(resolved); }
-    }
-
     [DllImport("libc")]
     private static extern uint getuid();
-
-    [DllImport("libc")]
-    private static extern nint realpath([MarshalAs(UnmanagedType.LPUTF8Str)] string path, nint resolved);
-
-    [DllImport("libc")]
-    private static extern void free(nint pointer);
 }
