@@ -86,10 +86,6 @@ public sealed class JsonSettingsService(string filePath) : ISettingsService
         }
         var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (OperatingSystem.IsMacOS()) return Path.Combine(home, "Library", "Application Support");
-        // A relative XDG_CONFIG_HOME is ignored in favour of ~/.config.
-        var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-        return string.IsNullOrEmpty(config) || !Path.IsPathFullyQualified(config)
-            ? Path.Combine(home, ".config")
-            : config;
+        return Platform.XdgDirectories.GetRootedEnvironmentPath("XDG_CONFIG_HOME") ?? Path.Combine(home, ".config");
     }
 }
