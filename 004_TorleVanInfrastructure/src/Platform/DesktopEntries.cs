@@ -13,8 +13,6 @@ internal sealed record DesktopEntry(string Id, string Path, string Name, string 
 /// </summary>
 internal static class DesktopEntries
 {
-    private const string EntrySection = "[Desktop Entry]";
-
     /// <summary>The type whose glob in <c>mime/globs2</c> matches the name with the highest weight, then the longest glob.</summary>
     public static string MimeType(XdgDirectories dirs, string path)
     {
@@ -106,7 +104,7 @@ internal static class DesktopEntries
         {
             foreach (var line in LinuxDefaultFileViewer.ReadLines(file).Select(line => line.Trim()))
             {
-                if (line.StartsWith('[')) inEntry = line == EntrySection;
+                if (line.StartsWith('[')) inEntry = line == LinuxDefaultFileViewer.EntrySection;
                 else if (inEntry && !line.StartsWith('#') && line.IndexOf('=') is var at and > 0)
                     keys.TryAdd(line[..at].Trim(), Unescape(line[(at + 1)..].Trim()));
             }
@@ -218,7 +216,5 @@ internal static class DesktopEntries
     private static IEnumerable<string> MimeAppsLists(XdgDirectories dirs) =>
         dirs.ConfigDirs.Prepend(dirs.ConfigHome)
             .Concat(DataFolders(dirs).Select(dir => System.IO.Path.Combine(dir, "applications")))
-            .SelectMany(dir => dirs.CurrentDesktops
-                .Select(desktop => System.IO.Path.Combine(dir, $"{desktop.ToLowerInvariant()}-mimeapps.list"))
-                .Append(System.IO.Path.Combine(dir, "mimeapps.list")));
+            .SelectMany(dir => LinuxDefaultFileViewer.MimeAppsLists(dirs, dir));
 }

@@ -74,7 +74,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
     /// </summary>
     internal const string MarkerKey = "X-TorleVan-Default";
     private const string DefaultsSection = "[Default Applications]";
-    private const string EntrySection = "[Desktop Entry]";
+    internal const string EntrySection = "[Desktop Entry]";
     private const string TryExecKey = "TryExec=";
 
     private readonly XdgDirectories _dirs;
@@ -400,11 +400,11 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
         {
             var lists = new List<string>();
             foreach (var dir in new[] { _dirs.ConfigHome }.Concat(_dirs.ConfigDirs))
-                lists.AddRange(MimeAppsLists(dir));
+                lists.AddRange(MimeAppsLists(_dirs, dir));
             var dataDirs = new[] { _dirs.DataHome }.Concat(_dirs.DataDirs).ToList();
             foreach (var dir in dataDirs)
             {
-                lists.AddRange(MimeAppsLists(Path.Combine(dir, "applications")));
+                lists.AddRange(MimeAppsLists(_dirs, Path.Combine(dir, "applications")));
                 lists.Add(Path.Combine(dir, "applications", "defaults.list"));
             }
             // Lists come first, user before system, then mimeinfo.cache; the first id whose
@@ -427,7 +427,7 @@ public sealed class LinuxDefaultFileViewer : IDefaultFileViewer
         return null;
     }
 
-    private IEnumerable<string> MimeAppsLists(string dir) => _dirs.CurrentDesktops
+    internal static IEnumerable<string> MimeAppsLists(XdgDirectories dirs, string dir) => dirs.CurrentDesktops
         .Select(desktop => Path.Combine(dir, $"{desktop.ToLowerInvariant()}-mimeapps.list"))
         .Append(Path.Combine(dir, "mimeapps.list"));
 
