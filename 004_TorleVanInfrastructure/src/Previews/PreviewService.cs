@@ -23,7 +23,6 @@ public sealed class PreviewService : IPreviewService
     internal const int MaxRows = 500, MaxColumns = 100, MaxBlocks = 2000, MaxEntries = 1000;
 
     private static readonly HashSet<string> Markdown = new() { ".md", ".markdown" };
-    private static readonly HashSet<string> Word = new() { ".docx", ".docm", ".dotx" };
     private static readonly HashSet<string> Sheets = new()
         { ".xlsx", ".xlsm", ".xlsb", ".xls", ".csv", ".tsv" };
     private static readonly HashSet<string> Video = new()
@@ -61,7 +60,7 @@ public sealed class PreviewService : IPreviewService
                 return PdfPreviewProvider.Open(path) is { } document
                     ? new PagedPreview(document)
                     : new NoPreview("This PDF can't be opened.");
-            if (Word.Contains(extension)) return ReadWord(path, cancellationToken);
+            if (DocumentText.Word.Contains(extension)) return ReadWord(path, cancellationToken);
             if (Sheets.Contains(extension)) return ReadSheets(path, extension, cancellationToken);
             if (extension == ".zip") return ReadZip(path, cancellationToken);
             return ReadText(path, extension);

@@ -47,7 +47,7 @@ internal static class DocumentText
     public const long MaxUnpackedPartBytes = 50L * 1024 * 1024;
 
     /// <summary>Extensions of each document kind read.</summary>
-    private static readonly HashSet<string> Word = new() { ".docx", ".docm", ".dotx" };
+    internal static readonly HashSet<string> Word = new() { ".docx", ".docm", ".dotx" };
     private static readonly HashSet<string> Spreadsheets = new() { ".xlsx", ".xlsm", ".xlsb", ".xls" };
 
     private const string WordNamespace = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
