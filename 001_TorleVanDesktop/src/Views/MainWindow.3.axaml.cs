@@ -77,6 +77,9 @@ public partial class MainWindow : Window
 
     private void OnFilesPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
+        if (_pressedInSelection is { } pressed && _dragPress is not null)
+            _viewModel!.FileList.SelectedItems = [pressed];
+        _pressedInSelection = null;
         _dragPress = null;
         _dragOut = null;
         // A completed marquee swallows the release so it does not also act as a click on the item

@@ -48,6 +48,7 @@ public partial class MainWindow : Window
     private QuickLookWindow? _quickLookWindow;
     private const double DragThreshold = 6d;
     private PointerPressedEventArgs? _dragPress;
+    private FileItemViewModel? _pressedInSelection;   // one of several selected items, pressed with no drag yet
     private Point _dragStart;
     private object? _dragOut;
     private Control? _marqueeView;
@@ -521,6 +522,9 @@ public partial class MainWindow : Window
         }
         else if (e.PropertyName == nameof(FileListViewModel.SelectedItems) && !_isSyncingSelection)
             ShowSelectionInViews();
+        // A search adds its results, from subfolders too, to the list it has.
+        else if (e.PropertyName == nameof(FileListViewModel.ItemCountText))
+            ShowFolderColumns(list);
     }
 
     private void OnPreviewChanged(object? sender, PropertyChangedEventArgs e)
@@ -608,6 +612,16 @@ public partial class MainWindow : Window
         if (!point.Properties.IsLeftButtonPressed)
             return;
         RememberDragStart(e, point.Position, view);
+        // A plain press on one of several selected items keeps them all, so a drag carries the
+        // whole selection; a release with no drag then selects that item alone.
+        _pressedInSelection = e.KeyModifiers == KeyModifiers.None && _dragPress is not null && ItemAt(e.Source) is { } pressed
+            && _viewModel.FileList.SelectedItems.Count > 1 && _viewModel.FileList.SelectedItems.Contains(pressed) ? pressed : null;
+        if (_pressedInSelection is not null)
+        {
+            e.Handled = true;
+            view.Focus();
+            return;
+        }
         // Beside a name or past the last item a press picks no item: it starts the selection over,
         // or a marquee.
         if (!IsBesideTheName(e, view) && (ItemAt(e.Source) is not null || IsOnHeaderOrScrollBar(e.Source)))

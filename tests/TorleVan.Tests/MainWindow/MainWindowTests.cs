@@ -146,6 +146,21 @@ public sealed class MainWindowTests : IDisposable
         Until(() => File.Exists(Path.Combine(_folder, "sub", "alpha.txt")));
     }
 
+    [AvaloniaFact]
+    public void ASearchShowsTheFolderOfMatchesInSubfolders()
+    {
+        File.WriteAllText(Path.Combine(_folder, "sub", "alpha-deep.txt"), "c");
+        var (window, tabs) = Open();
+        var folderColumn = window.FilesGrid.Columns.First(column => column.SortMemberPath == "Folder");
+
+        tabs.SelectedTab!.FileList.SearchText = "alpha";
+        Until(() => tabs.SelectedTab.FileList.Items.Any(item => item.Folder == "sub"));
+        Assert.True(folderColumn.IsVisible);
+
+        tabs.SelectedTab.FileList.SearchText = "";
+        Until(() => !folderColumn.IsVisible);
+    }
+
     /// <summary>A file dragged in from outside: only its path is read.</summary>
     public class DroppedFile : DispatchProxy
     {
