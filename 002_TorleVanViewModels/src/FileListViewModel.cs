@@ -216,13 +216,13 @@ public partial class FileListViewModel : ViewModelBase
 				var room = MaxSearchResults - Items.Count;
 				// A match in a subfolder gets a new row carrying its relative folder; a match in
 				// the searched folder itself reuses the row already listed, when there is one, so
-				// selection and loaded icons carry over.
+				// selection and loaded icons carry over; a row already shown is not added again.
 				var found = batch.Take(room).Select(entry => RelativeFolder(path, entry.FullPath) is { } folder
 					? CreateItem(entry, folder)
 					: (ListedRow(entry.FullPath) ?? CreateItem(entry))).ToList();
 
 				searchResults.AddRange(found);
-				foreach (var item in found)
+				foreach (var item in found.Except(Items))
 				{
 					InsertSorted(item);
 				}
@@ -748,7 +748,7 @@ public partial class FileListViewModel : ViewModelBase
 		{
 			results = new List<FileItemViewModel>();
 			results.AddRange(allItems.Where(item => search.Matches(item.Name)));
-			results.AddRange(CurrentSearchResults());
+			results.AddRange(CurrentSearchResults().Except(results));
 		}
 
 		results.Sort(Ordering);

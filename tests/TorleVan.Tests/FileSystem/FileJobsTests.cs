@@ -1,3 +1,4 @@
+using TorleVan.Core.Models;
 using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.Files;
@@ -145,5 +146,23 @@ public sealed class FileJobsTests
             await Task.Delay(50);
 
         Assert.Equal(["deep.md"], window.Main.FileList.Items.Select(item => item.Name));
+    }
+
+    [Fact]
+    public async Task SearchListsAMatchOfTheFolderItselfOnce()
+    {
+        using var window = new FileWindow();
+        window.File("top/alpha.txt");
+        window.File("top/sub/alpha.md");
+        await window.OpenAsync("top");
+        var list = window.Main.FileList;
+
+        list.SearchText = "alpha";
+        for (int wait = 0; wait < 100 && (list.IsSearching || list.Items.Count < 2); wait++)
+            await Task.Delay(50);
+        Assert.Equal(["alpha.md", "alpha.txt"], list.Items.Select(item => item.Name).Order());
+        // Sorting again lists the name matches and the search's results afresh.
+        list.SortByCommand.Execute(SortColumn.Name);
+        Assert.Equal(["alpha.md", "alpha.txt"], list.Items.Select(item => item.Name).Order());
     }
 }
