@@ -111,6 +111,19 @@ public sealed class PlatformJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task DeletingInTheTrashTakesItsTrashInfoToo()
+    {
+        Write("old.txt");
+        await SelectAsync(_documents, "old.txt");
+        await _main.DeleteCommand.ExecuteAsync(null);
+
+        await SelectAsync(_platform.TrashPath, "old.txt");
+        await _main.DeleteCommand.ExecuteAsync(null);
+        Assert.Empty(Directory.GetFileSystemEntries(_platform.TrashPath));
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Path.GetDirectoryName(_platform.TrashPath)!, "info")));
+    }
+
+    [Fact]
     public async Task ColourTagShowsInItsTagFolder()
     {
         var file = Write("tagged.txt");
