@@ -103,6 +103,13 @@ public partial class App : Application
         var session = _services.GetRequiredService<WindowSession>();
         session.IsFirstInstance = Program.InstanceLock is not null;
         desktop.ShutdownMode = AppLifetimeRules.ShutdownModeFor(session);
+        // A quit, from the Quit menu or the desktop, saves every window it closes. Its posted end runs only when the
+        // shutdown is cancelled, such as by a window that would not close; a finished one drops it with the dispatcher.
+        desktop.ShutdownRequested += (_, _) =>
+        {
+            session.BeginQuit();
+            Avalonia.Threading.Dispatcher.UIThread.Post(session.EndQuit);
+        };
         // Only the copy holding the instance lock listens: a second launch hands its folder over to it.
         if (Program.InstanceLock is not null)
         {

@@ -7,6 +7,7 @@ using TorleVan.Core.Models;
 using TorleVan.Desktop;
 using TorleVan.Desktop.Views;
 using TorleVan.Infrastructure;
+using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.Desktop;
 
@@ -58,6 +59,38 @@ public class StartTests
         finally
         {
             lifetime.MainWindow?.Close();
+            HeldLock.SetValue(null, null);
+        }
+    }
+
+    [AvaloniaFact]
+    public void A_shutdown_through_the_lifetime_saves_every_open_window_for_the_next_start()
+    {
+        new JsonSettingsService(JsonSettingsService.DefaultFilePath).Save(new AppSettings { CheckForUpdatesAutomatically = false });
+        using var instanceLock = InstanceLock.TryAcquire(InstanceLock.DefaultFilePath);
+        HeldLock.SetValue(null, instanceLock);
+        // The lifetime follows the windows as they open and close, as it does when it runs the program.
+        var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        typeof(ClassicDesktopStyleApplicationLifetime).GetMethod("SubscribeGlobalEvents", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(lifetime, null);
+        // A window that refuses the shutdown keeps it from stopping the dispatcher the tests run on.
+        var holdOut = new Window();
+        holdOut.Closing += (_, e) => e.Cancel = e.CloseReason == WindowCloseReason.ApplicationShutdown;
+        try
+        {
+            var app = (App)Application.Current!;
+            app.Start(lifetime);
+            app.OpenWindow(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)).Show();
+            holdOut.Show();
+
+            Assert.False(lifetime.TryShutdown());
+            // Read afresh, as the next start reads them.
+            Assert.Equal(2, new WindowSession(new JsonSettingsService(JsonSettingsService.DefaultFilePath)).WindowsToReopen.Count);
+        }
+        finally
+        {
+            lifetime.Dispose();
+            holdOut.Close();
             HeldLock.SetValue(null, null);
         }
     }
