@@ -69,11 +69,15 @@ public static class InstanceChannel
     /// </summary>
     public static IDisposable Listen(string name, Action<IReadOnlyList<string>> received)
     {
-        // The source doubles as the handle: disposing it cancels the loop, which ends the wait for
-        // a connection.
+        // Disposing the handle cancels the loop, which ends the wait for a connection.
         var stop = new CancellationTokenSource();
         _ = Task.Run(() => ListenAsync(name, received, stop.Token));
-        return stop;
+        return new Stopper(stop);
+    }
+
+    private sealed class Stopper(CancellationTokenSource stop) : IDisposable
+    {
+        public void Dispose() => stop.Cancel();
     }
 
     private static async Task ListenAsync(string name, Action<IReadOnlyList<string>> received, CancellationToken stop)

@@ -23,6 +23,11 @@ public class StartTests
         Assert.True(condition());
     }
 
+    /// <summary>Runs the lifetime's exit, which the tests never reach, so the hand-over channel the start opened closes.</summary>
+    private static void Exit(ClassicDesktopStyleApplicationLifetime lifetime) =>
+        ((EventHandler<ControlledApplicationLifetimeExitEventArgs>?)typeof(ClassicDesktopStyleApplicationLifetime)
+            .GetField("Exit", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(lifetime))?.Invoke(lifetime, new(0));
+
     [AvaloniaFact]
     public async Task The_program_opens_on_home_and_a_second_start_opens_the_folder_it_hands_over()
     {
@@ -59,6 +64,7 @@ public class StartTests
         finally
         {
             lifetime.MainWindow?.Close();
+            Exit(lifetime);
             HeldLock.SetValue(null, null);
         }
     }
@@ -89,6 +95,7 @@ public class StartTests
         }
         finally
         {
+            Exit(lifetime);
             lifetime.Dispose();
             holdOut.Close();
             HeldLock.SetValue(null, null);
