@@ -307,9 +307,9 @@ public partial class MainViewModel : ViewModelBase
         // parent of the deleted items.
         var parents = paths.Select(Path.GetDirectoryName).Append(CurrentPath).OfType<string>()
             .Distinct().ToList();
-        // The freedesktop trash keeps each item's .trashinfo beside files/, in info/; it goes with the item.
+        // The freedesktop trash keeps each item's .trashinfo; it goes with the item.
         var infos = paths.Where(path => OperatingSystem.IsLinux() && Path.GetFileName(Path.GetDirectoryName(path)) == "files")
-            .Select(path => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(path))!, "info", Path.GetFileName(path) + ".trashinfo"));
+            .Select(TrashedItem.FreedesktopInfoPath);
         await DeletePermanentlyAsync([.. paths, .. infos], "Deleting " + Describe(paths) + "…", parents);
     }
 

@@ -296,10 +296,8 @@ public sealed class PlatformService : IPlatformService
             Directory.CreateDirectory(Path.GetDirectoryName(item.OriginalPath)!);
             Move(item.TrashPath, item.OriginalPath);
             _record.Remove(item.TrashPath);
-            // The freedesktop trash keeps a .trashinfo beside files/, in info/.
-            var trash = Path.GetDirectoryName(Path.GetDirectoryName(item.TrashPath));
-            if (OperatingSystem.IsLinux() && trash != null)
-                File.Delete(Path.Combine(trash, "info", Path.GetFileName(item.TrashPath) + ".trashinfo"));
+            if (OperatingSystem.IsLinux())
+                File.Delete(TrashedItem.FreedesktopInfoPath(item.TrashPath));
         }
     });
 
