@@ -690,7 +690,8 @@ public partial class MainWindow : Window
     }
 
     // Shows the tab's selection in both views, without the views reporting it back. The first
-    // selected item becomes the current one, where the keys go on from.
+    // selected item becomes the current one, where the keys go on from. The views are cleared
+    // first: setting the item that is already current deselects no other.
     private void ShowSelectionInViews()
     {
         if (_viewModel is null)
@@ -700,6 +701,8 @@ public partial class MainWindow : Window
         _isSyncingSelection = true;
         try
         {
+            FilesGrid.SelectedItems.Clear();
+            FilesIcons.SelectedItems?.Clear();
             FilesGrid.SelectedItem = selected.FirstOrDefault();
             FilesIcons.SelectedItem = selected.FirstOrDefault();
             foreach (var item in selected.Skip(1))

@@ -147,6 +147,25 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void APressAndReleaseOnOneOfSeveralSelectedItemsLeavesItAloneSelectedInBothViews()
+    {
+        var (window, tabs) = Open();
+        var list = tabs.SelectedTab!.FileList;
+        var alpha = list.Items.Single(item => item.Name == "alpha.txt");
+        list.SelectedItems = [alpha, list.Items.Single(item => item.Name == "beta.txt")];
+        Until(() => window.FilesGrid.SelectedItems.Count == 2 && window.FilesGrid.SelectedItem == alpha);
+        var name = window.FilesGrid.GetVisualDescendants().OfType<TextBlock>().First(text => text.Text == "alpha.txt");
+        var on = name.TranslatePoint(new Point(name.DesiredSize.Width / 2, name.Bounds.Height / 2), window)!.Value;
+
+        window.MouseDown(on, MouseButton.Left);
+        window.MouseUp(on, MouseButton.Left);
+
+        Until(() => list.SelectedItems.SequenceEqual([alpha]));
+        Assert.Equal([alpha], window.FilesGrid.SelectedItems.Cast<object>());
+        Assert.Equal([alpha], window.FilesIcons.SelectedItems!.Cast<object>());
+    }
+
+    [AvaloniaFact]
     public void ASearchShowsTheFolderOfMatchesInSubfolders()
     {
         File.WriteAllText(Path.Combine(_folder, "sub", "alpha-deep.txt"), "c");
