@@ -415,7 +415,7 @@ public partial class MainWindow : Window
         Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime
             ? lifetime.Windows.OfType<MainWindow>()
                 .FirstOrDefault(window => window != this && window.TabStrip.Opacity > 0 &&
-                    window.TabStrip.Bounds.Contains(window.TabStrip.PointToClient(screen)))
+                    new Rect(window.TabStrip.Bounds.Size).Contains(window.TabStrip.PointToClient(screen)))
             : null;
 
     // ---- Drag a file onto the tab of the folder it belongs in
