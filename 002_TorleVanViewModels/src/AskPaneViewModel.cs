@@ -85,7 +85,7 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
 
     /// <summary>Why asking is not available, or <see langword="null"/> when it is.</summary>
     public string? Unavailable => ProviderKind is not null
-        ? Folder is not null ? null : _whyNot ?? "Ask AI answers questions about a folder. Open a folder to ask about it."
+        ? _whyNot ?? (Folder is not null ? null : "Ask AI answers questions about a folder. Open a folder to ask about it.")
         : "Connect an AI account to ask questions about the files in a folder. Your own account and key are used; nothing is sent until you ask.";
 
     public bool IsAvailable => Unavailable is null;
@@ -149,6 +149,8 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
         {
             FolderName = folderName;
             OnPropertyChanged(nameof(Unavailable));
+            OnPropertyChanged(nameof(IsAvailable));
+            AskCommand.NotifyCanExecuteChanged();
             return;
         }
 
@@ -190,7 +192,7 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
     /// <summary>
     /// A question of only spaces cannot be asked; the same trimmed text is what gets sent.
     /// </summary>
-    private bool CanAsk() => !IsBusy && !_disposed && Folder is not null && ProviderKind is not null
+    private bool CanAsk() => !IsBusy && !_disposed && Folder is not null && ProviderKind is not null && _whyNot is null
         && Question.Trim().Length > 0;
 
     [RelayCommand(CanExecute = nameof(CanAsk))]
