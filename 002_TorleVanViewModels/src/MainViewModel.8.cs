@@ -85,6 +85,7 @@ namespace TorleVan.ViewModels {
 					ClipboardKind.FileCut => UIString.Pasted.FormatWith(placed.Length),
 					_ => UIString.SavedItems.FormatWith(placed.Length),
 				};
+				this.EnqueueRefresh(this.CurrentPath, placed.Select(i => i.Artifact!.FullPath));
 			} catch (Exception exc) {
 				_logger.Error(exc, UIString.OperationFailed);
 				this.StatusMessage = UIString.OperationFailed;
