@@ -67,7 +67,7 @@ public partial class PropertiesViewModel : ViewModelBase
         Location = distinctLocations.Count == 1 ? distinctLocations[0] : "Multiple folders";
 
         // Single folders and multi-selections are measured on demand; a single file shows its own size only.
-        ShowsContents = _items.Count > 1 || single!.IsDirectory;
+        ShowsContents = _items.Count > 1 || (single?.IsDirectory ?? false);
 
         if (single is not null)
         {
