@@ -61,6 +61,7 @@ public abstract class TagServiceBase : ITagService
   {
     string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
     Channel<string> found = Channel.CreateUnbounded<string>();
+    using CancellationTokenSource stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
     // The walker runs with CancellationToken.None so it always starts and always reaches the
     // finally that completes the writer, even when cancellation comes before it runs.
@@ -77,7 +78,7 @@ public abstract class TagServiceBase : ITagService
 
         foreach (string path in Directory.EnumerateFileSystemEntries(home, "*", options))
         {
-          cancellationToken.ThrowIfCancellationRequested();
+          stop.Token.ThrowIfCancellationRequested();
 
           if (GetTags(path).Any(tag => tag.Color == color))
           {
@@ -99,17 +100,23 @@ public abstract class TagServiceBase : ITagService
 
     // The reader ignores the token so the loop always drains until the walker completes the
     // writer; cancellation is checked per item instead, then the walker is awaited.
-    await foreach (string path in found.Reader.ReadAllAsync(CancellationToken.None))
+    try
     {
-      if (cancellationToken.IsCancellationRequested)
+      await foreach (string path in found.Reader.ReadAllAsync(CancellationToken.None))
       {
-        break;
+        if (cancellationToken.IsCancellationRequested)
+        {
+          break;
+        }
+
+        yield return path;
       }
-
-      yield return path;
     }
-
-    await walker;
+    finally
+    {
+      stop.Cancel();
+      await walker;
+    }
   }
 
   protected abstract IReadOnlyList<FileTag> Read(string path);
