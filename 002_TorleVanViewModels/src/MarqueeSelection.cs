@@ -4,14 +4,13 @@ namespace TorleVan.ViewModels;
 
 /// <summary>How the marquee decides the selection, from the modifier key held when the drag began.
 /// Finder's rule (Option adds, Command toggles) and Explorer's (Ctrl toggles) agree on both
-/// platforms, so the rule lives here and the view only reads the key (decision 0063).</summary>
+/// platforms, so the rule lives here and the view only reads the key.</summary>
 public static class MarqueeSelection
 {
     /// <summary>The rows the band covers, from the positions within the list's content. Rows of
     /// fixed height, so the span between two positions names every row in between without laying
     /// them out: a vertical scroll that arrives while the drag does not lose a row. <see
-    /// langword="null"/> when the band covers none, or the list has no rows to cover (decision
-    /// 0063).</summary>
+    /// langword="null"/> when the band covers none, or the list has no rows to cover.</summary>
     public static (int First, int Last)? Rows(double top, double bottom, double rowHeight, int count)
     {
         // The guards rule out a list with no rows, a row height that cannot be divided by, a band

@@ -1,6 +1,6 @@
 namespace TorleVan.ViewModels;
 
-/// <summary>How a playback position is shown, in both hosts (decision 0046).</summary>
+/// <summary>How a playback position is shown, in both hosts.</summary>
 public static class MediaTime
 {
     /// <summary>The position beside the timeline, as the system's own players show it: minutes and

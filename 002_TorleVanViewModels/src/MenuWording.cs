@@ -3,7 +3,7 @@ using TorleVan.Core.Models;
 
 namespace TorleVan.ViewModels;
 
-/// <summary>The wording a shell extension chooses for itself (finding 0096): the same item reads as it
+/// <summary>The wording a shell extension chooses for itself: the same item reads as it
 /// does in its own host, in English and every translation, so Explorer's words stay whatever the
 /// platform says and the Mac's say "Finder". Every platform difference lives here, beside the words it
 /// changes: an AppKit call from the ViewModels layer would tie the one project built for every platform
@@ -26,7 +26,7 @@ public static class MenuWording
 
     public static string OpenWithOther { get; } = IsFinder ? "Other…" : "Choose another app";
 
-    /// <summary>A trashed file can be put back (its finding): Finder moves it to the Trash and
+    /// <summary>A trashed file can be put back: Finder moves it to the Trash and
     /// "Undo Delete" names that; Explorer lets the shell recycle it and calls the step accordingly.</summary>
     public static string TrashedUndoName { get; } = IsFinder ? "Move to Trash" : "Delete";
 
@@ -34,8 +34,8 @@ public static class MenuWording
             ? "The operation can’t be completed."
             : "The operation couldn't be completed";
 
-    /// <summary>The problem a shell reports when a copy or extraction was told to stop (finding
-    /// 0113): Explorer's own message goes wherever its source runs from, so the text Explorer
+    /// <summary>The problem a shell reports when a copy or extraction was told to stop:
+    /// Explorer's own message goes wherever its source runs from, so the text Explorer
     /// produced itself is rebuilt here for those places.</summary>
     public static string ClosedWindowProblemIn(string folder, string message) => IsFinder
             ? $"In “{folder}”: {message}"
@@ -45,32 +45,32 @@ public static class MenuWording
     /// under.</summary>
     public static string ExtractedUndoName { get; } = IsFinder ? "Expand" : "Extract";
 
-    /// <summary>Emptying the Trash: Finder asks first and names the ellipsis in the menu
-    /// (decision 0093); Explorer empties it at once, so no ellipsis.</summary>
+    /// <summary>Emptying the Trash: Finder asks first and names the ellipsis in the menu;
+    /// Explorer empties it at once, so no ellipsis.</summary>
     public static string EmptyTrash(string trashName) => IsFinder ? $"Empty {trashName}…" : $"Empty {trashName}";
 
-    /// <summary>A rename's menu label (decisions 0113, 0115): Finder renames one item for an ellipsis
+    /// <summary>A rename's menu label: Finder renames one item for an ellipsis
     /// or several at once for none; Explorer lets its editor open straight away either way.</summary>
     public static string Rename(int count) => IsFinder && count > 1 ? "Rename…" : "Rename";
 
-    /// <summary>A rename that spread (decision 0113) as an Undo step's name: Finder names how many;
+    /// <summary>A rename that spread as an Undo step's name: Finder names how many;
     /// Explorer keeps the one step's name either way.</summary>
     public static string RenameItems(int count) => !IsFinder || count <= 1 ? "Rename" : $"Rename {count} Items…";
 
     /// <summary>What a restore's pass is said to be doing, which has to be told apart from a sort and
-    /// has to not say "Undoing" either, because it can be undone directly after it (finding 0097).
+    /// has to not say "Undoing" either, because it can be undone directly after it.
     /// Finder's action is to put things back; Explorer's shell says "Restoring";
     /// <paramref name="what"/> names how many.</summary>
     public static string Restoring(string what) => IsFinder ? $"Putting back {what}…" : $"Restoring {what}…";
 
-    /// <summary>What a restore that found items it could not take in TorleVan means (finding
-    /// 0126): the items Finder or the shell put in the Trash, which TorleVan does not track and
+    /// <summary>What a restore that found items it could not take in TorleVan means:
+    /// the items Finder or the shell put in the Trash, which TorleVan does not track and
     /// will not move. <paramref name="unknown"/> of <paramref name="selected"/> were not its.</summary>
     public static string PutBackUnknown(int unknown, int selected, string trashName) =>
         $"{(unknown == selected ? "TorleVan can put back only items it moved to the " + trashName + " itself." : unknown + " of the selected items " + (unknown == 1 ? "wasn't" : "weren't") + " moved to the " + trashName + " by TorleVan, so nothing was put back.")} Use Put Back in Finder, or drag {(unknown == 1 ? "it" : "them")} out of the {trashName}.";
 
     /// <summary>The Copy as Pathname menu label, hardcoded so it reads as published in every OS
-    /// language (decision 0125); <paramref name="names"/> is the selection the action will copy, to
+    /// language; <paramref name="names"/> is the selection the action will copy, to
     /// the Finder's own count-and-name counts, with no title at all told apart from the Finder's
     /// blank label by its word count instead.</summary>
     public static string CopyAsPath(IReadOnlyList<string> names) => IsFinder ?
@@ -79,7 +79,7 @@ public static class MenuWording
         : "Copy as Pathname") : "Copy as path";
 
     /// <summary>What a finished copy or move that the enumeration could not trust still left behind
-    /// its source, and what a stopped one left come out short (finding 0119): Finder names that in its
+    /// its source, and what a stopped one left come out short: Finder names that in its
     /// own words and keeps the Mac's apostrophe, which is the one sound it publishes; Explorer's
     /// words come from its own Undo wording, so they read the same in both hosts.</summary>
     public static string UnfinishedCopyLeft(bool move, string name) => IsFinder
@@ -87,11 +87,11 @@ public static class MenuWording
         : $"{(move ? @"Moving" : "Copying")} was stopped, but the unfinished copy \"{name}\" couldn't be removed. Delete it yourself.";
 
     /// <summary>What an action that attempts every item, through Undo or Redo, reports when part of its
-    /// selection could not be done (findings 0137 to 0139): named by the step's name even after its
-    /// selection has gone quiet (finding 0140), with the words <paramref name="reason"/> already
-    /// carries, both languages (findings 0130, 0131). <paramref name="dropped"/> is the case where
-    /// nothing could be done and the step was dropped as though it were undone rather than kept
-    /// (decision 0117); <paramref name="partly"/> is where some could, and the others are said to
+    /// selection could not be done: named by the step's name even after its
+    /// selection has gone quiet, with the words <paramref name="reason"/> already
+    /// carries, both languages. <paramref name="dropped"/> is the case where
+    /// nothing could be done and the step was dropped as though it were undone rather than kept;
+    /// <paramref name="partly"/> is where some could, and the others are said to
     /// have
     /// been done.</summary>
     public static string UndoFailed(bool redo, string stepName, string reason, bool partly, bool dropped)
@@ -122,7 +122,7 @@ public static class MenuWording
     private static string Apostrophe => IsFinder ? "’" : "'";
 
     /// <summary>What a step says when an item it was to take out of the way could not be put back
-    /// where it was (findings 0127, 0129): the name of the one that stayed, or none when it can no
+    /// where it was: the name of the one that stayed, or none when it can no
     /// longer be named.</summary>
     public static string ReplacedLeftInTrash(string name, string trashName) =>
         name is null
@@ -130,10 +130,10 @@ public static class MenuWording
             : $"“{name}”, which was to be replaced, is still in the {trashName}.";
 
     /// <summary>The two sentences one of these two prompts says, reworded around the hosts'
-    /// one-way names (finding 0130): the Finder knows how it will spell the Trash so it says
+    /// one-way names: the Finder knows how it will spell the Trash so it says
     /// Trash, and Explorer spells it the moment it empties one folder of many so it calls it the
-    /// Recycle Bin whichever way it is reached (decision 0133). The title and button are divergences
-    /// for the same reason (finding 0131).</summary>
+    /// Recycle Bin whichever way it is reached. The title and button are divergences
+    /// for the same reason.</summary>
     public static Confirmation ReplaceForGood(IReadOnlyList<string> names, string trashName)
     {
         var single = names.Count == 1;
@@ -162,7 +162,7 @@ public static class MenuWording
     }
 
     /// <summary>The one sentence a rename or a replacement's move-of-the-old-out could fail by
-    /// leaving behind (findings 0127, 0129): the name the item was given, or none when it can no
+    /// leaving behind: the name the item was given, or none when it can no
     /// longer be named, and whether a replacement left the old one behind.</summary>
     public static string ReplacedSetAside(string name, string asideName, bool replaced)
     {
@@ -184,8 +184,8 @@ public static class MenuWording
             : $"Your original “{name}” is still in its folder as “{asideName}”{hidden}. Rename it to get it back.";
     }
 
-    /// <summary>Asking to become the default file manager (decision 0012; merged from findings
-    /// 0130, 0131, 0132, 0133: one prompt for both operating systems in both hosts). What can be
+    /// <summary>Asking to become the default file manager (one prompt for both
+    /// operating systems in both hosts). What can be
     /// named is said in the hosts' one-way words, who it is fetches itself, and where there is
     /// nothing to name as a file manager at all, never superstition for the operating system's
     /// sake. <paramref name="systemViewer"/> is the platform's current viewer, when it can be named.</summary>
@@ -217,8 +217,8 @@ public static class MenuWording
         ? "TorleVan couldn't become the default file viewer."
         : "TorleVan couldn't become the default file manager.";
 
-    /// <summary>What the explorer tells a user who agreed when no default-file-manager action ran
-    /// (decision 0109): how to retry and, when the operating system reported why, the reason it
+    /// <summary>What the explorer tells a user who agreed when no default-file-manager action ran:
+    /// how to retry and, when the operating system reported why, the reason it
     /// gave.</summary>
     public static string DefaultViewerNotMadeHelp(string reason)
     {
@@ -244,7 +244,7 @@ public static class MenuWording
     }
 
     /// <summary>The explorer's message when making TorleVan the default file manager did not show
-    /// what the system had been given as its viewer before (findings 0131, 0132): Finder names the
+    /// what the system had been given as its viewer before: Finder names the
     /// viewer in the title and in the reason; Explorer is told who it is and does not claim it
     /// failed to do the restoring when all it was shown was the old viewer's settings.</summary>
     public static string DefaultViewerNotRestored(string systemViewer) => string.IsNullOrEmpty(systemViewer)
@@ -263,26 +263,26 @@ public static class MenuWording
             ? "Try again, or sign out of Windows, sign in and try again. (" + reason + ")"
             : "Try again. (" + reason + ")";
 
-    /// <summary>Ask AI when its one position is inside the Trash (finding 0122): a position the
+    /// <summary>Ask AI when its one position is inside the Trash: a position the
     /// application has put away is not a place anything may be asked about. Finder already refuses
     /// before it asks and says why; Explorer gets here with the position of an open tab, so this is
-    /// what it says (finding 0102's wording carries to the new place in the bar, decision 0099) in
-    /// the hosts' one-way names (finding 0130). The Trash there has no default name: no tab or
+    /// what it says in
+    /// the hosts' one-way names. The Trash there has no default name: no tab or
     /// Trash view's label reaches the Ask AI handler to fall back on, and the position is the
-    /// requester's to pass, not a field of the window (finding 0180).</summary>
+    /// requester's to pass, not a field of the window.</summary>
     public static string AskNotInTrash(string trashName) =>
         $"Ask AI can't be used in the {trashName}. Open a folder to ask about it.";
 
     /// <summary>Ask AI when a file otherwise worth asking about is hidden and hidden files are not
-    /// shown (finding 0123): the Finder shows everything it knows, so its answer is that the file
+    /// shown: the Finder shows everything it knows, so its answer is that the file
     /// may not be there at all and what will show it; Explorer hides them by convention and attribute,
     /// so its answer is that the file is hidden. <paramref name="name"/> is the file's own name.</summary>
     public static string AskedFileHidden(string name) => IsFinder
         ? $"“{name}” is hidden. Choose View › Show Hidden Files (⇧⌘.) to see it."
         : $"“{name}” is hidden. Turn on View › Hidden items (Ctrl+Shift+.) to see it.";
 
-    /// <summary>Ask AI when a file otherwise worth asking about is not where its window says it is
-    /// (finding 0123), <paramref name="folderName"/> being the place it was supposed to be.</summary>
+    /// <summary>Ask AI when a file otherwise worth asking about is not where its window says it is,
+    /// <paramref name="folderName"/> being the place it was supposed to be.</summary>
     public static string AskedFileNotHere(string name, string folderName) =>
         $"“{name}” is no longer in “{folderName}”. It may have been moved, renamed or deleted.";
 }

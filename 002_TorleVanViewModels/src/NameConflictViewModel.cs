@@ -4,7 +4,7 @@ using TorleVan.Core.Models;
 
 namespace TorleVan.ViewModels;
 
-/// <summary>The name-conflict prompt (decision 0130): either host warns when a move or copy names
+/// <summary>The name-conflict prompt: either host warns when a move or copy names
 /// something already at the place, before anything is written, phrased in the host's own words.</summary>
 public sealed partial class NameConflictViewModel : ObservableObject
 {
@@ -59,13 +59,13 @@ public sealed partial class NameConflictViewModel : ObservableObject
 
     public NameConflict Conflict { get; }
     /// <summary>How many conflicts the prompt speaks for: Explorer counts them in its sentence where
-    /// Finder names the one (finding 0158).</summary>
+    /// Finder names the one.</summary>
     public int Count { get; }
     /// <summary>The prompt's title: the application's name in Finder's, Explorer's own in
     /// Explorer's.</summary>
     public string Title => IsFinder ? "TorleVan" : "Replace or Skip Files";
     public string Message { get; }
-    /// <summary>Empty for Explorer (its steadying buttons' own text is the ask, finding 0156).</summary>
+    /// <summary>Empty for Explorer (its steadying buttons' own text is the ask).</summary>
     public string Question { get; }
     public string ReplaceText { get; }
     public string SkipText { get; }
