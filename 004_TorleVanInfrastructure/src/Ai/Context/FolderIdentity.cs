@@ -1,4 +1,4 @@
-// File and directory identity probes, by OS -- see user/AI_EXCHANGE_DESIGN.md, section 3.
+// File and directory identity probes, by OS.
 //
 // The physical Linux identity is the device number plus inode number. The
 // Linux mount id serves only to ask whether two identities share a mount;

@@ -1,4 +1,4 @@
-// Real paths, without following links -- see 3.3.
+// Real paths, without following links.
 //
 // OpenInside and OfFolder split the design's single RealPath contract:
 //   - A file is read through the handle OpenInside returns: there is no check followed by a

@@ -2,8 +2,8 @@ namespace TorleVan.Infrastructure.Ai.Context;
 
 using System.Text.RegularExpressions;
 
-// File- and folder-level exclusions from the sent file -- see 3.7.
-// Absence of an exclusion is never user consent: the named-file escape of 3.4 can
+// File- and folder-level exclusions from the sent file.
+// Absence of an exclusion is never user consent: the named-file escape can
 // make a file that was never listed reachable, and it must not arrive holding a
 // private key or an API token.
 internal static partial class SecretRules
