@@ -96,8 +96,8 @@ public sealed partial class ConnectToServerViewModel : ObservableObject
     partial void OnAddressChanged(string value)
     {
         // Typing anything other than the selected entry clears the selection, so choosing that
-        // same entry again fires a change. The inequality check keeps the assignment at line 252
-        // from clearing the selection it came from.
+        // same entry again fires a change. The inequality check keeps the assignment in
+        // OnSelectedRecentServerChanged from clearing the selection it came from.
         if (SelectedRecentServer is not null && SelectedRecentServer != value)
         {
             SelectedRecentServer = null;
