@@ -701,7 +701,7 @@ public partial class MainViewModel : ViewModelBase
         IsInTrash || CurrentPath is { } path && IsInVolumeTrashes(path)
             ? MenuWording.AskNotInTrash(TrashName)
         : IsInTagFolder
-            ? "Ask AI can't be used in a tag's list. Open a folder to ask about it."
+            ? MenuWording.AskNotInTagList
         : null;
 
     /// <summary>
