@@ -344,7 +344,7 @@ public sealed partial class FolderContextService : IFolderContextService
             int maxBytes, out bool cut, CancellationToken cancellationToken)
     {
         cut = false;
-        if (length > 52_428_800)
+        if (length > DocumentText.MaxFileBytes)
             return new Read(null, FolderContextLeftOut.TooLarge);
         var buffer = new byte[length];
         int filled = 0;
