@@ -191,7 +191,7 @@ public sealed class WindowsDefaultFileViewer : IDefaultFileViewer
 }
 
 /// <summary>
-/// HKey_CURRENT_USER\Software\Classes access through the Microsoft.Win32.Registry
+/// HKEY_CURRENT_USER\Software\Classes access through the Microsoft.Win32.Registry
 /// API - no reg.exe process and no command-line arguments. The boundary turns
 /// security and access exceptions into IOException so the Core code can
 /// report the operation without depending on BCL exception types.
