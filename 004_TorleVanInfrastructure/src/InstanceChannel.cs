@@ -150,17 +150,17 @@ public static class InstanceChannel
         // What the listener will refuse is not worth sending: the refusal costs it a connection, and
         // the sender a hand-off that would have worked.
         if (message.Length > MaxMessageBytes) return false;
-        using var give = new CancellationTokenSource(timeout);
-        while (!give.IsCancellationRequested)
+        using var deadline = new CancellationTokenSource(timeout);
+        while (!deadline.IsCancellationRequested)
         {
-            var outcome = TrySendOnce(name, message, give.Token);
+            var outcome = TrySendOnce(name, message, deadline.Token);
             // Null means the connect itself failed or timed out, which ends the attempt; false is
             // a refused or broken exchange and is retried.
             if (outcome is null) return false;
             if (outcome == true) return true;
             // A 50 ms pause between attempts; if the overall timeout falls inside it, the loop
             // ends with false.
-            try { Task.Delay(50, give.Token).GetAwaiter().GetResult(); } catch (OperationCanceledException) { break; }
+            try { Task.Delay(50, deadline.Token).GetAwaiter().GetResult(); } catch (OperationCanceledException) { break; }
         }
         return false;
     }

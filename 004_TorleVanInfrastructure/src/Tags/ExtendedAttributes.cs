@@ -104,9 +104,9 @@ internal static class ExtendedAttributes
 
             if (size < 0)
             {
-                int missing = Marshal.GetLastPInvokeError();
+                int error = Marshal.GetLastPInvokeError();
 
-                if (!IsMissing(missing)) throw Error(path, missing);
+                if (!IsMissing(error)) throw Error(path, error);
 
                 return null;
             }
@@ -115,11 +115,11 @@ internal static class ExtendedAttributes
             // such, so it stays distinct from the null that means "missing".
             byte[] buffer = new byte[size];
 
-            long returns = Get(path, name, buffer, buffer.Length, followLinks);
+            long copied = Get(path, name, buffer, buffer.Length, followLinks);
 
             // The attribute grew between the two calls: take the size again
             // rather than give back a half-filled buffer.
-            if (returns < 0)
+            if (copied < 0)
             {
                 int error = Marshal.GetLastPInvokeError();
 
@@ -134,7 +134,7 @@ internal static class ExtendedAttributes
 
             // The attribute may have shrunk between the two calls. For example, a 40-byte buffer
             // with 32 returned gives back a 32-byte copy, never trailing zeros.
-            return returns == buffer.Length ? buffer : buffer[..(int)returns];
+            return copied == buffer.Length ? buffer : buffer[..(int)copied];
         }
 
         return null;

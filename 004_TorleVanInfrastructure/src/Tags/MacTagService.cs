@@ -36,9 +36,8 @@ public sealed class MacTagService(IReadOnlyList<string>? labelNames = null) : Ta
   {
     // Labels passed to the constructor take precedence; away from macOS only the default names are
     // used.
-    IReadOnlyList<string> names = labelNames ??
+    return labelNames ??
       (OperatingSystem.IsMacOS() ? FinderLabelNames() : ColorNames(Array.Empty<string>()));
-    return names;
   } );
 
   /// <inheritdoc />
@@ -50,7 +49,7 @@ public sealed class MacTagService(IReadOnlyList<string>? labelNames = null) : Ta
       return new List<FileTag>();
     }
 
-    return strings.Select( stored => Parse( stored, _labelNames.Value ) ).ToList();
+    return strings.Select( entry => Parse( entry, _labelNames.Value ) ).ToList();
   }
 
   /// <inheritdoc />

@@ -289,8 +289,8 @@ public sealed partial class FolderContextService : IFolderContextService
                 
             if (TextFiles.IsCloudOnly(info))
                 return new Read(null, FolderContextLeftOut.CloudOnly);
-            using var _ = OperatingSystem.IsMacOS() ? MacDataless.NoDownloads() : null;
-            if (OperatingSystem.IsMacOS() && _ is null)
+            using var noDownloads = OperatingSystem.IsMacOS() ? MacDataless.NoDownloads() : null;
+            if (OperatingSystem.IsMacOS() && noDownloads is null)
                 return new Read(null, FolderContextLeftOut.CloudOnly);
 
             var handle = RealPaths.OpenInside(full, realRoot, out bool escaped);
@@ -302,9 +302,9 @@ public sealed partial class FolderContextService : IFolderContextService
             {
                 long length = RandomAccess.GetLength(handle);
 
-                var file = ExtensionOf(Path.GetFileName(full));
-                if (DocumentText.CanExtract(file))
-                    return ReadDocument(handle, length, file, maxBytes, out cut, cancellationToken);
+                var extension = ExtensionOf(Path.GetFileName(full));
+                if (DocumentText.CanExtract(extension))
+                    return ReadDocument(handle, length, extension, maxBytes, out cut, cancellationToken);
 
                 byte[] buffer = new byte[(int)Math.Min(length, maxBytes + (long)SecretCheckMargin)];
                 int filled = 0;

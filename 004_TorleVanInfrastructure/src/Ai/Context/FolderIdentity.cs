@@ -124,9 +124,9 @@ internal static class FolderIdentity
 
                 // stx_dev_major and stx_dev_minor, joined as "major.minor", the same shape
                 // OfLinuxFolder uses so the two can be compared.
-                uint device = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(136));
+                uint major = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(136));
                 uint minor = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(140));
-                return $"{device}.{minor}";
+                return $"{major}.{minor}";
             }
 
             if (OperatingSystem.IsMacOS())
@@ -169,13 +169,13 @@ internal static class FolderIdentity
             return null;
 
         ulong inode = BinaryPrimitives.ReadUInt64LittleEndian(buffer.AsSpan(32));
-        uint device = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(136));
+        uint major = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(136));
         uint minor = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(140));
         // stx_btime: seconds, then nanoseconds.
         string birth = (resultMask & StatxBirthTime) != 0
             ? $"@{BinaryPrimitives.ReadInt64LittleEndian(buffer.AsSpan(80))}.{BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(88)):D9}"
             : "";
-        return $"{device}.{minor}:{inode}{birth}";
+        return $"{major}.{minor}:{inode}{birth}";
     }
 
     // The target must be a directory. st_dev is the leading int32, st_mode the

@@ -75,9 +75,9 @@ internal static class RealPaths
             if (handle.IsInvalid)
             {
                 // The error is read before Dispose so no later P/Invoke overwrites it.
-                int isolatedError = Marshal.GetLastPInvokeError();
+                int error = Marshal.GetLastPInvokeError();
                 handle.Dispose();
-                throw new IOException($"open failed ({isolatedError})");
+                throw new IOException($"open failed ({error})");
             }
             // A non-surrogate reparse point falls through and is still subject to the containment
             // test below.
