@@ -116,8 +116,7 @@ public sealed class WindowsDefaultFileViewer : IDefaultFileViewer
 
         foreach (var folderClass in FolderClasses)
         {
-            var folder = folderClass;
-            var shell = folder + @"\shell";
+            var shell = folderClass + @"\shell";
             var verb = shell + @"\" + Verb;
 
             Guard(() =>
@@ -138,7 +137,7 @@ public sealed class WindowsDefaultFileViewer : IDefaultFileViewer
                 // clears leftovers of an earlier partial takeover.
                 _registry.DeleteTree(verb);
                 _registry.DeleteIfEmpty(shell);
-                _registry.DeleteIfEmpty(folder);
+                _registry.DeleteIfEmpty(folderClass);
             });
         }
 
