@@ -9,7 +9,7 @@ namespace TorleVan.Core.Abstractions;
 public interface IPreviewService
 {
     /// <summary>
-    /// Loads whatever the file can be shown as; <see cref="PreviewContent.NoPreview"/> when it cannot
+    /// Loads whatever the file can be shown as; <see cref="NoPreview"/> when it cannot
     /// be shown.
     /// </summary>
     Task<PreviewContent> LoadAsync(string path, CancellationToken cancellationToken = default);
