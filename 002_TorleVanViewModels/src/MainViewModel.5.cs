@@ -728,13 +728,13 @@ public partial class MainViewModel : ViewModelBase
         {
             IReadOnlyList<TrashedItem> newlyTrashed = step switch
             {
-                CopiedStep cop => await UndoCopyAsync(cop),
+                CopiedStep copied => await UndoCopyAsync(copied),
                 MovedStep move => await Done(UndoMovesAsync(move)),
                 RenamedStep rename => await Done(_fileOperations.MoveItemAsync(rename.To, rename.From, null)),
                 RenamedManyStep renamedMany => await Done(UndoRenamesAsync(renamedMany)),
                 CreatedItemStep created => await _platform.MoveToTrashAsync([created.Path]),
-                CompressedStep created => await _platform.MoveToTrashAsync([created.ZipPath]),
-                ExtractedStep created => await _platform.MoveToTrashAsync([created.Path]),
+                CompressedStep compressed => await _platform.MoveToTrashAsync([compressed.ZipPath]),
+                ExtractedStep extracted => await _platform.MoveToTrashAsync([extracted.Path]),
                 TrashedStep trashed => await Done(UndoTrashAsync(trashed)),
                 ReplacedStep replaced => await UndoReplacedAsync(replaced),
                 _ => Array.Empty<TrashedItem>(),

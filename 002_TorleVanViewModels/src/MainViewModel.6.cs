@@ -233,14 +233,14 @@ public partial class MainViewModel : ViewModelBase
 				_undo.Redone(done);
 			// A failed redo is kept only for what is left of it; with no Left there is nothing to
 			// keep, so the flag counts as kept and the error does not say the step was dropped.
-			bool left = partial.Left is null || _undo.KeepAfterFailedRedo(new UndoneStep(AfterProgress(partial, partial.Left), partial.LeftTrashed));
-			ShowError(MenuWording.UndoFailed(true, step.Name, partial.Message, partial.Done is not null, !left));
+			bool kept = partial.Left is null || _undo.KeepAfterFailedRedo(new UndoneStep(AfterProgress(partial, partial.Left), partial.LeftTrashed));
+			ShowError(MenuWording.UndoFailed(true, step.Name, partial.Message, partial.Done is not null, !kept));
 		}
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
 		{
 			// Trashing the replaced files has nothing left to redo, so it is never put back in the list
-			bool left = step is not ReplacedStep && _undo.KeepAfterFailedRedo(undone);
-			ShowError(MenuWording.UndoFailed(true, step.Name, ex.Message, false, !left));
+			bool kept = step is not ReplacedStep && _undo.KeepAfterFailedRedo(undone);
+			ShowError(MenuWording.UndoFailed(true, step.Name, ex.Message, false, !kept));
 		}
 		finally
 		{

@@ -49,7 +49,7 @@ public partial class MainViewModel : ViewModelBase
     private bool _isConnecting;
     private bool _isClosed;
     private static long _restoreDeadline;
-    private (string Path, int Done)? _restoring;
+    private (string Path, int ShownFolders)? _restoring;
 
     [ObservableProperty]
     public partial IReadOnlyList<OpenWithEntry>? OpenWithEntries { get; private set; }

@@ -78,8 +78,8 @@ public static class NameConflictResolver {
     List<NameConflict> asked = new List<NameConflict>();
 
     // Reversed so that popping yields the conflicts in their given order, giving a pre-order walk.
-    Stack<NameConflict> folders = new Stack<NameConflict>(conflicts.Reverse());
-    while (folders.TryPop(out NameConflict? conflict)) {
+    Stack<NameConflict> pending = new Stack<NameConflict>(conflicts.Reverse());
+    while (pending.TryPop(out NameConflict? conflict)) {
       // Skips targets already decided and ones that the choices treat as the same target as a
       // conflict already queued for asking.
       if (choices.Contains(conflict.Target)
@@ -95,7 +95,7 @@ public static class NameConflictResolver {
       // so the first one is visited next.
       choices[conflict.Target] = NameConflictChoice.Merge;
       foreach (var below in (await inside(conflict)).Reverse())
-        folders.Push(below);
+        pending.Push(below);
     }
 
     // Nothing left to ask when every conflict was a mergeable folder.

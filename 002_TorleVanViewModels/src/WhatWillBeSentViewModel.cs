@@ -378,8 +378,8 @@ public sealed partial class WhatWillBeSentViewModel : ObservableObject, IDisposa
     /// </summary>
     public static string? BroadFolderKind(string folder, string home)
     {
-        string path, top;
-        try { path = Trim(Path.GetFullPath(folder)); top = Trim(Path.GetFullPath(home)); }
+        string path, homePath;
+        try { path = Trim(Path.GetFullPath(folder)); homePath = Trim(Path.GetFullPath(home)); }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException)
         {
             return "a folder that can't be checked";
@@ -395,7 +395,7 @@ public sealed partial class WhatWillBeSentViewModel : ObservableObject, IDisposa
         else if (Same(path, data))
             return "a whole disk";
 
-        if (Same(path, top)) return "your home folder";
+        if (Same(path, homePath)) return "your home folder";
 
         // The root of a drive or of the file system.
         string? root = Path.GetPathRoot(path);
@@ -416,9 +416,9 @@ public sealed partial class WhatWillBeSentViewModel : ObservableObject, IDisposa
         }
 
         // The folders in the home folder where apps keep their settings.
-        if (IsAny(path, Path.Combine(top, "Library"), Path.Combine(top, "AppData"),
-            Path.Combine(top, "AppData", "Roaming"), Path.Combine(top, "AppData", "Local"),
-            Path.Combine(top, ".config"), Path.Combine(top, ".local")))
+        if (IsAny(path, Path.Combine(homePath, "Library"), Path.Combine(homePath, "AppData"),
+            Path.Combine(homePath, "AppData", "Roaming"), Path.Combine(homePath, "AppData", "Local"),
+            Path.Combine(homePath, ".config"), Path.Combine(homePath, ".local")))
         {
             return "a folder of settings and app data";
         }
