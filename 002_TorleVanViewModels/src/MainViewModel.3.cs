@@ -445,8 +445,7 @@ public partial class MainViewModel : ViewModelBase
 
         // The current folder itself only if it's one of them, or if a
         // search below it covers one of them.
-        var current = CurrentPath;
-        if (current is { } p &&
+        if (CurrentPath is { } p &&
             (changed.Contains(Path.TrimEndingDirectorySeparator(p)) ||
              FileList.IsSearchActive && changed.Any(folder => IsInside(folder, p))))
         {
@@ -685,9 +684,8 @@ public partial class MainViewModel : ViewModelBase
     {
         get
         {
-            var path = CurrentPath;
             // Only rooted paths qualify, and the trash views and tag lists are ruled out.
-            return path is { } p && Path.IsPathRooted(p)
+            return CurrentPath is { } p && Path.IsPathRooted(p)
                 && !IsInTrash && !IsInTagFolder && !IsInVolumeTrashes(p)
                 ? p
                 : null;

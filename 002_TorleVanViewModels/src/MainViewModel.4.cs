@@ -47,10 +47,8 @@ public partial class MainViewModel : ViewModelBase
     {
         if (!CanAskAboutSelectedFolder) return;
         var selected = FileList.SelectedItems;
-        FileItemViewModel item;
         if (selected is not { Count: 1 }) return;
-        item = selected[0];
-        AskAbout(item.FullPath);
+        AskAbout(selected[0].FullPath);
     }
 
     [RelayCommand]
@@ -211,8 +209,7 @@ public partial class MainViewModel : ViewModelBase
             // The `true` argument presumably includes hidden entries, so a file the view is
             // filtering out can be told apart from one that is really gone. An I/O or access
             // failure leaves found null, which reads as "not here".
-            IReadOnlyList<FileSystemEntry> all = await _fileSystem.GetEntriesAsync(folder, true);
-            found = all.FirstOrDefault(entry => string.Equals(entry.FullPath, path, StringComparison.Ordinal));
+            found = (await _fileSystem.GetEntriesAsync(folder, true)).FirstOrDefault(entry => string.Equals(entry.FullPath, path, StringComparison.Ordinal));
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 

@@ -214,8 +214,7 @@ public partial class MainViewModel : ViewModelBase
 					}
 					break;
 				case TrashedStep trashed:
-					IReadOnlyList<TrashedItem> trashedAgain = await RedoTrashAsync(trashed);
-					step = new TrashedStep(trashedAgain);
+					step = new TrashedStep(await RedoTrashAsync(trashed));
 					break;
 				default:
 					await RestoreUndoneAsync(undone);

@@ -19,10 +19,9 @@ public static class NameConflictResolver {
       Func<NameConflict, Task<IReadOnlyList<NameConflict>>> inside,
       Func<NameConflictViewModel, Task> ask) {
     NameConflictChoices choices = new NameConflictChoices();
-    NameConflictChoices? result = finder
+    return finder
         ? await AskLikeFinderAsync(conflicts, move, inside, ask, choices)
         : await AskLikeExplorerAsync(conflicts, move, inside, ask, choices);
-    return result;
   }
 
   private static async Task<NameConflictChoices?> AskLikeFinderAsync(

@@ -173,8 +173,7 @@ public partial class UpdateViewModel : ViewModelBase
 
         try
         {
-            var update = await _updates.GetLatestAsync();
-            Latest = update;
+            Latest = await _updates.GetLatestAsync();
             // The shared state gets the result too, so the rest of the program sees the same
             // update as this window.
             _state.Latest = Latest;

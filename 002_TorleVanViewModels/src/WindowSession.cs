@@ -162,10 +162,9 @@ public partial class WindowSession : ObservableObject
     {
         if (!IsFirstInstance) return;
 
-        var settings = _settings.Load() with
+        _settings.Save(_settings.Load() with
         {
             SavedWindows = ReopenWindows ? windows : Array.Empty<SavedWindow>()
-        };
-        _settings.Save(settings);
+        });
     }
 }
