@@ -94,12 +94,12 @@ internal sealed class Program
 
         // HandBack goes only to the shell, and only on Windows. On other systems the request stays
         // in Start and goes on to the lock check.
-        if (Start.HandBack is { } runningCopy && OperatingSystem.IsWindows())
+        if (Start.HandBack is { } handBack && OperatingSystem.IsWindows())
         {
             try
             {
                 // A plain shell "open" of the target.
-                Process.Start(new ProcessStartInfo(runningCopy) { UseShellExecute = true, Verb = "open" })?.Dispose();
+                Process.Start(new ProcessStartInfo(handBack) { UseShellExecute = true, Verb = "open" })?.Dispose();
                 return true;
             }
             // No application is associated with the target: continue as an ordinary start.

@@ -114,11 +114,11 @@ internal sealed class ErrorReporter(
             if (seen != null) window.Show(seen);
             else window.Show();
         }
-        catch (Exception error2)
+        catch (Exception windowError)
         {
             // Opening the window failed, so release the slot again and log what went wrong.
             _windows.Closed();
-            Log(Report(error2, "error window"));
+            Log(Report(windowError, "error window"));
         }
     }
 

@@ -17,14 +17,14 @@ public sealed class SystemAccent
 {
   private readonly ResourceDictionary _light = new(), _dark = new();
   private readonly IResourceDictionary _resources;
-  private readonly IAccentSource? _settings;
+  private readonly IAccentSource? _source;
   private readonly bool _withFocusRing;
   private Color? _applied;
 
-  public SystemAccent(IResourceDictionary resources, IAccentSource? settings, bool withFocusRing)
+  public SystemAccent(IResourceDictionary resources, IAccentSource? source, bool withFocusRing)
   {
     _resources = resources;
-    _settings = settings;
+    _source = source;
     _withFocusRing = withFocusRing;
   }
 
@@ -34,17 +34,17 @@ public sealed class SystemAccent
   public void Start()
   {
     // With no source the styling's own colour stays in force and Applied remains null.
-    if (_settings is null) return;
+    if (_source is null) return;
 
     Refresh();
 
     // The setting fires on the notification thread; brushes are UI objects.
-    _settings.Changed += (_, _) => Dispatcher.UIThread.Post(Refresh);
+    _source.Changed += (_, _) => Dispatcher.UIThread.Post(Refresh);
   }
 
   public void Refresh()
   {
-    if (_settings is not null) Apply(_settings.Read());
+    if (_source is not null) Apply(_source.Read());
   }
 
   public void Apply(Color accent)

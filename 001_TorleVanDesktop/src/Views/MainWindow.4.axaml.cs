@@ -15,19 +15,19 @@ namespace TorleVan.Desktop.Views
         /// Losing capture ends the marquee, so a selection interrupted by capture loss does not
         /// stay active.
         /// </summary>
-        private void OnMarqueeCaptureLost(object? a, PointerCaptureLostEventArgs b) { EndMarquee(); }
-        private void OnFilesDragLeave(object? a, DragEventArgs b) { SetDropTargetRow(null); }
+        private void OnMarqueeCaptureLost(object? sender, PointerCaptureLostEventArgs e) { EndMarquee(); }
+        private void OnFilesDragLeave(object? sender, DragEventArgs e) { SetDropTargetRow(null); }
 
-        private void OnTabDragCaptureLost(object? a, PointerCaptureLostEventArgs b) { EndTabDrag(); }
-        private void OnTabStripDragLeave(object? a, DragEventArgs b) { HoverTab(null); }
-        private void OnFilesMenuPrimaryOptionKeyDown(object? a, KeyEventArgs e) {  OnFilesMenuOptionKey(e, true);  }
-        private void OnFilesMenuSecondaryOptionKeyDown(object? a, KeyEventArgs e) {  OnFilesMenuOptionKey(e, false);  }
+        private void OnTabDragCaptureLost(object? sender, PointerCaptureLostEventArgs e) { EndTabDrag(); }
+        private void OnTabStripDragLeave(object? sender, DragEventArgs e) { HoverTab(null); }
+        private void OnFilesMenuOptionKeyDown(object? sender, KeyEventArgs e) {  OnFilesMenuOptionKey(e, true);  }
+        private void OnFilesMenuOptionKeyUp(object? sender, KeyEventArgs e) {  OnFilesMenuOptionKey(e, false);  }
         /// <summary>
         /// Posted at Background priority so focus is restored after the menu finishes closing;
         /// focusing synchronously here could be undone by the closing menu. Passing false restores
         /// focus without reselecting.
         /// </summary>
-        private void OnFilesMenuClosed(object? a, EventArgs b) { Dispatcher.UIThread.Post(() => RestoreListFocus(false), DispatcherPriority.Background);  }
+        private void OnFilesMenuClosed(object? sender, EventArgs e) { Dispatcher.UIThread.Post(() => RestoreListFocus(false), DispatcherPriority.Background);  }
         private void FocusAddressBox() { AddressBox.Focus(); AddressBox.SelectAll(); }
         private void RestoreListFocusWithSelection() { RestoreListFocus(true); }
         /// <summary>

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             }
         };
 
-        var sortTypeMenu = new MenuItem
+        var sortTypeBeforeDateMenu = new MenuItem
         {
             [!MenuItem.CommandProperty] = new Binding("FileList.SortByCommand"),
             CommandParameter = SortColumn.Type,
@@ -80,9 +80,9 @@ public partial class MainWindow : Window
         };
 
         // Second copy of the type entry, bound to the same command, parameter and check binding as
-        // sortTypeMenu. Only its visibility differs, so any change to one must be made to the
+        // sortTypeBeforeDateMenu. Only its visibility differs, so any change to one must be made to the
         // other or the two positions will behave differently.
-        var sortTypeMenu2 = new MenuItem
+        var sortTypeAfterDateMenu = new MenuItem
         {
             [!MenuItem.CommandProperty] = new Binding("FileList.SortByCommand"),
             CommandParameter = SortColumn.Type,
@@ -151,11 +151,11 @@ public partial class MainWindow : Window
         columnMenu.Items.Add(sortNameMenu);
         // Added before the date entry; it is shown only when PlatformUi.SortTypeBeforeDate holds.
         // Both type entries stay in the menu and their visibility picks the position.
-        columnMenu.Items.Add(sortTypeMenu);
+        columnMenu.Items.Add(sortTypeBeforeDateMenu);
         columnMenu.Items.Add(sortModifiedMenu);
         // Placed between the date and size entries; it is shown only when
         // PlatformUi.SortTypeAfterDate holds, so the type entry moves without rebuilding the list.
-        columnMenu.Items.Add(sortTypeMenu2);
+        columnMenu.Items.Add(sortTypeAfterDateMenu);
         columnMenu.Items.Add(sortSizeMenu);
         // The separator divides the column choices from the direction choices. The order in which
         // items are added is the order they appear in the menu.

@@ -41,12 +41,12 @@ public sealed class AppWideMenu
                 {
                     // The key window is read again at run time because it may have changed since
                     // CanExecute was last checked; a window that cannot minimize is left alone.
-                    if (CanMinimize(_keyWindow()) is { } window)
+                    if (MinimizableWindow(_keyWindow()) is { } window)
                     {
                         window.WindowState = WindowState.Minimized;
                     }
                 },
-                () => CanMinimize(_keyWindow()) is not null)
+                () => MinimizableWindow(_keyWindow()) is not null)
         };
         Merge = new NativeMenuItem(PlatformUi.MergeAllWindowsHeader)
         {
@@ -116,6 +116,6 @@ public sealed class AppWideMenu
     }
 
     /// <summary>The window if it can minimize, else null.</summary>
-    private static Window? CanMinimize(Window? window) =>
+    private static Window? MinimizableWindow(Window? window) =>
         window is not null && window.CanMinimize ? window : null;
 }

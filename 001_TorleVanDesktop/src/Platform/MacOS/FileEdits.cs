@@ -5,7 +5,7 @@ using TorleVan.ViewModels;
 
 /// <summary>
 ///     The tab's file-list edit commands for the Edit menu. ViewModel commands, not
-///     the Content's methods — those need the MainView.
+///     the Content's methods — those need the MainWindow.
 /// </summary>
 public sealed record FileEdits(
     ICommand Undo, ICommand Redo,

@@ -87,10 +87,10 @@ public static class GoMenu
         if (commands is null || !ActsWhileTyping(item, target.Typing))
             return false;
 
-        (ICommand say, object? data) = CommandFor(item, commands);
+        (ICommand command, object? data) = CommandFor(item, commands);
         // A place entry also needs the target to have that place; CanExecute alone is not enough,
         // since GoToPlace is one command shared by every place.
-        return say.CanExecute(data)
+        return command.CanExecute(data)
             && (item.Action != GoAction.Place || commands.HasPlace(item.Place));
     }
 
@@ -103,8 +103,8 @@ public static class GoMenu
         // state may have changed since NeedsUpdate ran.
         if (!CanDo(item, target))
             return;
-        (ICommand say, object? data) = CommandFor(item, target.Commands!);
-        say.Execute(data);
+        (ICommand command, object? data) = CommandFor(item, target.Commands!);
+        command.Execute(data);
     }
 
     /// <summary>

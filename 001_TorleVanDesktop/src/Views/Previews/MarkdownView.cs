@@ -461,9 +461,9 @@ public sealed class MarkdownView : UserControl
                 case TaskList task:
                     target.Add(new Run(task.Checked ? "☑ " : "☐ "));
                     break;
-                case LineBreakInline hard:
+                case LineBreakInline lineBreak:
                     // A soft line break becomes a space so wrapped source lines join.
-                    target.Add(hard.IsHard ? new LineBreak() : new Run(" "));
+                    target.Add(lineBreak.IsHard ? new LineBreak() : new Run(" "));
                     break;
                 case HtmlInline inlineHtml:
                     target.Add(new Run(inlineHtml.Tag));
