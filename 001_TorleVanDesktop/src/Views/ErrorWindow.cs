@@ -28,7 +28,7 @@ public partial class ErrorWindow : Window
     {
         base.OnOpened(e);
         var vm = DataContext as ErrorViewModel;
-        (vm is { AppQuit: true } ? (Control)OkButton! : ContinueButton!).Focus();
+        (vm is { AppQuit: true } ? OkButton! : ContinueButton!).Focus();
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

@@ -30,9 +30,9 @@ public partial class MainWindow : Window
     {
         var point = e.GetCurrentPoint(FolderTree);
 
-        var control = IsControlClick(e, point);
+        var isControlClick = IsControlClick(e, point);
 
-        if (_viewModel is not null && point.Properties.IsLeftButtonPressed && !control
+        if (_viewModel is not null && point.Properties.IsLeftButtonPressed && !isControlClick
             && e.Source is Visual { } source
             && source.FindAncestorOfType<TreeViewItem>(true)?.DataContext is FolderNodeViewModel { IsFavorite: true } favorite)
         {
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
 
         // A left press on a favorite has been recorded above and falls out here; only right and
         // Control-clicks go on to set the context folder.
-        if (_viewModel is null || (!point.Properties.IsRightButtonPressed && !control))
+        if (_viewModel is null || (!point.Properties.IsRightButtonPressed && !isControlClick))
         {
             return;
         }
@@ -60,13 +60,13 @@ public partial class MainWindow : Window
         // Right-click and the platform's Control-click both ask for the folder's menu.
         // Clicks outside any row or on a placeholder row (e.g. the loading spinner) leave
         // no context target, so the menu is vetoed.
-        var source2 = e.Source as Visual;
-        var item = source2?.FindAncestorOfType<TreeViewItem>(true);
+        var pressedVisual = e.Source as Visual;
+        var item = pressedVisual?.FindAncestorOfType<TreeViewItem>(true);
         var node = item?.DataContext as FolderNodeViewModel;
         // A null ContextFolder is what OnTreeContextMenuOpening later uses to cancel the menu.
         _viewModel.ContextFolder = node is not null && !node.IsPlaceholder ? node : null;
         e.Handled = true;
-        if (control)
+        if (isControlClick)
         {
             // A Control-click does not raise the context menu by itself, so it is opened by hand;
             // a right click relies on the control's own menu opening.
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
             var travel = position - _favoritePress;
             // Both axes must stay under 6 pixels for the press to remain a click; crossing either
             // one starts the drag.
-            if (Math.Abs(travel.X) < 6.0 && Math.Abs(travel.Y) < 6.0)
+            if (Math.Abs(travel.X) < DragThreshold && Math.Abs(travel.Y) < DragThreshold)
             {
                 return;
             }
@@ -344,7 +344,7 @@ public partial class MainWindow : Window
         }
 
         FilesIcons.ScrollIntoView(target);
-        (FilesIcons.ContainerFromIndex(target) as Control)?.Focus(NavigationMethod.Directional);
+        FilesIcons.ContainerFromIndex(target)?.Focus(NavigationMethod.Directional);
     }
 
     private void OnFilesTextInput(object? sender, TextInputEventArgs e)

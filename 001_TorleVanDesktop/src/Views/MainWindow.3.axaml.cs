@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             return;
         }
         // Movement under 6 px on both axes is treated as a click, not a drag.
-        if (Math.Abs(point.Position.X - _dragStart.X) < 6 && Math.Abs(point.Position.Y - _dragStart.Y) < 6)
+        if (Math.Abs(point.Position.X - _dragStart.X) < DragThreshold && Math.Abs(point.Position.Y - _dragStart.Y) < DragThreshold)
         {
             return;
         }
@@ -181,7 +181,7 @@ public partial class MainWindow : Window
         if (!_marqueeActive)
         {
             // The marquee appears only after the same 6 px threshold as a drag.
-            if (Math.Abs(point.Position.X - _dragStart.X) < 6 && Math.Abs(point.Position.Y - _dragStart.Y) < 6)
+            if (Math.Abs(point.Position.X - _dragStart.X) < DragThreshold && Math.Abs(point.Position.Y - _dragStart.Y) < DragThreshold)
             {
                 return;
             }

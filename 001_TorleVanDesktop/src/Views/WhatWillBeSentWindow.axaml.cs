@@ -76,7 +76,7 @@ public partial class WhatWillBeSentWindow : Window
         base.OnOpened(e);
 
         // Focus starts on whichever level is chosen.
-        (TextRadio.IsChecked == true ? (Control)TextRadio : NamesOnlyRadio).Focus();
+        (TextRadio.IsChecked == true ? TextRadio : NamesOnlyRadio).Focus();
 
         if (DataContext is WhatWillBeSentViewModel screen)
         {

@@ -124,7 +124,7 @@ internal static class MacControlTab
         if (SendULong(nsEvent, TypeSelector) != KeyDownType) return false;
         // With Shift, Control or Option added, it is a different shortcut. For example,
         // 0x0010_0000 passes, but 0x0012_0000 (Shift+Command) does not.
-        if ((SendULong(nsEvent, ModifierFlagsSelector) & 0x001E_0000) != CommandFlag) return false;
+        if ((SendULong(nsEvent, ModifierFlagsSelector) & (ShiftFlag | ControlFlag | OptionFlag | CommandFlag)) != CommandFlag) return false;
         string? letter = Marshal.PtrToStringUTF8(Send(Send(nsEvent, CharactersSelector), Utf8StringSelector));
         // The key code is used only when the layout does not put a single ASCII letter on that
         // key, so layouts that place 'n' elsewhere still match by character.
