@@ -98,8 +98,9 @@ public abstract class TagServiceBase : ITagService
       }
     }, CancellationToken.None);
 
-    // The reader ignores the token so the loop always drains until the walker completes the
-    // writer; cancellation is checked per item instead, then the walker is awaited.
+    // The reader ignores the token; cancellation is checked per item instead. However the
+    // reading ends, by cancellation or a consumer that stops early, the walker is stopped and
+    // awaited.
     try
     {
       await foreach (string path in found.Reader.ReadAllAsync(CancellationToken.None))
