@@ -229,7 +229,7 @@ public partial class App : Application
         else if (OperatingSystem.IsMacOS()) services.AddSingleton<ITagService>(_ => new MacTagService());
         services.AddSingleton(_ => AiKeyStores.ForThisSystem());
         services.AddSingleton<IFolderContextService>(provider => new FolderContextService(new System.IO.Abstractions.FileSystem(),
-            provider.GetService<IFileTypeService>(), provider.GetService<ITagService>()));
+            provider.GetService<IFileTypeService>(), provider.GetService<ITagService>(), mountOf: path => FolderIdentity.MountOf(path)!));
         services.AddSingleton<IReadOnlyList<IAiProvider>>(_ =>
         {
             // One client for the three, through the network door; an answer streams for as long as it takes.

@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
 using TorleVan.Desktop;
 using TorleVan.Desktop.Views;
@@ -60,6 +62,12 @@ public class StartTests
             tab.NavigateTo(TagFolders.PathFor(TagColor.Red));
             await Until(() => tab.FileList.CurrentPath == TagFolders.PathFor(TagColor.Red) && !tab.FileList.IsLoading);
             Assert.Equal([notes], tab.FileList.Items.Select(item => item.FullPath));
+
+            // What Ask AI reads, as the composition joins it, leaves out what another disk mounts inside the folder: /proc in /.
+            var services = (IServiceProvider)typeof(App).GetField("_services", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Application.Current)!;
+            var context = await services.GetRequiredService<IFolderContextService>().BuildAsync("/", new FolderContextOptions(MaxDepth: 1),
+                TestContext.Current.CancellationToken);
+            Assert.Contains(new FolderContextOmission("proc", FolderContextLeftOut.OtherDisk), context.LeftOut);
         }
         finally
         {
