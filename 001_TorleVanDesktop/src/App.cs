@@ -121,6 +121,7 @@ public partial class App : Application
                 }));
             desktop.Exit += (_, _) => channel.Dispose();
         }
+        if (OperatingSystem.IsMacOS()) InstallMacHooks();
 
         OpenFirstWindows(session);
         // macOS keeps running with no window; clicking the Dock icon then asks for one.
@@ -133,6 +134,20 @@ public partial class App : Application
         if (WelcomeViewModel.ShouldShowAtStartup(settings.Load(), IsSelfTest) &&
             (ActiveWindow as MainWindow)?.Tabs?.SelectedTab is { } tab)
             dialogs.ShowWelcome(tab);
+    }
+
+    /// <summary>Control+Tab and Command+N before AppKit spends them, the reveal events of Finder and Launch Services, and the app menu kept first.</summary>
+    [SupportedOSPlatform("macos")]
+    private void InstallMacHooks()
+    {
+        MacControlTab.Install(shift =>
+        {
+            if (_desktop?.Windows.OfType<MainWindow>().FirstOrDefault(w => w.IsActive)?.Tabs is not { } tabs) return false;
+            (shift ? tabs.SelectPreviousTabCommand : tabs.SelectNextTabCommand).Execute(null);
+            return true;
+        }, OpenWindowIfNoneIsOpen);
+        MacRevealEvent.Install(paths => Avalonia.Threading.Dispatcher.UIThread.Post(() => OpenFromOutside(paths, reveal: true)));
+        MacAppMenu.KeepAppMenuFirstAfterEveryWindow();
     }
 
     /// <summary>Is the program driven by a test script rather than a person?</summary>
