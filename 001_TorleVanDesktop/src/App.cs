@@ -239,7 +239,8 @@ public partial class App : Application
         services.AddSingleton(new UpdateState(CurrentVersion, TimeProvider.System));
         services.AddSingleton<IUpdateService, UpdateService>();
         services.AddSingleton<IThumbnailService>(_ => ThumbnailService.ForThisSystem());
-        services.AddSingleton<IFileTypeService>(_ => OperatingSystem.IsMacOS() ? new MacFileTypeService() : new FileTypeService());
+        services.AddSingleton<IFileTypeService>(_ => OperatingSystem.IsMacOS() ? new MacFileTypeService()
+            : OperatingSystem.IsWindows() ? new WindowsFileTypeService() : new FileTypeService());
         if (OperatingSystem.IsLinux()) services.AddSingleton<ITagService, LinuxTagService>();
         else if (OperatingSystem.IsMacOS()) services.AddSingleton<ITagService>(_ => new MacTagService());
         services.AddSingleton(_ => AiKeyStores.ForThisSystem());
