@@ -134,6 +134,8 @@ public partial class App : Application
         if (WelcomeViewModel.ShouldShowAtStartup(settings.Load(), IsSelfTest) &&
             (ActiveWindow as MainWindow)?.Tabs?.SelectedTab is { } tab)
             dialogs.ShowWelcome(tab);
+        else if (FullDiskAccessViewModel.ShouldAskAtStartup(_services.GetRequiredService<IPlatformService>(), settings))
+            dialogs.ShowFullDiskAccess();
     }
 
     /// <summary>Control+Tab and Command+N before AppKit spends them, the reveal events of Finder and Launch Services, and the app menu kept first.</summary>
