@@ -20,11 +20,13 @@ internal static class DesktopEntries
         var name = System.IO.Path.GetFileName(path);
         string? best = null;
         var (bestWeight, bestLength) = (-1, -1);
+        var seen = new HashSet<(string, string)>();
         foreach (var line in DataFolders(dirs).SelectMany(dir => LinuxDefaultFileViewer.ReadLines(System.IO.Path.Combine(dir, "mime", "globs2"))))
         {
-            // weight:type:glob[:flags], where the flag "cs" makes the glob case-sensitive.
+            // weight:type:glob[:flags], where the flag "cs" makes the glob case-sensitive; the
+            // flagless copy that follows a case-sensitive glob is skipped as already read.
             var parts = line.Split(':');
-            if (line.StartsWith('#') || parts.Length < 3 || !int.TryParse(parts[0], out var weight)) continue;
+            if (line.StartsWith('#') || parts.Length < 3 || !int.TryParse(parts[0], out var weight) || !seen.Add((parts[1], parts[2]))) continue;
             if (!FileSystemName.MatchesSimpleExpression(parts[2], name, ignoreCase: !(parts.Length > 3 && parts[3].Contains("cs")))) continue;
             if (weight > bestWeight || weight == bestWeight && parts[2].Length > bestLength)
                 (best, bestWeight, bestLength) = (parts[1], weight, parts[2].Length);
@@ -63,6 +65,8 @@ internal static class DesktopEntries
         defaultId = Associated("[Default Applications]")
             .Concat(DataFolders(dirs).SelectMany(dir => LinuxDefaultFileViewer.FolderDefaults(
                 LinuxDefaultFileViewer.ReadLines(System.IO.Path.Combine(dir, "applications", "defaults.list")), "[Default Applications]", type)))
+            .Concat(DataFolders(dirs).SelectMany(dir => LinuxDefaultFileViewer.FolderDefaults(
+                LinuxDefaultFileViewer.ReadLines(System.IO.Path.Combine(dir, "applications", "mimeinfo.cache")), "[MIME Cache]", type)))
             .FirstOrDefault(id => installed.GetValueOrDefault(id) != null);
         var listing = installed.Values.OfType<DesktopEntry>()
             .Where(entry => entry.MimeTypes.Any(types.Contains))

@@ -153,6 +153,25 @@ public sealed class PlatformJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task OpenWithTypesACFileByItsCaseSensitiveGlobAndMarksTheCachedDefault()
+    {
+        var share = Path.Combine(_root, "home", ".local", "share");
+        var applications = Directory.CreateDirectory(Path.Combine(share, "applications")).FullName;
+        foreach (var (id, type) in new[] { ("test-c", "text/x-csrc"), ("test-cpp", "text/x-c++src") })
+            File.WriteAllText(Path.Combine(applications, id + ".desktop"), $"[Desktop Entry]\nType=Application\nName={id}\nExec=true\nMimeType={type};\n");
+        File.WriteAllText(Path.Combine(applications, "mimeinfo.cache"), "[MIME Cache]\ntext/x-csrc=test-c.desktop;\n");
+        // As shared-mime-info writes them: each case-sensitive glob again without its flag.
+        Directory.CreateDirectory(Path.Combine(share, "mime"));
+        File.WriteAllText(Path.Combine(share, "mime", "globs2"), "50:text/x-c++src:*.C:cs\n50:text/x-c++src:*.C\n50:text/x-csrc:*.c:cs\n50:text/x-csrc:*.c\n");
+        Write("x.c");
+        await SelectAsync(_documents, "x.c");
+
+        await _main.PrepareOpenWithAsync();
+        Assert.Equal("test-c (default)", _main.OpenWithEntries![0].Name);
+        Assert.DoesNotContain(_main.OpenWithEntries, entry => entry.Name.StartsWith("test-cpp"));
+    }
+
+    [Fact]
     public async Task CutThenPasteMovesTheFile()
     {
         var file = Write("moving.txt");
