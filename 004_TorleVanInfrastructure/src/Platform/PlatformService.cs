@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
@@ -341,7 +342,7 @@ public sealed class PlatformService : IPlatformService
             {
                 using var stream = new FileStream(info, FileMode.CreateNew, FileAccess.Write);
                 stream.Write(Encoding.UTF8.GetBytes(
-                    $"[Trash Info]\nPath={string.Join('/', recorded.Split('/').Select(Uri.EscapeDataString))}\nDeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n"));
+                    $"[Trash Info]\nPath={string.Join('/', recorded.Split('/').Select(Uri.EscapeDataString))}\nDeletionDate={DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)}\n"));
             }
             catch (IOException) when (File.Exists(info)) { continue; }
             try { Move(path, target); }

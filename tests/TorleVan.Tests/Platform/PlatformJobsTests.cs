@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using TorleVan.Core.Abstractions;
@@ -70,8 +71,12 @@ public sealed class PlatformJobsTests : IDisposable
     {
         var file = Write("note.txt");
         await SelectAsync(_documents, "note.txt");
+        // The trash record's date is written the one way the trash specification reads, whatever the locale.
+        CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
         await _main.DeleteCommand.ExecuteAsync(null);
         Assert.False(File.Exists(file));
+        Assert.Matches(@"\nDeletionDate=\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\n",
+            File.ReadAllText(Path.Combine(Path.GetDirectoryName(_platform.TrashPath)!, "info", "note.txt.trashinfo")));
 
         await SelectAsync(_platform.TrashPath, "note.txt");
         Assert.True(_main.CanRestore);
