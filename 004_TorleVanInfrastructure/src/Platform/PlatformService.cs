@@ -194,6 +194,7 @@ public sealed class PlatformService : IPlatformService
             && !_dirs.DataDirs.Any(dir => Path.GetFullPath(applicationPath).StartsWith(Path.Combine(dir, "applications") + "/", StringComparison.Ordinal)))
         {
             // mimeapps.list names entries by id, so an entry from elsewhere is copied in first.
+            Directory.CreateDirectory(applications);
             File.Copy(applicationPath, Path.Combine(applications, id), overwrite: true);
         }
         var type = DesktopEntries.MimeType(_dirs, path);

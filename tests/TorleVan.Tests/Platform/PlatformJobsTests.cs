@@ -177,6 +177,19 @@ public sealed class PlatformJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task AlwaysWithALauncherFromElsewhereMakesItTheDefaultOnAFreshHome()
+    {
+        var launcher = Path.Combine(_root, "elsewhere.desktop");
+        File.WriteAllText(launcher, "[Desktop Entry]\nType=Application\nName=Elsewhere\nExec=true\n");
+        var file = Write("read me.txt");
+
+        await _platform.SetDefaultApplicationAsync(file, launcher);
+        await SelectAsync(_documents, "read me.txt");
+        await _main.PrepareOpenWithAsync();
+        Assert.Equal("Elsewhere (default)", _main.OpenWithEntries![0].Name);
+    }
+
+    [Fact]
     public async Task CutThenPasteMovesTheFile()
     {
         var file = Write("moving.txt");
