@@ -135,7 +135,7 @@ public sealed class PlatformService : IPlatformService
     /// <summary>Files, folders and links go through the system's opener: xdg-open on Linux.</summary>
     public void OpenWithDefaultApplication(string path)
     {
-        using var process = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        using var process = Process.Start(OperatingSystem.IsLinux() ? new ProcessStartInfo("xdg-open", [path]) : new ProcessStartInfo(path) { UseShellExecute = true });
     }
 
     /// <summary>$TERMINAL, else the first of the usual terminals on PATH, started in the folder.</summary>

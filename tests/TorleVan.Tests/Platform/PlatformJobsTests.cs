@@ -25,6 +25,7 @@ public sealed class PlatformJobsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("torlevan-platform").FullName;
     private readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME");
+    private readonly string? _oldPath = Environment.GetEnvironmentVariable("PATH");
     private readonly string _documents;
     private readonly ServiceProvider _services;
     private readonly PlatformService _platform;
@@ -63,6 +64,7 @@ public sealed class PlatformJobsTests : IDisposable
         _main.OnWindowClosed();
         _services.Dispose();
         Environment.SetEnvironmentVariable("HOME", _oldHome);
+        Environment.SetEnvironmentVariable("PATH", _oldPath);
         Directory.Delete(_root, recursive: true);
     }
 
@@ -190,6 +192,21 @@ public sealed class PlatformJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task OpeningAnExecutableScriptHandsItToXdgOpenWithoutRunningIt()
+    {
+        var (ran, opened) = (Path.Combine(_root, "ran"), Path.Combine(_root, "opened"));
+        var bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
+        Executable(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\ntouch {opened}\n");
+        Executable(Write("run.sh"), $"#!/bin/sh\ntouch {ran}\n");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + _oldPath);
+        await SelectAsync(_documents, "run.sh");
+
+        _main.OpenItemCommand.Execute(null);
+        await Until(() => File.Exists(ran) || File.Exists(opened));
+        Assert.False(File.Exists(ran));
+    }
+
+    [Fact]
     public async Task CutThenPasteMovesTheFile()
     {
         var file = Write("moving.txt");
@@ -208,6 +225,12 @@ public sealed class PlatformJobsTests : IDisposable
         var path = Path.Combine(_documents, name);
         File.WriteAllText(path, name);
         return path;
+    }
+
+    private static void Executable(string path, string script)
+    {
+        File.WriteAllText(path, script);
+        File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute);
     }
 
     private async Task ShowAsync(string folder)
