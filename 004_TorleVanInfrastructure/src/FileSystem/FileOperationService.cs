@@ -453,14 +453,15 @@ public sealed class FileOperationService(ITagService? tags = null) : IFileOperat
                 Directory.CreateDirectory(target);
                 foreach (string child in Directory.EnumerateFileSystemEntries(source, "*", Everything))
                     Copy(child, Path.Combine(target, Path.GetFileName(child)));
-                if (!OperatingSystem.IsWindows())
-                    File.SetUnixFileMode(target, info.UnixFileMode);
             }
             else
             {
                 CopyFile(source, target);
             }
             service.CopyMarks(source, target, isDirectory);
+            // The mode comes last: a read-only copy would refuse the marks.
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(target, info.UnixFileMode);
         }
 
         private void CopyFile(string source, string target)
@@ -480,7 +481,6 @@ public sealed class FileOperationService(ITagService? tags = null) : IFileOperat
             }
             File.SetLastWriteTimeUtc(target, File.GetLastWriteTimeUtc(source));
             if (OperatingSystem.IsWindows()) File.SetAttributes(target, File.GetAttributes(source));
-            else File.SetUnixFileMode(target, File.GetUnixFileMode(source));
         }
 
         private static long Measure(string path)

@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using TorleVan.Core.Models;
 using TorleVan.Infrastructure.FileSystem;
+using TorleVan.Infrastructure.Tags;
 
 namespace TorleVan.Tests.Files;
 
@@ -51,6 +53,33 @@ public sealed class FileServiceRulesTests : IDisposable
             () => _operations.TransferAsync([first, At("missing.txt")], At("to"), false, NameConflictChoices.None));
 
         Assert.Equal([(first, At("to/a.txt"))], failure.Completed);
+    }
+
+    [Fact]
+    public async Task ACopyOfAReadOnlyTaggedFileOrFolderKeepsItsTagsAndMode()
+    {
+        if (Environment.UserName == "root")
+        {
+            // Root writes to any item whatever its mode, so the copy is tried as nobody.
+            using var child = Process.Start(new ProcessStartInfo("setpriv", ["--reuid=65534", "--regid=65534", "--clear-groups",
+                Path.ChangeExtension(GetType().Assembly.Location, null), "-method", $"{GetType().FullName}.{nameof(ACopyOfAReadOnlyTaggedFileOrFolderKeepsItsTagsAndMode)}"])
+                { RedirectStandardOutput = true })!;
+            Assert.Contains("Total: 1, Errors: 0, Failed: 0", await child.StandardOutput.ReadToEndAsync());
+            return;
+        }
+        var tags = new LinuxTagService();
+        var items = new[] { (Path: At("from/file.txt", "x"), Mode: (UnixFileMode)0b100_100_100), (Path: At("from/folder"), Mode: (UnixFileMode)0b101_101_101) };
+        Directory.CreateDirectory(At("from/folder"));
+        foreach (var (path, mode) in items)
+        {
+            tags.SetTags(path, [tags.ColorTag(TagColor.Red)]);
+            File.SetUnixFileMode(path, mode);
+        }
+
+        var copies = await new FileOperationService(tags).CopyAsync([.. items.Select(item => item.Path)], Directory.CreateDirectory(At("to")).FullName);
+
+        Assert.All(copies, copy => Assert.Equal([tags.ColorTag(TagColor.Red)], tags.GetTags(copy)));
+        Assert.Equal(items.Select(item => item.Mode), copies.Select(File.GetUnixFileMode));
     }
 
     [Fact]
