@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
@@ -134,7 +135,7 @@ public sealed class PlatformService : IPlatformService
     /// <summary>Files, folders and links go through the system's opener: xdg-open on Linux.</summary>
     public void OpenWithDefaultApplication(string path)
     {
-        using var process = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        using var process = Process.Start(OperatingSystem.IsLinux() ? new ProcessStartInfo("xdg-open", [path]) : new ProcessStartInfo(path) { UseShellExecute = true });
     }
 
     /// <summary>$TERMINAL, else the first of the usual terminals on PATH, started in the folder.</summary>
@@ -193,6 +194,7 @@ public sealed class PlatformService : IPlatformService
             && !_dirs.DataDirs.Any(dir => Path.GetFullPath(applicationPath).StartsWith(Path.Combine(dir, "applications") + "/", StringComparison.Ordinal)))
         {
             // mimeapps.list names entries by id, so an entry from elsewhere is copied in first.
+            Directory.CreateDirectory(applications);
             File.Copy(applicationPath, Path.Combine(applications, id), overwrite: true);
         }
         var type = DesktopEntries.MimeType(_dirs, path);
@@ -341,7 +343,7 @@ public sealed class PlatformService : IPlatformService
             {
                 using var stream = new FileStream(info, FileMode.CreateNew, FileAccess.Write);
                 stream.Write(Encoding.UTF8.GetBytes(
-                    $"[Trash Info]\nPath={string.Join('/', recorded.Split('/').Select(Uri.EscapeDataString))}\nDeletionDate={DateTime.Now:yyyy-MM-ddTHH:mm:ss}\n"));
+                    $"[Trash Info]\nPath={string.Join('/', recorded.Split('/').Select(Uri.EscapeDataString))}\nDeletionDate={DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)}\n"));
             }
             catch (IOException) when (File.Exists(info)) { continue; }
             try { Move(path, target); }

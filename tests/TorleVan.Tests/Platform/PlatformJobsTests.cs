@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using TorleVan.Core.Abstractions;
@@ -24,6 +25,7 @@ public sealed class PlatformJobsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("torlevan-platform").FullName;
     private readonly string? _oldHome = Environment.GetEnvironmentVariable("HOME");
+    private readonly string? _oldPath = Environment.GetEnvironmentVariable("PATH");
     private readonly string _documents;
     private readonly ServiceProvider _services;
     private readonly PlatformService _platform;
@@ -62,6 +64,7 @@ public sealed class PlatformJobsTests : IDisposable
         _main.OnWindowClosed();
         _services.Dispose();
         Environment.SetEnvironmentVariable("HOME", _oldHome);
+        Environment.SetEnvironmentVariable("PATH", _oldPath);
         Directory.Delete(_root, recursive: true);
     }
 
@@ -70,8 +73,12 @@ public sealed class PlatformJobsTests : IDisposable
     {
         var file = Write("note.txt");
         await SelectAsync(_documents, "note.txt");
+        // The trash record's date is written the one way the trash specification reads, whatever the locale.
+        CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
         await _main.DeleteCommand.ExecuteAsync(null);
         Assert.False(File.Exists(file));
+        Assert.Matches(@"\nDeletionDate=\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d\n",
+            File.ReadAllText(Path.Combine(Path.GetDirectoryName(_platform.TrashPath)!, "info", "note.txt.trashinfo")));
 
         await SelectAsync(_platform.TrashPath, "note.txt");
         Assert.True(_main.CanRestore);
@@ -153,6 +160,53 @@ public sealed class PlatformJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task OpenWithTypesACFileByItsCaseSensitiveGlobAndMarksTheCachedDefault()
+    {
+        var share = Path.Combine(_root, "home", ".local", "share");
+        var applications = Directory.CreateDirectory(Path.Combine(share, "applications")).FullName;
+        foreach (var (id, type) in new[] { ("test-c", "text/x-csrc"), ("test-cpp", "text/x-c++src") })
+            File.WriteAllText(Path.Combine(applications, id + ".desktop"), $"[Desktop Entry]\nType=Application\nName={id}\nExec=true\nMimeType={type};\n");
+        File.WriteAllText(Path.Combine(applications, "mimeinfo.cache"), "[MIME Cache]\ntext/x-csrc=test-c.desktop;\n");
+        // As shared-mime-info writes them: each case-sensitive glob again without its flag.
+        Directory.CreateDirectory(Path.Combine(share, "mime"));
+        File.WriteAllText(Path.Combine(share, "mime", "globs2"), "50:text/x-c++src:*.C:cs\n50:text/x-c++src:*.C\n50:text/x-csrc:*.c:cs\n50:text/x-csrc:*.c\n");
+        Write("x.c");
+        await SelectAsync(_documents, "x.c");
+
+        await _main.PrepareOpenWithAsync();
+        Assert.Equal("test-c (default)", _main.OpenWithEntries![0].Name);
+        Assert.DoesNotContain(_main.OpenWithEntries, entry => entry.Name.StartsWith("test-cpp"));
+    }
+
+    [Fact]
+    public async Task AlwaysWithALauncherFromElsewhereMakesItTheDefaultOnAFreshHome()
+    {
+        var launcher = Path.Combine(_root, "elsewhere.desktop");
+        File.WriteAllText(launcher, "[Desktop Entry]\nType=Application\nName=Elsewhere\nExec=true\n");
+        var file = Write("read me.txt");
+
+        await _platform.SetDefaultApplicationAsync(file, launcher);
+        await SelectAsync(_documents, "read me.txt");
+        await _main.PrepareOpenWithAsync();
+        Assert.Equal("Elsewhere (default)", _main.OpenWithEntries![0].Name);
+    }
+
+    [Fact]
+    public async Task OpeningAnExecutableScriptHandsItToXdgOpenWithoutRunningIt()
+    {
+        var (ran, opened) = (Path.Combine(_root, "ran"), Path.Combine(_root, "opened"));
+        var bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
+        Executable(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\ntouch {opened}\n");
+        Executable(Write("run.sh"), $"#!/bin/sh\ntouch {ran}\n");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + _oldPath);
+        await SelectAsync(_documents, "run.sh");
+
+        _main.OpenItemCommand.Execute(null);
+        await Until(() => File.Exists(ran) || File.Exists(opened));
+        Assert.False(File.Exists(ran));
+    }
+
+    [Fact]
     public async Task CutThenPasteMovesTheFile()
     {
         var file = Write("moving.txt");
@@ -171,6 +225,12 @@ public sealed class PlatformJobsTests : IDisposable
         var path = Path.Combine(_documents, name);
         File.WriteAllText(path, name);
         return path;
+    }
+
+    private static void Executable(string path, string script)
+    {
+        File.WriteAllText(path, script);
+        File.SetUnixFileMode(path, File.GetUnixFileMode(path) | UnixFileMode.UserExecute);
     }
 
     private async Task ShowAsync(string folder)
