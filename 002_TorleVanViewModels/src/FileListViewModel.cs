@@ -229,8 +229,8 @@ public partial class FileListViewModel : ViewModelBase
 
 				OnPropertyChanged(nameof(ItemCountText));
 				OnPropertyChanged(nameof(EmptyMessage));
-				_ = LoadSystemIconsAsync(found, cancellation);
-				TagsLoading = LoadTagsAsync(found, cancellation);
+				_ = LoadSystemIconsAsync(found, loadCancellation);
+				TagsLoading = LoadTagsAsync(found, loadCancellation);
 
 				if (Items.Count >= MaxSearchResults)
 				{

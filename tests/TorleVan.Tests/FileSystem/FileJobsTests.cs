@@ -140,12 +140,17 @@ public sealed class FileJobsTests
         window.File("top/sub/other.md", "a lazy dog");
         await window.OpenAsync("top");
 
-        window.Main.FileList.SearchInContents = inContents;
-        window.Main.FileList.SearchText = text;
-        for (int wait = 0; wait < 100 && window.Main.FileList.Items.Count == 0; wait++)
+        var list = window.Main.FileList;
+        // The match's tags are read only once the search has ended, as on a busy window.
+        window.Tags = _ => SpinWait.SpinUntil(() => !list.IsSearching, 5000) ? [FileTag.For(TagColor.Red)] : [];
+        list.SearchInContents = inContents;
+        list.SearchText = text;
+        for (int wait = 0; wait < 100 && (list.IsSearching || list.Items.Count == 0); wait++)
             await Task.Delay(50);
+        await list.TagsLoading;
 
-        Assert.Equal(["deep.md"], window.Main.FileList.Items.Select(item => item.Name));
+        Assert.Equal(["deep.md"], list.Items.Select(item => item.Name));
+        Assert.Equal([FileTag.For(TagColor.Red)], list.Items[0].Tags);
     }
 
     [Fact]

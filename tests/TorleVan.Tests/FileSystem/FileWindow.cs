@@ -9,7 +9,7 @@ namespace TorleVan.Tests.Files;
 
 /// <summary>
 /// A window joined as the composition root joins it, over the real file services and a temporary
-/// folder; the clipboard holds what it is given and the dialogs answer as told.
+/// folder; the clipboard holds what it is given, the dialogs answer as told and the tags are what Tags gives.
 /// </summary>
 public sealed class FileWindow : IDisposable
 {
@@ -18,6 +18,7 @@ public sealed class FileWindow : IDisposable
     public List<string> Clipboard { get; } = [];
     public bool Cut { get; set; }
     public NameConflictAnswer Answer { get; set; }
+    public Func<string, IReadOnlyList<FileTag>> Tags { get; set; } = _ => [];
 
     public FileWindow()
     {
@@ -34,6 +35,7 @@ public sealed class FileWindow : IDisposable
             ("ConfirmAsync", _ => Task.FromResult(true)),
             ("AskNameConflictAsync", a => { ((NameConflictViewModel)a[0]!).ChooseCommand.Execute(Answer); return Task.CompletedTask; })));
         services.AddSingleton(Fake<IPlatformService>.Of());
+        services.AddTransient(provider => ActivatorUtilities.CreateInstance<FileListViewModel>(provider, Fake<ITagService>.Of(("GetTags", a => Tags((string)a[0]!)))));
         services.AddSingleton(Fake<IThemeService>.Of());
         services.AddSingleton(Fake<IPreviewService>.Of());
         services.AddSingleton(Fake<ITextFileService>.Of());
