@@ -443,10 +443,10 @@ public partial class MainViewModel : ViewModelBase
             await node.ReloadChildrenAsync();
         }
 
-        // The current folder itself only if it's one of them, or if a
-        // search below it covers one of them.
+        // The current folder itself only if it's one of them, if a
+        // search below it covers one of them, or if it is a tag list, which holds items from anywhere.
         if (CurrentPath is { } p &&
-            (changed.Contains(Path.TrimEndingDirectorySeparator(p)) ||
+            (changed.Contains(Path.TrimEndingDirectorySeparator(p)) || IsInTagFolder ||
              FileList.IsSearchActive && changed.Any(folder => IsInside(folder, p))))
         {
             await FileList.LoadAsync(p, select);

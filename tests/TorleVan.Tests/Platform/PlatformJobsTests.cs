@@ -131,8 +131,12 @@ public sealed class PlatformJobsTests : IDisposable
         await SelectAsync(_documents, "tagged.txt");
         await _main.ToggleTagCommand.ExecuteAsync(TagColor.Red);
 
-        await ShowAsync(TagFolders.PathFor(TagColor.Red));
+        await SelectAsync(TagFolders.PathFor(TagColor.Red), "tagged.txt");
         Assert.Equal([file], _main.FileList.Items.Select(item => item.FullPath));
+
+        // A tagged file trashed from the tag's list leaves it.
+        await _main.DeleteCommand.ExecuteAsync(null);
+        Assert.Empty(_main.FileList.Items);
     }
 
     [Fact]
