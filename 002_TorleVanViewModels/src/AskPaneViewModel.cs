@@ -130,9 +130,9 @@ public sealed partial class AskPaneViewModel : ObservableObject, IDisposable
 
     [RelayCommand] private void ChooseFile(FolderContextItem? file)
     {
-        // Only a file that is still among those sent can be chosen; a citation cannot name anything else,
-        // and a stale one returned after the conversation has ended finds nothing.
-        if (file is not null && _conversation.Files.TryGetValue(file.Number, out var existing) && existing == file) FileChosen?.Invoke(this, file);
+        // Only a number that is still among those sent can be chosen, and it hands on the item sent under it now;
+        // a citation cannot name anything else, and a stale one returned after the conversation has ended finds nothing.
+        if (file is not null && _conversation.Files.TryGetValue(file.Number, out var sent)) FileChosen?.Invoke(this, sent);
     }
 
     /// <summary>Raised when the settings should open.</summary>

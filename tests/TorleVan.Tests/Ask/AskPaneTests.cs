@@ -102,6 +102,11 @@ public sealed class AskPaneTests : IDisposable
         Assert.Equal("report.txt", cited.Text);
         pane.ChooseFileCommand.Execute(cited.File);
         Assert.Equal(Path.Combine(folder, "report.txt"), chosen?.FullPath);
+        // After a review the citation opens the item sent under its number now.
+        chosen = null;
+        await pane.ReviewCommand.ExecuteAsync(null);
+        pane.ChooseFileCommand.Execute(cited.File);
+        Assert.Equal(Path.Combine(folder, "report.txt"), chosen?.FullPath);
     }
 
     [Fact]
