@@ -25,7 +25,10 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanCreateHere))]
     private Task Paste() => PasteIntoAsync(CurrentPath);
 
-    [RelayCommand(CanExecute = nameof(CanChangeSelection))]
+    // Nothing is made inside the trash, which is a view, not a real folder.
+    private bool CanCompress() => CanChangeSelection() && !IsInTrash;
+
+    [RelayCommand(CanExecute = nameof(CanCompress))]
     private async Task Compress()
     {
         var paths = SelectedPaths;
@@ -67,8 +70,8 @@ public partial class MainViewModel : ViewModelBase
     private async Task ExtractAsync(FileItemViewModel zip)
     {
         // Extract has no CanExecute of its own, so this check keeps a second operation from
-        // starting while one is running.
-        if (IsBusy) return;
+        // starting while one is running, and keeps the trash from having anything unpacked into it.
+        if (IsBusy || IsInTrash) return;
         var folder = Path.GetDirectoryName(zip.FullPath)!;
         IsBusy = true;
         ShowProgress("Extracting \"" + zip.Name + "\"…");

@@ -342,8 +342,9 @@ public partial class MainViewModel : ViewModelBase
 
 	private DropAction DropOnDisk(IReadOnlyList<string> sources, string destination, bool forceCopy, bool forceMove)
 	{
-		// A destination that does not exist or is not a folder takes no drop.
-		if (!_fileSystem.DirectoryExists(destination))
+		// A destination that does not exist or is not a folder takes no drop, nor does the trash,
+		// which is a view, not a real folder.
+		if (!_fileSystem.DirectoryExists(destination) || IsTrash(destination))
 			return DropAction.None;
 
 		// Both sides are made full and lose any trailing separator, so "C:\a\" and "C:\a" compare

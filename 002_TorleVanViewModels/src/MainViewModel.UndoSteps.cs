@@ -12,7 +12,8 @@ public partial class MainViewModel : ViewModelBase
     {
         // Done before the early returns, so it also happens when the drop is ignored.
         _dropAnswer.Forget();
-        if (action == DropAction.None || IsBusy) return;
+        // The trash is a view, not a real folder, so nothing is dropped into it.
+        if (action == DropAction.None || IsBusy || IsTrash(destination)) return;
 
         // A tag drop: stamping a color is not a file operation.
         if (TagFolders.TryGetColor(destination, out var tagColor))

@@ -69,6 +69,25 @@ public class WindowJobsTests
     }
 
     [Fact]
+    public async Task TheTrashTakesNoDropAndNothingIsMadeInIt()
+    {
+        using var window = new Window();
+        string a = window.File("a.txt"), zip = Path.Combine(Directory.CreateDirectory(window.Trash).FullName, "old.zip");
+        System.IO.Compression.ZipFile.Open(zip, System.IO.Compression.ZipArchiveMode.Create).Dispose();
+
+        Assert.Equal(DropAction.None, window.Main.GetDropAction([a], window.Trash, false, false));
+        await window.Main.DropAsync([a], window.Trash, DropAction.Move);
+        Assert.True(File.Exists(a));
+
+        window.Main.NavigateTo(window.Trash);
+        await window.Main.FileList.LoadAsync(window.Trash);
+        window.Main.FileList.SelectedItems = window.Main.FileList.Items.ToList();
+        Assert.False(window.Main.CompressCommand.CanExecute(null));
+        await window.Main.ExtractCommand.ExecuteAsync(null);
+        Assert.Equal([zip], Directory.GetFileSystemEntries(window.Trash));
+    }
+
+    [Fact]
     public async Task AMoveUndonePartlyKeepsWhatCouldNotGoBackAndRedoesWhatDid()
     {
         using var window = new Window();
