@@ -44,10 +44,18 @@ public partial class MainViewModel
             }
 
             // What a Replace overwrites goes to the trash, so undo can bring it back; what cannot
-            // go there is set aside and removed only once the transfer has arrived.
+            // go there is set aside and removed only once the transfer has arrived, if the user
+            // agrees to that before anything is transferred.
             var replacing = choices.Replaced;
+            var forGood = replacing.Where(path => !_platform.CanMoveToTrash(path)).ToList();
+            if (forGood.Count > 0 && !await _dialogs.ConfirmAsync(MenuWording.ReplaceForGood(
+                    [.. forGood.Select(Path.GetFileName).OfType<string>()], TrashName)))
+            {
+                IsBusy = false;
+                return (false, []);
+            }
             trashed = await TrashForReplacingAsync([.. replacing.Where(_platform.CanMoveToTrash)]);
-            setAside = await SetAsideForReplacingAsync([.. replacing.Where(path => !_platform.CanMoveToTrash(path))]);
+            setAside = await SetAsideForReplacingAsync(forGood);
 
             ShowProgress(operation.Title + "…");
             var work = _fileOperations.TransferAsync(sources, destination, move, choices,
@@ -59,9 +67,13 @@ public partial class MainViewModel
         }
         catch (OperationCanceledException e)
         {
-            // A stop keeps what was done; the rest is left as it was.
+            // A stop keeps what was done; the rest is left as it was, but for an unfinished copy
+            // that couldn't be removed, which is named.
             done = (e as FileOperationCanceledException)?.Completed ?? [];
-            ClearStatus();
+            if ((e as FileOperationCanceledException)?.LeftBehind is { } left)
+                ShowError(MenuWording.UnfinishedCopyLeft(move, Path.GetFileName(left)));
+            else
+                ClearStatus();
         }
         catch (FileOperationFailedException e)
         {

@@ -1,4 +1,6 @@
+using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
+using TorleVan.Tests.ViewModels;
 using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.Files;
@@ -19,6 +21,34 @@ public sealed class FileJobsTests
         Assert.Equal("old", File.ReadAllText(window.Path("b/note.txt")));
         Assert.Equal("new", File.ReadAllText(window.Path("b/note 2.txt")));
         Assert.True(File.Exists(window.Path("a/note.txt")));
+    }
+
+    [Fact]
+    public async Task AReplaceOfWhatCantGoToTheTrashIsAskedFirstAndRefusedLeavesBoth()
+    {
+        using var window = new FileWindow { Answer = NameConflictAnswer.Replace, Confirms = false };
+        window.Clipboard.Add(window.File("a/note.txt", "new"));
+        window.File("b/note.txt", "old");
+        await window.OpenAsync("b");
+
+        await window.Main.PasteCommand.ExecuteAsync(null);
+
+        Assert.Equal(MenuWording.ReplaceForGood(["note.txt"], window.Main.TrashName), Assert.Single(window.Asked));
+        Assert.Equal("old", File.ReadAllText(window.Path("b/note.txt")));
+        Assert.Equal("new", File.ReadAllText(window.Path("a/note.txt")));
+    }
+
+    [Fact]
+    public async Task AStoppedCopyNamesTheUnfinishedItemItCouldNotRemove()
+    {
+        using var window = new FileWindow(Fake<IFileOperationService>.Of(("TransferAsync", _ => Task.FromException<IReadOnlyList<(string, string)>>(
+            new FileOperationCanceledException([], new CancellationToken(true)) { LeftBehind = "/to/half.bin" }))));
+        window.Clipboard.Add(window.File("a/half.bin"));
+        await window.OpenAsync("b");
+
+        await window.Main.PasteCommand.ExecuteAsync(null);
+
+        Assert.Equal(MenuWording.UnfinishedCopyLeft(false, "half.bin"), window.Main.StatusMessage);
     }
 
     [Fact]

@@ -19,20 +19,22 @@ public sealed class FileWindow : IDisposable
     public bool Cut { get; set; }
     public NameConflictAnswer Answer { get; set; }
     public Func<string, IReadOnlyList<FileTag>> Tags { get; set; } = _ => [];
+    public List<Confirmation> Asked { get; } = [];
+    public bool Confirms { get; set; } = true;
 
-    public FileWindow()
+    public FileWindow(IFileOperationService? operations = null)
     {
         AppSettings settings = new();
         var services = new ServiceCollection().AddTorleVanViewModels(askAi: false);
         services.AddSingleton<IFileSystemService>(new RecordedTrashFileSystemService(
             new FileSystemService(), Path(".trash"), new TrashRecord(Path(".trash.json"))));
-        services.AddSingleton<IFileOperationService>(new FileOperationService());
+        services.AddSingleton(operations ?? new FileOperationService());
         services.AddSingleton(Fake<ISettingsService>.Of(("Load", _ => settings), ("Save", a => settings = (AppSettings)a[0]!)));
         services.AddSingleton(Fake<IClipboardService>.Of(
             ("GetFilesAsync", _ => Task.FromResult<IReadOnlyList<string>>([.. Clipboard])),
             ("AreFilesCutAsync", _ => Task.FromResult(Cut))));
         services.AddSingleton(Fake<IDialogService>.Of(
-            ("ConfirmAsync", _ => Task.FromResult(true)),
+            ("ConfirmAsync", a => { Asked.Add((Confirmation)a[0]!); return Task.FromResult(Confirms); }),
             ("AskNameConflictAsync", a => { ((NameConflictViewModel)a[0]!).ChooseCommand.Execute(Answer); return Task.CompletedTask; })));
         services.AddSingleton(Fake<IPlatformService>.Of());
         services.AddTransient(provider => ActivatorUtilities.CreateInstance<FileListViewModel>(provider, Fake<ITagService>.Of(("GetTags", a => Tags((string)a[0]!)))));
