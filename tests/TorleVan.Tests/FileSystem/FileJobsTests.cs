@@ -1,4 +1,6 @@
+using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
+using TorleVan.Tests.ViewModels;
 using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.Files;
@@ -19,6 +21,34 @@ public sealed class FileJobsTests
         Assert.Equal("old", File.ReadAllText(window.Path("b/note.txt")));
         Assert.Equal("new", File.ReadAllText(window.Path("b/note 2.txt")));
         Assert.True(File.Exists(window.Path("a/note.txt")));
+    }
+
+    [Fact]
+    public async Task AReplaceOfWhatCantGoToTheTrashIsAskedFirstAndRefusedLeavesBoth()
+    {
+        using var window = new FileWindow { Answer = NameConflictAnswer.Replace, Confirms = false };
+        window.Clipboard.Add(window.File("a/note.txt", "new"));
+        window.File("b/note.txt", "old");
+        await window.OpenAsync("b");
+
+        await window.Main.PasteCommand.ExecuteAsync(null);
+
+        Assert.Equal(MenuWording.ReplaceForGood(["note.txt"], window.Main.TrashName), Assert.Single(window.Asked));
+        Assert.Equal("old", File.ReadAllText(window.Path("b/note.txt")));
+        Assert.Equal("new", File.ReadAllText(window.Path("a/note.txt")));
+    }
+
+    [Fact]
+    public async Task AStoppedCopyNamesTheUnfinishedItemItCouldNotRemove()
+    {
+        using var window = new FileWindow(Fake<IFileOperationService>.Of(("TransferAsync", _ => Task.FromException<IReadOnlyList<(string, string)>>(
+            new FileOperationCanceledException([], new CancellationToken(true)) { LeftBehind = "/to/half.bin" }))));
+        window.Clipboard.Add(window.File("a/half.bin"));
+        await window.OpenAsync("b");
+
+        await window.Main.PasteCommand.ExecuteAsync(null);
+
+        Assert.Equal(MenuWording.UnfinishedCopyLeft(false, "half.bin"), window.Main.StatusMessage);
     }
 
     [Fact]
@@ -140,12 +170,17 @@ public sealed class FileJobsTests
         window.File("top/sub/other.md", "a lazy dog");
         await window.OpenAsync("top");
 
-        window.Main.FileList.SearchInContents = inContents;
-        window.Main.FileList.SearchText = text;
-        for (int wait = 0; wait < 100 && window.Main.FileList.Items.Count == 0; wait++)
+        var list = window.Main.FileList;
+        // The match's tags are read only once the search has ended, as on a busy window.
+        window.Tags = _ => SpinWait.SpinUntil(() => !list.IsSearching, 5000) ? [FileTag.For(TagColor.Red)] : [];
+        list.SearchInContents = inContents;
+        list.SearchText = text;
+        for (int wait = 0; wait < 100 && (list.IsSearching || list.Items.Count == 0); wait++)
             await Task.Delay(50);
+        await list.TagsLoading;
 
-        Assert.Equal(["deep.md"], window.Main.FileList.Items.Select(item => item.Name));
+        Assert.Equal(["deep.md"], list.Items.Select(item => item.Name));
+        Assert.Equal([FileTag.For(TagColor.Red)], list.Items[0].Tags);
     }
 
     [Fact]
