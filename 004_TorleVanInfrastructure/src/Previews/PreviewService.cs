@@ -19,6 +19,9 @@ public sealed class PreviewService : IPreviewService
     /// <summary>Most bytes of a text file shown (the pane says "Showing the first 100 KB").</summary>
     internal const int MaxTextBytes = 100 * 1024;
 
+    /// <summary>Most bytes of a Markdown file shown (the view says "Showing the first 1 MB").</summary>
+    internal const int MaxMarkdownBytes = 1024 * 1024;
+
     /// <summary>Most rows and columns of a sheet, blocks of a document and entries of an archive.</summary>
     internal const int MaxRows = 500, MaxColumns = 100, MaxBlocks = 2000, MaxEntries = 1000;
 
@@ -75,7 +78,7 @@ public sealed class PreviewService : IPreviewService
     private static PreviewContent ReadText(string path, string extension)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        var buffer = new byte[(int)Math.Min(stream.Length, MaxTextBytes)];
+        var buffer = new byte[(int)Math.Min(stream.Length, Markdown.Contains(extension) ? MaxMarkdownBytes : MaxTextBytes)];
         stream.ReadExactly(buffer);
         if (buffer.AsSpan().Contains((byte)0) && !TextFiles.HasUtf16Mark(buffer))
             return new NoPreview("There is no preview for this kind of file.");

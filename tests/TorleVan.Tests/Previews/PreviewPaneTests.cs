@@ -86,6 +86,21 @@ public sealed class PreviewPaneTests : IDisposable
     }
 
     [Fact]
+    public async Task MarkdownIsShownToOneMegabyteAndOtherTextTo100KB()
+    {
+        var markdown = Path.Combine(_folder, "big.md");
+        var text = Path.Combine(_folder, "big.txt");
+        File.WriteAllText(markdown, new string('a', 1536 * 1024));
+        File.WriteAllText(text, new string('a', 200 * 1024));
+
+        await _pane.ShowAsync([Item(markdown)]);
+        var shown = Assert.IsType<MarkdownPreview>(_pane.Content);
+        Assert.Equal((1024 * 1024, true), (shown.Text.Length, shown.IsTruncated));
+        await _pane.ShowAsync([Item(text)]);
+        Assert.Equal(100 * 1024, Assert.IsType<TextPreview>(_pane.Content).Text.Length);
+    }
+
+    [Fact]
     public async Task EditingUtf16TextSavesItInUtf16WithItsLineEndings()
     {
         var path = Path.Combine(_folder, "list.txt");
