@@ -51,7 +51,7 @@ public partial class PagedPreviewViewModel : ViewModelBase
 		_document = document;
 	}
 
-	[RelayCommand(CanExecute = nameof(CanGoToPrevious))]
+	[RelayCommand(CanExecute = nameof(CanGoToPrevious), AllowConcurrentExecutions = true)]
 	private Task PreviousPage() => ShowPageAsync(PageIndex - 1);
 
 	/// <summary>
@@ -60,7 +60,7 @@ public partial class PagedPreviewViewModel : ViewModelBase
 	/// </summary>
 	private bool CanGoToPrevious() => PageIndex > 0;
 
-	[RelayCommand(CanExecute = nameof(CanGoToNext))]
+	[RelayCommand(CanExecute = nameof(CanGoToNext), AllowConcurrentExecutions = true)]
 	private Task NextPage() => ShowPageAsync(PageIndex + 1);
 
 	private bool CanGoToNext() => PageIndex < PageCount - 1;
@@ -98,6 +98,12 @@ public partial class PagedPreviewViewModel : ViewModelBase
 		}
 		catch (Exception exception) when (exception is not OutOfMemoryException)
 		{
+			// A page that failed after a newer one was asked for leaves the newer page alone.
+			if (cancellation.IsCancellationRequested)
+			{
+				return;
+			}
+
 			// The old page image is cleared so it isn't mistaken for the page that failed.
 			PageImage = null;
 			Error = "This page can't be shown. " + exception.Message;

@@ -206,10 +206,13 @@ public partial class PreviewPaneViewModel : ViewModelBase
 	}
 
 	[RelayCommand(CanExecute = nameof(IsEditing))]
-	private void CancelEdit()
+	private async Task CancelEdit()
 	{
 		StopEditing();
 		EditError = null;
+
+		// Reloads the preview so it shows the file as it is now, which may have changed on disk.
+		await ShowAsync(_selection);
 	}
 
 	/// <summary>

@@ -4,10 +4,12 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using SkiaSharp;
+using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
 using TorleVan.Infrastructure;
 using TorleVan.Infrastructure.Previews;
 using TorleVan.Infrastructure.Thumbnails;
+using TorleVan.Tests.ViewModels;
 using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.Previews;
@@ -131,7 +133,7 @@ public sealed class PreviewPaneTests : IDisposable
     }
 
     [Fact]
-    public async Task SavingOverAFileChangedOnDiskIsRefusedAndEditingGoesOn()
+    public async Task SavingOverAFileChangedOnDiskIsRefusedAndCancelShowsItAsItIsNow()
     {
         var path = Path.Combine(_folder, "notes.txt");
         File.WriteAllText(path, "mine");
@@ -146,6 +148,33 @@ public sealed class PreviewPaneTests : IDisposable
         Assert.True(_pane.IsEditing);
         Assert.Contains("changed on disk", _pane.EditError);
         Assert.Equal("theirs", File.ReadAllText(path));
+
+        await _pane.CancelEditCommand.ExecuteAsync(null);
+        Assert.Equal("theirs", Assert.IsType<TextPreview>(_pane.Content).Text);
+    }
+
+    [Fact]
+    public async Task QuickPageTurnsAllCountAndALateFailureLeavesTheNewerPageAlone()
+    {
+        var second = new TaskCompletionSource<byte[]>();
+        var document = Fake<IPagedDocument>.Of(("get_PageCount", _ => 5),
+            ("RenderPageAsync", args => (int)args[0]! == 1 ? second.Task : Task.FromResult(new byte[] { 1 })));
+        var pane = new PreviewPaneViewModel(Fake<IPreviewService>.Of(
+            ("LoadAsync", _ => Task.FromResult<PreviewContent>(new PagedPreview(document)))), TimeSpan.Zero) { IsOpen = true };
+        var path = Path.Combine(_folder, "pages.pdf");
+        Write(path);
+        await pane.ShowAsync([Item(path)]);
+        var pager = Assert.IsType<PagedPreviewViewModel>(pane.Content);
+
+        pane.TryTurnPage(1);
+        var late = pager.NextPageCommand.ExecutionTask!;
+        pane.TryTurnPage(1);
+        Assert.Equal("Page 3 of 5", pager.PageText);
+
+        second.SetException(new IOException("The page is gone."));
+        await late;
+        Assert.Null(pager.Error);
+        Assert.Equal([1], pager.PageImage);
     }
 
     [Fact]
