@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -46,8 +47,8 @@ public partial class PreviewPaneView : UserControl
 
     // A left click in an editable preview enters edit mode and carries the
     // text box selection over to the editor. Links inside the preview keep
-    // their own click behavior, and a selection made in a read-only text
-    // block is left alone.
+    // their own click behavior, a release on a scroll bar is no click in the
+    // text, and a selection made in a read-only text block is left alone.
     private void OnPreviewPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
         if (_viewModel is not { CanEdit: true } ||
@@ -58,7 +59,7 @@ public partial class PreviewPaneView : UserControl
         }
 
         var visuals = source.GetSelfAndVisualAncestors().ToList();
-        if (visuals.OfType<StyledElement>().Any(e => e.Classes.Contains("link")))
+        if (visuals.OfType<StyledElement>().Any(e => e.Classes.Contains("link") || e is ScrollBar))
         {
             return;
         }

@@ -1,11 +1,21 @@
 using System.IO.Compression;
 using System.Text;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using SkiaSharp;
 using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
+using TorleVan.Desktop.Views;
 using TorleVan.Infrastructure;
 using TorleVan.Infrastructure.Previews;
 using TorleVan.Infrastructure.Thumbnails;
@@ -175,6 +185,33 @@ public sealed class PreviewPaneTests : IDisposable
         await late;
         Assert.Null(pager.Error);
         Assert.Equal([1], pager.PageImage);
+    }
+
+    [AvaloniaFact]
+    public async Task DraggingTheScrollBarLeavesThePreviewReadOnlyWhileAClickInTheTextEdits()
+    {
+        var path = Path.Combine(_folder, "long.txt");
+        File.WriteAllLines(path, Enumerable.Range(1, 600).Select(line => $"line {line}"));
+        var window = new Avalonia.Controls.Window { Width = 400, Height = 600, Content = new PreviewPaneView { DataContext = _pane } };
+        window.Show();
+        await _pane.ShowAsync([Item(path)]);
+        Dispatcher.UIThread.RunJobs();
+        var text = window.GetVisualDescendants().OfType<TextBox>().Single(box => box.IsEffectivelyVisible);
+        var thumb = text.GetVisualDescendants().OfType<Thumb>()
+            .First(thumb => thumb.FindAncestorOfType<ScrollBar>()!.Orientation == Orientation.Vertical);
+
+        var start = thumb.TranslatePoint(new Point(thumb.Bounds.Width / 2, thumb.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start + new Point(0, 100));
+        window.MouseUp(start + new Point(0, 100), MouseButton.Left);
+        await (_pane.EditCommand.ExecutionTask ?? Task.CompletedTask);
+        Assert.False(_pane.IsEditing);
+
+        var inText = text.TranslatePoint(new Point(40, 40), window)!.Value;
+        window.MouseDown(inText, MouseButton.Left);
+        window.MouseUp(inText, MouseButton.Left);
+        await _pane.EditCommand.ExecutionTask!;
+        Assert.True(_pane.IsEditing);
     }
 
     [Fact]
