@@ -43,7 +43,8 @@ public static partial class PathText {
   public static string? LocalImage(string baseFolder, string url, Func<string, bool> isLink) {
     string full;
     try {
-      full = Path.GetFullPath(Path.Combine(baseFolder, url.Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar)));
+      // The address is unescaped first: "my%20shot.png" names "my shot.png".
+      full = Path.GetFullPath(Path.Combine(baseFolder, Uri.UnescapeDataString(url).Replace('\\', '/').Replace('/', Path.DirectorySeparatorChar)));
     } catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) {
       return null;
     }

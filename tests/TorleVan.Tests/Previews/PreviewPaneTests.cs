@@ -16,6 +16,7 @@ using SkiaSharp;
 using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
 using TorleVan.Desktop.Views;
+using TorleVan.Desktop.Views.Previews;
 using TorleVan.Infrastructure;
 using TorleVan.Infrastructure.Previews;
 using TorleVan.Infrastructure.Thumbnails;
@@ -212,6 +213,24 @@ public sealed class PreviewPaneTests : IDisposable
         window.MouseUp(inText, MouseButton.Left);
         await _pane.EditCommand.ExecutionTask!;
         Assert.True(_pane.IsEditing);
+    }
+
+    [AvaloniaFact]
+    public async Task MarkdownShowsEscapedImagesNumbersItemsAroundNestedTasksAndMailsAnEmailAutolink()
+    {
+        Write(Path.Combine(_folder, "my shot.png"));
+        var view = new MarkdownView { DataContext = new MarkdownPreview(
+            "![shot](my%20shot.png)\n\n1. First\n   - [ ] sub task\n2. Second\n3. Third\n\n<ann@example.com>\n", _folder, false) };
+        new Avalonia.Controls.Window { Content = view }.Show();
+        await view.Rendered;
+        await view.ImagesLoaded;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Single(view.GetVisualDescendants().OfType<Image>());
+        Assert.Equal(["1.", "", "2.", "3."],
+            view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.Width == 22).Select(text => text.Text));
+        var link = view.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Classes.Contains("link"));
+        Assert.Equal(("ann@example.com", "mailto:ann@example.com"), (link.Text, ToolTip.GetTip(link)));
     }
 
     [Fact]

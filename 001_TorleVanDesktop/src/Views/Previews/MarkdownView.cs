@@ -273,8 +273,9 @@ public sealed class MarkdownView : UserControl
         {
             // Each item costs one unit of budget, on top of its children taken in Stack.
             if (!Take()) break;
-            // A task item shows its checkbox in the text, so it gets no marker.
-            var firstTask = item.Descendants<TaskList>().FirstOrDefault();
+            // A task item shows its checkbox in the text, so it gets no marker; the checkbox opens
+            // its own first paragraph, and one in a list nested in it doesn't count.
+            var firstTask = (item.FirstOrDefault() as Markdig.Syntax.ParagraphBlock)?.Inline?.FirstChild as TaskList;
 
             // The marker is docked left first so the body takes the remaining width and wraps
             // beside it.
@@ -456,7 +457,8 @@ public sealed class MarkdownView : UserControl
                         link.Descendants<LiteralInline>().Select(l => l.Content.ToString())))));
                     break;
                 case AutolinkInline autolink:
-                    target.Add(Link(autolink.Url, autolink.Url));
+                    // Markdig gives an email autolink the bare address, which is opened as mailto:.
+                    target.Add(Link(autolink.IsEmail ? "mailto:" + autolink.Url : autolink.Url, autolink.Url));
                     break;
                 case TaskList task:
                     target.Add(new Run(task.Checked ? "☑ " : "☐ "));
