@@ -12,7 +12,8 @@ namespace TorleVan.Infrastructure.Previews;
 
 /// <summary>
 /// Reads a file for the preview pane and Quick Look, choosing what it is shown as by its
-/// extension; anything that can't be shown gives NoPreview with the reason.
+/// extension; anything that can't be shown gives NoPreview with the reason, or the system's
+/// own preview where it has one.
 /// </summary>
 public sealed class PreviewService : IPreviewService
 {
@@ -81,7 +82,7 @@ public sealed class PreviewService : IPreviewService
         var buffer = new byte[(int)Math.Min(stream.Length, Markdown.Contains(extension) ? MaxMarkdownBytes : MaxTextBytes)];
         stream.ReadExactly(buffer);
         if (buffer.AsSpan().Contains((byte)0) && !TextFiles.HasUtf16Mark(buffer))
-            return new NoPreview("There is no preview for this kind of file.");
+            return SystemPreview(path, extension);
 
         var truncated = stream.Length > buffer.Length;
         var text = TextFiles.Decode(buffer);
@@ -90,6 +91,25 @@ public sealed class PreviewService : IPreviewService
         return Markdown.Contains(extension)
             ? new MarkdownPreview(text, Path.GetDirectoryName(Path.GetFullPath(path)) ?? "", truncated)
             : new TextPreview(text, Code.Contains(extension), truncated);
+    }
+
+    /// <summary>
+    /// A file none of the readers here shows: the system's own preview shows it on macOS, and on Windows when a
+    /// preview handler is registered for its extension; otherwise, and where that fails, there is no preview.
+    /// </summary>
+    private static PreviewContent SystemPreview(string path, string extension)
+    {
+        PreviewContent none = new NoPreview("There is no preview for this kind of file.");
+        string? handler = null;
+        if (OperatingSystem.IsMacOS()) handler = "";
+        else if (OperatingSystem.IsWindows())
+        {
+            // The handler's CLSID, under the id of IPreviewHandler.
+            using var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(
+                extension + @"\shellex\{8895b1c6-b41f-4c1c-a562-0d564250836f}");
+            handler = key?.GetValue("") as string;
+        }
+        return handler is null ? none : new NativePreview(path, handler, _ => Task.FromResult(none));
     }
 
     /// <summary>A Word document's body as paragraphs with their formatting and tables of cell text.</summary>

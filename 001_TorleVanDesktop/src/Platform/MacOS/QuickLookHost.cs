@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Avalonia.Controls;
 using Avalonia.Platform;
+using Avalonia.Threading;
 
 namespace TorleVan.Desktop.Platform.MacOS
 {
@@ -14,6 +15,30 @@ namespace TorleVan.Desktop.Platform.MacOS
 		public QuickLookHost(string filePath)
 		{
 			this._filePath = filePath;
+		}
+
+		/// <summary>
+		/// The file's Quick Look preview view is the native control. When it can't be made, Failed is
+		/// raised and the base control stands in.
+		/// </summary>
+		protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
+		{
+			try
+			{
+				this._view = QuickLook.CreatePreviewView(this._filePath);
+				return new PlatformHandle(this._view, "NSView");
+			}
+			catch (Exception e) when (e is not OutOfMemoryException)
+			{
+				// Raised once the control is made, so a handler may replace this host, and only while
+				// the host is still shown.
+				Dispatcher.UIThread.Post(() =>
+				{
+					if (TopLevel.GetTopLevel(this) is not null)
+						this.Failed?.Invoke(this, e);
+				});
+				return base.CreateNativeControlCore(parent);
+			}
 		}
 
 		/// <summary>

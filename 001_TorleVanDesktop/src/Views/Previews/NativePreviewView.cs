@@ -2,13 +2,15 @@ using System;
 using System.Threading;
 using Avalonia.Controls;
 using TorleVan.Core.Models;
+using TorleVan.Desktop.Platform.MacOS;
 using TorleVan.Desktop.Platform.Windows;
 
 namespace TorleVan.Desktop.Views.Previews;
 
 /// <summary>
-/// A file shown by the system's own preview handler, on Windows. Where there is none, or it fails, the
-/// preview's own fallback is loaded and shown through the preview pane's templates instead.
+/// A file shown by the system's own preview handler on Windows, or by Quick Look on macOS. Where there is
+/// none, or it fails, the preview's own fallback is loaded and shown through the preview pane's templates
+/// instead.
 /// </summary>
 public sealed class NativePreviewView : UserControl
 {
@@ -24,6 +26,12 @@ public sealed class NativePreviewView : UserControl
         if (OperatingSystem.IsWindows() && Guid.TryParse(preview.HandlerId, out var handler))
         {
             var host = new PreviewHandlerHost(preview.FilePath, handler);
+            host.Failed += (_, _) => ShowFallback(preview);
+            Content = host;
+        }
+        else if (OperatingSystem.IsMacOS())
+        {
+            var host = new QuickLookHost(preview.FilePath);
             host.Failed += (_, _) => ShowFallback(preview);
             Content = host;
         }
