@@ -12,12 +12,16 @@ namespace TorleVan.Infrastructure.Previews;
 
 /// <summary>
 /// Reads a file for the preview pane and Quick Look, choosing what it is shown as by its
-/// extension; anything that can't be shown gives NoPreview with the reason.
+/// extension; anything that can't be shown gives NoPreview with the reason, or the system's
+/// own preview where it has one.
 /// </summary>
 public sealed class PreviewService : IPreviewService
 {
     /// <summary>Most bytes of a text file shown (the pane says "Showing the first 100 KB").</summary>
     internal const int MaxTextBytes = 100 * 1024;
+
+    /// <summary>Most bytes of a Markdown file shown (the view says "Showing the first 1 MB").</summary>
+    internal const int MaxMarkdownBytes = 1024 * 1024;
 
     /// <summary>Most rows and columns of a sheet, blocks of a document and entries of an archive.</summary>
     internal const int MaxRows = 500, MaxColumns = 100, MaxBlocks = 2000, MaxEntries = 1000;
@@ -75,10 +79,10 @@ public sealed class PreviewService : IPreviewService
     private static PreviewContent ReadText(string path, string extension)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        var buffer = new byte[(int)Math.Min(stream.Length, MaxTextBytes)];
+        var buffer = new byte[(int)Math.Min(stream.Length, Markdown.Contains(extension) ? MaxMarkdownBytes : MaxTextBytes)];
         stream.ReadExactly(buffer);
         if (buffer.AsSpan().Contains((byte)0) && !TextFiles.HasUtf16Mark(buffer))
-            return new NoPreview("There is no preview for this kind of file.");
+            return SystemPreview(path, extension);
 
         var truncated = stream.Length > buffer.Length;
         var text = TextFiles.Decode(buffer);
@@ -87,6 +91,25 @@ public sealed class PreviewService : IPreviewService
         return Markdown.Contains(extension)
             ? new MarkdownPreview(text, Path.GetDirectoryName(Path.GetFullPath(path)) ?? "", truncated)
             : new TextPreview(text, Code.Contains(extension), truncated);
+    }
+
+    /// <summary>
+    /// A file none of the readers here shows: the system's own preview shows it on macOS, and on Windows when a
+    /// preview handler is registered for its extension; otherwise, and where that fails, there is no preview.
+    /// </summary>
+    private static PreviewContent SystemPreview(string path, string extension)
+    {
+        PreviewContent none = new NoPreview("There is no preview for this kind of file.");
+        string? handler = null;
+        if (OperatingSystem.IsMacOS()) handler = "";
+        else if (OperatingSystem.IsWindows())
+        {
+            // The handler's CLSID, under the id of IPreviewHandler.
+            using var key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(
+                extension + @"\shellex\{8895b1c6-b41f-4c1c-a562-0d564250836f}");
+            handler = key?.GetValue("") as string;
+        }
+        return handler is null ? none : new NativePreview(path, handler, _ => Task.FromResult(none));
     }
 
     /// <summary>A Word document's body as paragraphs with their formatting and tables of cell text.</summary>

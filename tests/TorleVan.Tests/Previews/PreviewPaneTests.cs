@@ -1,13 +1,26 @@
 using System.IO.Compression;
 using System.Text;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using SkiaSharp;
+using TorleVan.Core.Abstractions;
 using TorleVan.Core.Models;
+using TorleVan.Desktop.Views;
+using TorleVan.Desktop.Views.Previews;
 using TorleVan.Infrastructure;
 using TorleVan.Infrastructure.Previews;
 using TorleVan.Infrastructure.Thumbnails;
+using TorleVan.Tests.ViewModels;
 using TorleVan.ViewModels;
 
 namespace TorleVan.Tests.Previews;
@@ -86,6 +99,21 @@ public sealed class PreviewPaneTests : IDisposable
     }
 
     [Fact]
+    public async Task MarkdownIsShownToOneMegabyteAndOtherTextTo100KB()
+    {
+        var markdown = Path.Combine(_folder, "big.md");
+        var text = Path.Combine(_folder, "big.txt");
+        File.WriteAllText(markdown, new string('a', 1536 * 1024));
+        File.WriteAllText(text, new string('a', 200 * 1024));
+
+        await _pane.ShowAsync([Item(markdown)]);
+        var shown = Assert.IsType<MarkdownPreview>(_pane.Content);
+        Assert.Equal((1024 * 1024, true), (shown.Text.Length, shown.IsTruncated));
+        await _pane.ShowAsync([Item(text)]);
+        Assert.Equal(100 * 1024, Assert.IsType<TextPreview>(_pane.Content).Text.Length);
+    }
+
+    [Fact]
     public async Task EditingUtf16TextSavesItInUtf16WithItsLineEndings()
     {
         var path = Path.Combine(_folder, "list.txt");
@@ -116,7 +144,7 @@ public sealed class PreviewPaneTests : IDisposable
     }
 
     [Fact]
-    public async Task SavingOverAFileChangedOnDiskIsRefusedAndEditingGoesOn()
+    public async Task SavingOverAFileChangedOnDiskIsRefusedAndCancelShowsItAsItIsNow()
     {
         var path = Path.Combine(_folder, "notes.txt");
         File.WriteAllText(path, "mine");
@@ -131,6 +159,78 @@ public sealed class PreviewPaneTests : IDisposable
         Assert.True(_pane.IsEditing);
         Assert.Contains("changed on disk", _pane.EditError);
         Assert.Equal("theirs", File.ReadAllText(path));
+
+        await _pane.CancelEditCommand.ExecuteAsync(null);
+        Assert.Equal("theirs", Assert.IsType<TextPreview>(_pane.Content).Text);
+    }
+
+    [Fact]
+    public async Task QuickPageTurnsAllCountAndALateFailureLeavesTheNewerPageAlone()
+    {
+        var second = new TaskCompletionSource<byte[]>();
+        var document = Fake<IPagedDocument>.Of(("get_PageCount", _ => 5),
+            ("RenderPageAsync", args => (int)args[0]! == 1 ? second.Task : Task.FromResult(new byte[] { 1 })));
+        var pane = new PreviewPaneViewModel(Fake<IPreviewService>.Of(
+            ("LoadAsync", _ => Task.FromResult<PreviewContent>(new PagedPreview(document)))), TimeSpan.Zero) { IsOpen = true };
+        var path = Path.Combine(_folder, "pages.pdf");
+        Write(path);
+        await pane.ShowAsync([Item(path)]);
+        var pager = Assert.IsType<PagedPreviewViewModel>(pane.Content);
+
+        pane.TryTurnPage(1);
+        var late = pager.NextPageCommand.ExecutionTask!;
+        pane.TryTurnPage(1);
+        Assert.Equal("Page 3 of 5", pager.PageText);
+
+        second.SetException(new IOException("The page is gone."));
+        await late;
+        Assert.Null(pager.Error);
+        Assert.Equal([1], pager.PageImage);
+    }
+
+    [AvaloniaFact]
+    public async Task DraggingTheScrollBarLeavesThePreviewReadOnlyWhileAClickInTheTextEdits()
+    {
+        var path = Path.Combine(_folder, "long.txt");
+        File.WriteAllLines(path, Enumerable.Range(1, 600).Select(line => $"line {line}"));
+        var window = new Avalonia.Controls.Window { Width = 400, Height = 600, Content = new PreviewPaneView { DataContext = _pane } };
+        window.Show();
+        await _pane.ShowAsync([Item(path)]);
+        Dispatcher.UIThread.RunJobs();
+        var text = window.GetVisualDescendants().OfType<TextBox>().Single(box => box.IsEffectivelyVisible);
+        var thumb = text.GetVisualDescendants().OfType<Thumb>()
+            .First(thumb => thumb.FindAncestorOfType<ScrollBar>()!.Orientation == Orientation.Vertical);
+
+        var start = thumb.TranslatePoint(new Point(thumb.Bounds.Width / 2, thumb.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(start, MouseButton.Left);
+        window.MouseMove(start + new Point(0, 100));
+        window.MouseUp(start + new Point(0, 100), MouseButton.Left);
+        await (_pane.EditCommand.ExecutionTask ?? Task.CompletedTask);
+        Assert.False(_pane.IsEditing);
+
+        var inText = text.TranslatePoint(new Point(40, 40), window)!.Value;
+        window.MouseDown(inText, MouseButton.Left);
+        window.MouseUp(inText, MouseButton.Left);
+        await _pane.EditCommand.ExecutionTask!;
+        Assert.True(_pane.IsEditing);
+    }
+
+    [AvaloniaFact]
+    public async Task MarkdownShowsEscapedImagesNumbersItemsAroundNestedTasksAndMailsAnEmailAutolink()
+    {
+        Write(Path.Combine(_folder, "my shot.png"));
+        var view = new MarkdownView { DataContext = new MarkdownPreview(
+            "![shot](my%20shot.png)\n\n1. First\n   - [ ] sub task\n2. Second\n3. Third\n\n<ann@example.com>\n", _folder, false) };
+        new Avalonia.Controls.Window { Content = view }.Show();
+        await view.Rendered;
+        await view.ImagesLoaded;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Single(view.GetVisualDescendants().OfType<Image>());
+        Assert.Equal(["1.", "", "2.", "3."],
+            view.GetVisualDescendants().OfType<TextBlock>().Where(text => text.Width == 22).Select(text => text.Text));
+        var link = view.GetVisualDescendants().OfType<TextBlock>().Single(text => text.Classes.Contains("link"));
+        Assert.Equal(("ann@example.com", "mailto:ann@example.com"), (link.Text, ToolTip.GetTip(link)));
     }
 
     [Fact]
