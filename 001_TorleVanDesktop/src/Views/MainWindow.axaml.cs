@@ -671,10 +671,12 @@ public partial class MainWindow : Window
             _ = _viewModel.FileList.RequestThumbnailAsync(file);
     }
 
-    // The selection a view makes by click or key becomes the tab's. Only the view on screen speaks.
+    // The selection a view makes by click or key becomes the tab's. Only the view on screen speaks, and
+    // not while the list replaces its rows in place.
     private void OnViewSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (_viewModel is null || _isSyncingSelection || _isSwitchingTab || sender is not Control { IsVisible: true })
+        if (_viewModel is null || _isSyncingSelection || _isSwitchingTab || sender is not Control { IsVisible: true } ||
+            _viewModel.FileList.IsUpdatingInPlace)
             return;
         var selected = (sender == FilesGrid ? FilesGrid.SelectedItems : FilesIcons.SelectedItems)?
             .OfType<FileItemViewModel>().ToList() ?? [];

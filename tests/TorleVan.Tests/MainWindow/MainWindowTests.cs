@@ -180,6 +180,25 @@ public sealed class MainWindowTests : IDisposable
         Until(() => !folderColumn.IsVisible);
     }
 
+    [AvaloniaFact]
+    public void AnEditInThePreviewStaysOnWhenItsFileChangesOnDisk()
+    {
+        var (window, tabs) = Open();
+        var tab = tabs.SelectedTab!;
+        tab.Preview.IsOpen = true;
+        tab.FileList.SelectedItems = [tab.FileList.Items.Single(item => item.Name == "alpha.txt")];
+        Until(() => tab.Preview.EditCommand.CanExecute(null));
+        tab.Preview.EditCommand.Execute(null);
+        Until(() => tab.Preview.IsEditing);
+
+        File.AppendAllText(Path.Combine(_folder, "alpha.txt"), "more");
+        var merge = tab.FileList.MergeChangesAsync();
+        Until(() => merge.IsCompleted);
+
+        Assert.True(tab.Preview.IsEditing);
+        Assert.Equal(["alpha.txt"], tab.FileList.SelectedItems.Select(item => item.Name));
+    }
+
     /// <summary>A file dragged in from outside: only its path is read.</summary>
     public class DroppedFile : DispatchProxy
     {
