@@ -199,6 +199,20 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal(["alpha.txt"], tab.FileList.SelectedItems.Select(item => item.Name));
     }
 
+    [AvaloniaFact]
+    public void AClickOnARowsIconSelectsIt()
+    {
+        var (window, tabs) = Open();
+        var icon = window.FilesGrid.GetVisualDescendants().OfType<TextBlock>().First(text => text.Text == "beta.txt")
+            .FindAncestorOfType<DockPanel>()!.Children.OfType<Panel>().First();
+        var on = icon.TranslatePoint(new Point(icon.Bounds.Width / 2, icon.Bounds.Height / 2), window)!.Value;
+
+        window.MouseDown(on, MouseButton.Left);
+        window.MouseUp(on, MouseButton.Left);
+
+        Until(() => tabs.SelectedTab!.FileList.SelectedItems.Select(item => item.Name).SequenceEqual(["beta.txt"]));
+    }
+
     /// <summary>A file dragged in from outside: only its path is read.</summary>
     public class DroppedFile : DispatchProxy
     {
