@@ -23,9 +23,10 @@ public partial class MainWindow : Window
     {
         _dragStart = position;
         // A drag is armed only from an item's label and never while it is being renamed; any other
-        // press, except in a text box, header or scroll bar, may start a marquee.
+        // press, except on a header or scroll bar, may start a marquee (a press in a text box never
+        // gets here).
         _dragPress = ItemAt(e.Source) is { IsRenaming: false } && IsOnItemLabel(e, view) ? e : null;
-        if (_dragPress is null && e.Source is not TextBox && !IsOnHeaderOrScrollBar(e.Source))
+        if (_dragPress is null && !IsOnHeaderOrScrollBar(e.Source))
         {
             PrepareMarquee(e, position, view);
         }

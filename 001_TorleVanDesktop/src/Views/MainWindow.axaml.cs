@@ -594,7 +594,8 @@ public partial class MainWindow : Window
 
     private void OnFilesPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (_viewModel is null || sender is not Control view)
+        // A press inside a text box, the rename box, lands on a part of its template and is left to it.
+        if (_viewModel is null || sender is not Control view || (e.Source as Visual)?.FindAncestorOfType<TextBox>(true) is not null)
             return;
         var point = e.GetCurrentPoint(view);
         // The menu is about the item under the pointer: one outside the selection becomes the selection.

@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TorleVan.Core.Models;
 using TorleVan.Desktop;
+using TorleVan.Desktop.Controls;
 using TorleVan.Desktop.Services;
 using TorleVan.Desktop.Views;
 using TorleVan.Infrastructure;
@@ -97,6 +98,25 @@ public sealed class MainWindowTests : IDisposable
         window.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);
 
         Until(() => alpha.IsRenaming);
+    }
+
+    [AvaloniaFact]
+    public void AClickInsideTheRenameBoxLeavesTheRenameGoingOn()
+    {
+        var (window, tabs) = Open();
+        var list = tabs.SelectedTab!.FileList;
+        var alpha = list.Items.Single(item => item.Name == "alpha.txt");
+        list.SelectedItems = [alpha];
+        tabs.SelectedTab.BeginRenameCommand.Execute(null);
+        Until(() => window.FilesGrid.GetVisualDescendants().OfType<RenameBox>().Any(box => box.IsFocused));
+        var inside = window.FilesGrid.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.TextPresenter>().First(text => text.IsEffectivelyVisible);
+        var on = inside.TranslatePoint(new Point(inside.Bounds.Width / 2, inside.Bounds.Height / 2), window)!.Value;
+
+        window.MouseDown(on, MouseButton.Left);
+        window.MouseUp(on, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(alpha.IsRenaming);
     }
 
     [AvaloniaFact]
