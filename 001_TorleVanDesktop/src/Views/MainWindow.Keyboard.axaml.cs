@@ -356,9 +356,10 @@ public partial class MainWindow : Window
         }
 
         // The typing buffer lives in the view model.
-        if (_viewModel.FileList.SelectByTyping(e.Text, Environment.TickCount64) && FilesIcons.IsVisible)
+        if (_viewModel.FileList.SelectByTyping(e.Text, Environment.TickCount64))
         {
-            // Scroll once the containers have been laid out.
+            // Scroll once the containers have been laid out; the grid doesn't scroll by itself to a
+            // selection set from code.
             Dispatcher.UIThread.Post(ScrollSelectionIntoView, DispatcherPriority.Background);
         }
 

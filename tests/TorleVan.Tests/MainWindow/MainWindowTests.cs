@@ -38,7 +38,7 @@ public sealed class MainWindowTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    private (MainWindow Window, WindowViewModel Tabs) Open()
+    private (MainWindow Window, WindowViewModel Tabs) Open(int listed = 3)
     {
         var settings = new JsonSettingsService(Path.Combine(_root, "settings.json"));
         var platform = new PlatformService(new TrashRecord(Path.Combine(_root, "trash.json")));
@@ -52,9 +52,21 @@ public sealed class MainWindowTests : IDisposable
         var tabs = new WindowViewModel(CreateTab, _folder);
         var window = new MainWindow { Tabs = tabs };
         window.Show();
-        Until(() => tabs.SelectedTab!.FileList.Items.Count == 3);
+        Until(() => tabs.SelectedTab!.FileList.Items.Count == listed);
         return (window, tabs);
     }
+
+    // f001.txt … f200.txt, in the folder or the given subfolder of it.
+    private void AddFiles(string prefix, string? under = null)
+    {
+        foreach (var number in Enumerable.Range(1, 200))
+            File.WriteAllText(Path.Combine(_folder, under ?? "", $"{prefix}{number:000}.txt"), "");
+    }
+
+    // Whether a view has laid out the named item inside its visible part.
+    private static bool IsShown(Control view, string name) =>
+        view.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(text => text.Text == name && text.IsEffectivelyVisible)
+            is { } label && label.TranslatePoint(default, view) is { } at && at.Y >= 0 && at.Y < view.Bounds.Height;
 
     private static void Until(Func<bool> done)
     {
@@ -117,6 +129,20 @@ public sealed class MainWindowTests : IDisposable
         Dispatcher.UIThread.RunJobs();
 
         Assert.True(alpha.IsRenaming);
+    }
+
+    [AvaloniaFact]
+    public void TheDetailsViewScrollsToASelectionMadeByTyping()
+    {
+        AddFiles("f");
+        var (window, tabs) = Open(203);
+        var list = tabs.SelectedTab!.FileList;
+        list.SelectedItems = [list.Items.Single(item => item.Name == "f001.txt")];
+        window.FilesGrid.Focus();
+
+        window.KeyTextInput("f170");
+
+        Until(() => IsShown(window.FilesGrid, "f170.txt"));
     }
 
     [AvaloniaFact]
