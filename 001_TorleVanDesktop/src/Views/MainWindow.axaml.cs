@@ -521,7 +521,13 @@ public partial class MainWindow : Window
             Dispatcher.UIThread.Post(ShowSortInGrid, DispatcherPriority.Loaded);
         }
         else if (e.PropertyName == nameof(FileListViewModel.SelectedItems) && !_isSyncingSelection)
+        {
             ShowSelectionInViews();
+            // A folder opened with items to select (show in enclosing folder, a paste) shows them:
+            // the grid doesn't scroll by itself to a selection set from code.
+            if (list.IsLoading)
+                Dispatcher.UIThread.Post(ScrollSelectionIntoView, DispatcherPriority.Background);
+        }
         // A search adds its results, from subfolders too, to the list it has.
         else if (e.PropertyName == nameof(FileListViewModel.ItemCountText))
             ShowFolderColumns(list);

@@ -132,7 +132,7 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void TheDetailsViewScrollsToASelectionMadeByTyping()
+    public void TheDetailsViewScrollsToASelectionMadeByTypingOrByOpeningAFolder()
     {
         AddFiles("f");
         var (window, tabs) = Open(203);
@@ -143,6 +143,11 @@ public sealed class MainWindowTests : IDisposable
         window.KeyTextInput("f170");
 
         Until(() => IsShown(window.FilesGrid, "f170.txt"));
+
+        // A folder opened with an item to select, as Show in enclosing folder does.
+        AddFiles("d", "sub");
+        tabs.SelectedTab.NavigateTo(Path.Combine(_folder, "sub"), [Path.Combine(_folder, "sub", "d150.txt")]);
+        Until(() => IsShown(window.FilesGrid, "d150.txt"));
     }
 
     [AvaloniaFact]
