@@ -359,8 +359,15 @@ public partial class MainWindow : Window
         if (_viewModel.FileList.SelectByTyping(e.Text, Environment.TickCount64))
         {
             // Scroll once the containers have been laid out; the grid doesn't scroll by itself to a
-            // selection set from code.
-            Dispatcher.UIThread.Post(ScrollSelectionIntoView, DispatcherPriority.Background);
+            // selection set from code. The icons view's keys move on from the focused tile.
+            Dispatcher.UIThread.Post(() =>
+            {
+                ScrollSelectionIntoView();
+                if (FilesIcons.IsVisible)
+                {
+                    FocusSelectedIconItem();
+                }
+            }, DispatcherPriority.Background);
         }
 
         e.Handled = true;

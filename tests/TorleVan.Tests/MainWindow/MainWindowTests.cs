@@ -151,6 +151,24 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void TheIconsViewKeysMoveOnFromTheTileChosenByTyping()
+    {
+        AddFiles("f");
+        var (window, tabs) = Open(203);
+        var list = tabs.SelectedTab!.FileList;
+        tabs.SelectedTab.ShowIconsCommand.Execute(null);
+        list.SelectedItems = [list.Items.Single(item => item.Name == "f001.txt")];
+        Until(() => window.FilesIcons.IsVisible && window.FocusManager!.GetFocusedElement() is ListBoxItem);
+
+        window.KeyTextInput("f020");
+        Dispatcher.UIThread.RunJobs();
+        window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+
+        var below = list.Items.IndexOf(list.Items.Single(item => item.Name == "f020.txt")) + ((VirtualizingTilePanel)window.FilesIcons.ItemsPanelRoot!).Columns;
+        Until(() => list.SelectedItem == list.Items[below]);
+    }
+
+    [AvaloniaFact]
     public void TabKeysOpenAndCloseATab()
     {
         var (window, tabs) = Open();
