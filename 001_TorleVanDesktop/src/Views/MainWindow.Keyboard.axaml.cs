@@ -233,6 +233,22 @@ public partial class MainWindow : Window
             return;
         }
 
+        // The list's scroll viewer would take Page Up and Page Down for a scroll alone; the panel
+        // moves by a page of rows.
+        if (sender == FilesIcons
+            && e.Key is Key.PageUp or Key.PageDown
+            && e.KeyModifiers == KeyModifiers.None)
+        {
+            if ((IconPanel as INavigableContainer)?.GetControl(e.Key == Key.PageUp ? NavigationDirection.PageUp : NavigationDirection.PageDown,
+                    FocusManager?.GetFocusedElement(), false) is Control tile)
+            {
+                FilesIcons.SelectedIndex = FilesIcons.IndexFromContainer(tile);
+                tile.Focus(NavigationMethod.Directional);
+            }
+            e.Handled = true;
+            return;
+        }
+
         // Tag gestures are checked before the command gestures, so a press that matches both
         // toggles a tag.
         var tag = PlatformUi.TagGestures.FirstOrDefault(entry => PlatformUi.IsPressed(entry.Gesture, e));

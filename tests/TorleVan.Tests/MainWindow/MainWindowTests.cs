@@ -151,7 +151,7 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void TheIconsViewKeysMoveOnFromTheTileChosenByTyping()
+    public void TheIconsViewKeysMoveOnFromTheTileChosenByTypingAndByPages()
     {
         AddFiles("f");
         var (window, tabs) = Open(203);
@@ -166,6 +166,9 @@ public sealed class MainWindowTests : IDisposable
 
         var below = list.Items.IndexOf(list.Items.Single(item => item.Name == "f020.txt")) + ((VirtualizingTilePanel)window.FilesIcons.ItemsPanelRoot!).Columns;
         Until(() => list.SelectedItem == list.Items[below]);
+
+        window.KeyPress(Key.PageDown, RawInputModifiers.None, PhysicalKey.PageDown, null);
+        Until(() => list.Items.IndexOf(list.SelectedItem!) > below && IsShown(window.FilesIcons, list.SelectedItem!.Name));
     }
 
     [AvaloniaFact]
