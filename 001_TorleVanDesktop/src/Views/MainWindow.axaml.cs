@@ -213,11 +213,19 @@ public partial class MainWindow : Window
         // start a second, unrequested bout of activity.
         _isSwitchingTab = true;
 
-        // The tree node and folder the tab showed before the rebinding.
+        // The tree node and folder the tab showed before the rebinding, and the tab being left.
         var treeFolder = tab.SelectedFolder;
         var shownFolder = tab.CurrentPath;
+        var left = _viewModel;
+        var leftTreeFolder = left?.SelectedFolder;
+        var leftFolder = left?.CurrentPath;
 
         DataContext = tab;
+        // The rebinding wrote null into the left tab's tree node: it gets its node back as the tab
+        // shown does below.
+        if (left != null && TreeFolderToGiveBack(left.SelectedFolder, leftTreeFolder, left.CurrentPath, leftFolder)
+                is FolderNodeViewModel leftNode)
+            left.SelectedFolder = leftNode;
         // Loaded priority runs after the rebinding has laid out, so the columns, sort and
         // selection are applied to the rows of the new tab.
         Dispatcher.UIThread.Post(() =>

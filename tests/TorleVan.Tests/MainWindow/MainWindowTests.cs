@@ -186,6 +186,28 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void EachTabKeepsItsSidebarHighlightAcrossSwitches()
+    {
+        var (window, tabs) = Open();
+        var first = tabs.SelectedTab!;
+        var one = first.Roots.First(node => Directory.Exists(node.FullPath));
+        first.SelectedFolder = one;
+        Until(() => first.CurrentPath == one.FullPath);
+        window.KeyPress(Key.T, RawInputModifiers.Control, PhysicalKey.T, "t");
+        Until(() => tabs.Tabs.Count == 2 && window.DataContext == tabs.SelectedTab && tabs.SelectedTab != first);
+        var second = tabs.SelectedTab!;
+        var other = second.Roots.Last(node => Directory.Exists(node.FullPath) && node.FullPath != one.FullPath);
+        second.SelectedFolder = other;
+        Until(() => second.CurrentPath == other.FullPath);
+
+        foreach (var (tab, node) in new[] { (first, one), (second, other), (first, one) })
+        {
+            tabs.SelectedTab = tab;
+            Until(() => window.DataContext == tab && window.FolderTree.SelectedItem == node && tab.SelectedFolder == node);
+        }
+    }
+
+    [AvaloniaFact]
     public void HeaderClickSortsTheListAndShowsItInTheGrid()
     {
         var (window, tabs) = Open();
