@@ -408,10 +408,12 @@ public partial class MainWindow : Window
         _isDraggingTab = false;
     }
 
-    // Far enough off the row to read as "onto another window" rather than sloppy movement.
+    // Far enough off the row to read as "onto another window" rather than sloppy movement. The X
+    // is read in the title bar, as the strip's own X runs on with its scrolling.
     private bool IsOutsideTabStrip(Point point) =>
         point.Y < -TabTearOffDistance || point.Y > TabStrip.Bounds.Height + TabTearOffDistance ||
-        point.X < -TabTearOffDistance || point.X > TitleBarContent.Bounds.Width;
+        TabStrip.TranslatePoint(point, TitleBarContent) is not { } inBar ||
+        inBar.X < -TabTearOffDistance || inBar.X > TitleBarContent.Bounds.Width;
 
     // The width a tab container was laid out at, as the tab strip sees it.
     private static double TabWidth(MainWindow window) =>

@@ -208,6 +208,32 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void AShortDragOfATabOnTheScrolledStripKeepsItInTheStrip()
+    {
+        var (window, tabs) = Open();
+        while (tabs.Tabs.Count < 7)
+            tabs.NewTabCommand.Execute(null);
+        var scroller = window.TabStrip.FindAncestorOfType<ScrollViewer>()!;
+        Until(() => scroller.Extent.Width > scroller.Viewport.Width);
+        scroller.Offset = new Vector(scroller.Extent.Width, 0);
+        Until(() => scroller.Offset.X > 0);
+        var last = window.TabStrip.ContainerFromIndex(6)!;
+        // Near the top: the strip's scroll bar lies over the tabs' lower part.
+        var press = last.TranslatePoint(new Point(last.Bounds.Width / 2, 4), window)!.Value;
+
+        window.MouseDown(press, MouseButton.Left);
+        window.MouseMove(press - new Point(10, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(press - new Point(30, 0), RawInputModifiers.LeftMouseButton);
+        Assert.Equal(1, window.TabStrip.ContainerFromItem(tabs.SelectedTab!)!.Opacity);
+        window.MouseMove(press + new Point(0, 100), RawInputModifiers.LeftMouseButton);
+        Assert.Equal(0.5, window.TabStrip.ContainerFromItem(tabs.SelectedTab!)!.Opacity);
+        window.MouseMove(press - new Point(30, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(press - new Point(30, 0), MouseButton.Left);
+
+        Assert.Equal(7, tabs.Tabs.Count);
+    }
+
+    [AvaloniaFact]
     public void HeaderClickSortsTheListAndShowsItInTheGrid()
     {
         var (window, tabs) = Open();
