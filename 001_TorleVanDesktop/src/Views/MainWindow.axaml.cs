@@ -213,11 +213,19 @@ public partial class MainWindow : Window
         // start a second, unrequested bout of activity.
         _isSwitchingTab = true;
 
-        // The tree node and folder the tab showed before the rebinding.
+        // The tree node and folder the tab showed before the rebinding, and the tab being left.
         var treeFolder = tab.SelectedFolder;
         var shownFolder = tab.CurrentPath;
+        var left = _viewModel;
+        var leftTreeFolder = left?.SelectedFolder;
+        var leftFolder = left?.CurrentPath;
 
         DataContext = tab;
+        // The rebinding wrote null into the left tab's tree node: it gets its node back as the tab
+        // shown does below.
+        if (left != null && TreeFolderToGiveBack(left.SelectedFolder, leftTreeFolder, left.CurrentPath, leftFolder)
+                is FolderNodeViewModel leftNode)
+            left.SelectedFolder = leftNode;
         // Loaded priority runs after the rebinding has laid out, so the columns, sort and
         // selection are applied to the rows of the new tab.
         Dispatcher.UIThread.Post(() =>
@@ -400,10 +408,12 @@ public partial class MainWindow : Window
         _isDraggingTab = false;
     }
 
-    // Far enough off the row to read as "onto another window" rather than sloppy movement.
+    // Far enough off the row to read as "onto another window" rather than sloppy movement. The X
+    // is read in the title bar, as the strip's own X runs on with its scrolling.
     private bool IsOutsideTabStrip(Point point) =>
         point.Y < -TabTearOffDistance || point.Y > TabStrip.Bounds.Height + TabTearOffDistance ||
-        point.X < -TabTearOffDistance || point.X > TitleBarContent.Bounds.Width;
+        TabStrip.TranslatePoint(point, TitleBarContent) is not { } inBar ||
+        inBar.X < -TabTearOffDistance || inBar.X > TitleBarContent.Bounds.Width;
 
     // The width a tab container was laid out at, as the tab strip sees it.
     private static double TabWidth(MainWindow window) =>
@@ -521,7 +531,13 @@ public partial class MainWindow : Window
             Dispatcher.UIThread.Post(ShowSortInGrid, DispatcherPriority.Loaded);
         }
         else if (e.PropertyName == nameof(FileListViewModel.SelectedItems) && !_isSyncingSelection)
+        {
             ShowSelectionInViews();
+            // A folder opened with items to select (show in enclosing folder, a paste) shows them:
+            // the grid doesn't scroll by itself to a selection set from code.
+            if (list.IsLoading)
+                Dispatcher.UIThread.Post(ScrollSelectionIntoView, DispatcherPriority.Background);
+        }
         // A search adds its results, from subfolders too, to the list it has.
         else if (e.PropertyName == nameof(FileListViewModel.ItemCountText))
             ShowFolderColumns(list);
@@ -594,7 +610,8 @@ public partial class MainWindow : Window
 
     private void OnFilesPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (_viewModel is null || sender is not Control view)
+        // A press inside a text box, the rename box, lands on a part of its template and is left to it.
+        if (_viewModel is null || sender is not Control view || (e.Source as Visual)?.FindAncestorOfType<TextBox>(true) is not null)
             return;
         var point = e.GetCurrentPoint(view);
         // The menu is about the item under the pointer: one outside the selection becomes the selection.
@@ -671,10 +688,12 @@ public partial class MainWindow : Window
             _ = _viewModel.FileList.RequestThumbnailAsync(file);
     }
 
-    // The selection a view makes by click or key becomes the tab's. Only the view on screen speaks.
+    // The selection a view makes by click or key becomes the tab's. Only the view on screen speaks, and
+    // not while the list replaces its rows in place.
     private void OnViewSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (_viewModel is null || _isSyncingSelection || _isSwitchingTab || sender is not Control { IsVisible: true })
+        if (_viewModel is null || _isSyncingSelection || _isSwitchingTab || sender is not Control { IsVisible: true } ||
+            _viewModel.FileList.IsUpdatingInPlace)
             return;
         var selected = (sender == FilesGrid ? FilesGrid.SelectedItems : FilesIcons.SelectedItems)?
             .OfType<FileItemViewModel>().ToList() ?? [];

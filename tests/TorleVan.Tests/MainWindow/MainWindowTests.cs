@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TorleVan.Core.Models;
 using TorleVan.Desktop;
+using TorleVan.Desktop.Controls;
 using TorleVan.Desktop.Services;
 using TorleVan.Desktop.Views;
 using TorleVan.Infrastructure;
@@ -37,7 +38,7 @@ public sealed class MainWindowTests : IDisposable
 
     public void Dispose() => Directory.Delete(_root, true);
 
-    private (MainWindow Window, WindowViewModel Tabs) Open()
+    private (MainWindow Window, WindowViewModel Tabs) Open(int listed = 3)
     {
         var settings = new JsonSettingsService(Path.Combine(_root, "settings.json"));
         var platform = new PlatformService(new TrashRecord(Path.Combine(_root, "trash.json")));
@@ -51,9 +52,21 @@ public sealed class MainWindowTests : IDisposable
         var tabs = new WindowViewModel(CreateTab, _folder);
         var window = new MainWindow { Tabs = tabs };
         window.Show();
-        Until(() => tabs.SelectedTab!.FileList.Items.Count == 3);
+        Until(() => tabs.SelectedTab!.FileList.Items.Count == listed);
         return (window, tabs);
     }
+
+    // f001.txt … f200.txt, in the folder or the given subfolder of it.
+    private void AddFiles(string prefix, string? under = null)
+    {
+        foreach (var number in Enumerable.Range(1, 200))
+            File.WriteAllText(Path.Combine(_folder, under ?? "", $"{prefix}{number:000}.txt"), "");
+    }
+
+    // Whether a view has laid out the named item inside its visible part.
+    private static bool IsShown(Control view, string name) =>
+        view.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(text => text.Text == name && text.IsEffectivelyVisible)
+            is { } label && label.TranslatePoint(default, view) is { } at && at.Y >= 0 && at.Y < view.Bounds.Height;
 
     private static void Until(Func<bool> done)
     {
@@ -100,6 +113,65 @@ public sealed class MainWindowTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void AClickInsideTheRenameBoxLeavesTheRenameGoingOn()
+    {
+        var (window, tabs) = Open();
+        var list = tabs.SelectedTab!.FileList;
+        var alpha = list.Items.Single(item => item.Name == "alpha.txt");
+        list.SelectedItems = [alpha];
+        tabs.SelectedTab.BeginRenameCommand.Execute(null);
+        Until(() => window.FilesGrid.GetVisualDescendants().OfType<RenameBox>().Any(box => box.IsFocused));
+        var inside = window.FilesGrid.GetVisualDescendants().OfType<Avalonia.Controls.Presenters.TextPresenter>().First(text => text.IsEffectivelyVisible);
+        var on = inside.TranslatePoint(new Point(inside.Bounds.Width / 2, inside.Bounds.Height / 2), window)!.Value;
+
+        window.MouseDown(on, MouseButton.Left);
+        window.MouseUp(on, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(alpha.IsRenaming);
+    }
+
+    [AvaloniaFact]
+    public void TheDetailsViewScrollsToASelectionMadeByTypingOrByOpeningAFolder()
+    {
+        AddFiles("f");
+        var (window, tabs) = Open(203);
+        var list = tabs.SelectedTab!.FileList;
+        list.SelectedItems = [list.Items.Single(item => item.Name == "f001.txt")];
+        window.FilesGrid.Focus();
+
+        window.KeyTextInput("f170");
+
+        Until(() => IsShown(window.FilesGrid, "f170.txt"));
+
+        // A folder opened with an item to select, as Show in enclosing folder does.
+        AddFiles("d", "sub");
+        tabs.SelectedTab.NavigateTo(Path.Combine(_folder, "sub"), [Path.Combine(_folder, "sub", "d150.txt")]);
+        Until(() => IsShown(window.FilesGrid, "d150.txt"));
+    }
+
+    [AvaloniaFact]
+    public void TheIconsViewKeysMoveOnFromTheTileChosenByTypingAndByPages()
+    {
+        AddFiles("f");
+        var (window, tabs) = Open(203);
+        var list = tabs.SelectedTab!.FileList;
+        tabs.SelectedTab.ShowIconsCommand.Execute(null);
+        list.SelectedItems = [list.Items.Single(item => item.Name == "f001.txt")];
+        Until(() => window.FilesIcons.IsVisible && window.FocusManager!.GetFocusedElement() is ListBoxItem);
+
+        window.KeyTextInput("f020");
+        Dispatcher.UIThread.RunJobs();
+        window.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.ArrowDown, null);
+
+        var below = list.Items.IndexOf(list.Items.Single(item => item.Name == "f020.txt")) + ((VirtualizingTilePanel)window.FilesIcons.ItemsPanelRoot!).Columns;
+        Until(() => list.SelectedItem == list.Items[below]);
+
+        window.KeyPress(Key.PageDown, RawInputModifiers.None, PhysicalKey.PageDown, null);
+        Until(() => list.Items.IndexOf(list.SelectedItem!) > below && IsShown(window.FilesIcons, list.SelectedItem!.Name));
+    }
+
+    [AvaloniaFact]
     public void TabKeysOpenAndCloseATab()
     {
         var (window, tabs) = Open();
@@ -111,6 +183,54 @@ public sealed class MainWindowTests : IDisposable
 
         window.KeyPress(Key.W, RawInputModifiers.Control, PhysicalKey.W, "w");
         Until(() => tabs.Tabs.Count == 1 && window.DataContext == first);
+    }
+
+    [AvaloniaFact]
+    public void EachTabKeepsItsSidebarHighlightAcrossSwitches()
+    {
+        var (window, tabs) = Open();
+        var first = tabs.SelectedTab!;
+        var one = first.Roots.First(node => Directory.Exists(node.FullPath));
+        first.SelectedFolder = one;
+        Until(() => first.CurrentPath == one.FullPath);
+        window.KeyPress(Key.T, RawInputModifiers.Control, PhysicalKey.T, "t");
+        Until(() => tabs.Tabs.Count == 2 && window.DataContext == tabs.SelectedTab && tabs.SelectedTab != first);
+        var second = tabs.SelectedTab!;
+        var other = second.Roots.Last(node => Directory.Exists(node.FullPath) && node.FullPath != one.FullPath);
+        second.SelectedFolder = other;
+        Until(() => second.CurrentPath == other.FullPath);
+
+        foreach (var (tab, node) in new[] { (first, one), (second, other), (first, one) })
+        {
+            tabs.SelectedTab = tab;
+            Until(() => window.DataContext == tab && window.FolderTree.SelectedItem == node && tab.SelectedFolder == node);
+        }
+    }
+
+    [AvaloniaFact]
+    public void AShortDragOfATabOnTheScrolledStripKeepsItInTheStrip()
+    {
+        var (window, tabs) = Open();
+        while (tabs.Tabs.Count < 7)
+            tabs.NewTabCommand.Execute(null);
+        var scroller = window.TabStrip.FindAncestorOfType<ScrollViewer>()!;
+        Until(() => scroller.Extent.Width > scroller.Viewport.Width);
+        scroller.Offset = new Vector(scroller.Extent.Width, 0);
+        Until(() => scroller.Offset.X > 0);
+        var last = window.TabStrip.ContainerFromIndex(6)!;
+        // Near the top: the strip's scroll bar lies over the tabs' lower part.
+        var press = last.TranslatePoint(new Point(last.Bounds.Width / 2, 4), window)!.Value;
+
+        window.MouseDown(press, MouseButton.Left);
+        window.MouseMove(press - new Point(10, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseMove(press - new Point(30, 0), RawInputModifiers.LeftMouseButton);
+        Assert.Equal(1, window.TabStrip.ContainerFromItem(tabs.SelectedTab!)!.Opacity);
+        window.MouseMove(press + new Point(0, 100), RawInputModifiers.LeftMouseButton);
+        Assert.Equal(0.5, window.TabStrip.ContainerFromItem(tabs.SelectedTab!)!.Opacity);
+        window.MouseMove(press - new Point(30, 0), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(press - new Point(30, 0), MouseButton.Left);
+
+        Assert.Equal(7, tabs.Tabs.Count);
     }
 
     [AvaloniaFact]
@@ -178,6 +298,39 @@ public sealed class MainWindowTests : IDisposable
 
         tabs.SelectedTab.FileList.SearchText = "";
         Until(() => !folderColumn.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void AnEditInThePreviewStaysOnWhenItsFileChangesOnDisk()
+    {
+        var (window, tabs) = Open();
+        var tab = tabs.SelectedTab!;
+        tab.Preview.IsOpen = true;
+        tab.FileList.SelectedItems = [tab.FileList.Items.Single(item => item.Name == "alpha.txt")];
+        Until(() => tab.Preview.EditCommand.CanExecute(null));
+        tab.Preview.EditCommand.Execute(null);
+        Until(() => tab.Preview.IsEditing);
+
+        File.AppendAllText(Path.Combine(_folder, "alpha.txt"), "more");
+        var merge = tab.FileList.MergeChangesAsync();
+        Until(() => merge.IsCompleted);
+
+        Assert.True(tab.Preview.IsEditing);
+        Assert.Equal(["alpha.txt"], tab.FileList.SelectedItems.Select(item => item.Name));
+    }
+
+    [AvaloniaFact]
+    public void AClickOnARowsIconSelectsIt()
+    {
+        var (window, tabs) = Open();
+        var icon = window.FilesGrid.GetVisualDescendants().OfType<TextBlock>().First(text => text.Text == "beta.txt")
+            .FindAncestorOfType<DockPanel>()!.Children.OfType<Panel>().First();
+        var on = icon.TranslatePoint(new Point(icon.Bounds.Width / 2, icon.Bounds.Height / 2), window)!.Value;
+
+        window.MouseDown(on, MouseButton.Left);
+        window.MouseUp(on, MouseButton.Left);
+
+        Until(() => tabs.SelectedTab!.FileList.SelectedItems.Select(item => item.Name).SequenceEqual(["beta.txt"]));
     }
 
     /// <summary>A file dragged in from outside: only its path is read.</summary>
