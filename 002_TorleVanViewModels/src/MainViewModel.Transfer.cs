@@ -54,7 +54,7 @@ public partial class MainViewModel
                 IsBusy = false;
                 return (false, []);
             }
-            trashed = await TrashForReplacingAsync([.. replacing.Where(_platform.CanMoveToTrash)]);
+            trashed = await TrashForReplacingAsync([.. replacing.Except(forGood)]);
             setAside = await SetAsideForReplacingAsync(forGood);
 
             ShowProgress(operation.Title + "…");
