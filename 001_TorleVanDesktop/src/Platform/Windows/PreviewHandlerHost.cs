@@ -169,8 +169,8 @@ public sealed class PreviewHandlerHost : NativeControlHost
       _handler.DoPreview();
     }
     catch (Exception ex) when (
-      ex is COMException or InvalidCastException or NotSupportedException or
-        FileNotFoundException or UnauthorizedAccessException)
+      ex is COMException or InvalidCastException or NotSupportedException or NotImplementedException or
+        ArgumentException or FileNotFoundException or DirectoryNotFoundException or UnauthorizedAccessException)
     {
       // Release the created object if it never became the active handler.
       if (rawHandler is not null && _handler is null)
